@@ -204,6 +204,6 @@ public static class BpScoring
         // Because t ≥ 0, the largest weighted sum comes from the largest unweighted sum, the same
         // result as BpBreakdown.Score.
         double points = Math.Max(A * t, Math.Max(B * t, C * t));
-        return new KimMethodResult(points, PointsFound: points, HypothesisUsed: null, TimeFactorHours: t);
+        return new KimMethodResult(points, points, null, t);
     }
 }

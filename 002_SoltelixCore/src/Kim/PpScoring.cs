@@ -166,4 +166,14 @@ public sealed record PpBreakdown(
 {
     /// <summary>The sum of the indicators.</summary>
     public double Indicators => Mass + Road + Incline + Conditions + Flaws + Posture + Organisation;
+
+    /// <summary>TimeFactor x Indicators.</summary>
+    public double Men => TimeFactor * Indicators;
+
+    /// <summary>
+    /// For example, TimeFactor 2 with Indicators 10 gives Men 20, Women 26 and Pair 14.
+    /// </summary>
+    public double Women => Men * 1.3;
+
+    public double Pair => Men * 0.7;
 }

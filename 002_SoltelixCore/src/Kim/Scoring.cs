@@ -2,39 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Soltelix.Core.Kim;
 
-/// <summary>
-/// The PP (repetitive movement) breakdown: the time factor and the indicator ratings, with the
-/// derived sums and the scores for men, women and pairs.
-/// </summary>
-public sealed record PpBreakdown(
-    double TimeFactor,
-    double Mass,
-    double RoadCondition,
-    double Incline,
-    double Conditions,
-    double Flaws,
-    double Posture,
-    double Organisation)
-{
-    /// <summary>
-    /// Road adds the road-condition and incline ratings, so 2 and 5 give 7.
-    /// </summary>
-    public double Road => RoadCondition + Incline;
-
-    /// <summary>Mass + Road + Conditions + Flaws + Posture + Organisation.</summary>
-    public double Indicators => Mass + Road + Conditions + Flaws + Posture + Organisation;
-
-    /// <summary>TimeFactor x Indicators.</summary>
-    public double Men => TimeFactor * Indicators;
-
-    /// <summary>
-    /// For example, TimeFactor 2 with Indicators 10 gives Men 20, Women 26 and Pair 14.
-    /// </summary>
-    public double Women => Men * 1.3;
-
-    public double Pair => Men * 0.7;
-}
-
 /// <summary>The PP lookup tables.</summary>
 internal static class PpTables
 {

@@ -153,7 +153,7 @@ public sealed class PlanTimeDocument
         // Values are counted as PlanTimePlanner resolves them for each point, not only from the
         // point's stored Values.
         var values = PlanTimePlanner.Values(this);
-        return Points.Count(point => values.For(point).ContainsKey(parameterId));
+        return Points.Count(point => values.Of(point).ContainsKey(parameterId));
     }
 
     /// <summary>The trimmed formula of a parameter, or empty when there is none.</summary>

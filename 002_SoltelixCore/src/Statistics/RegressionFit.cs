@@ -2,32 +2,6 @@ using System;
 
 namespace Soltelix.Core.Statistics;
 
-/// <summary>The supported model forms.</summary>
-public enum RegressionForm
-{
-    Linear,
-    Power,
-    Logarithmic,
-    Exponential,
-    /// <summary>Multiple linear — y = a + Σ bₖ·xₖ over ≥2 predictors.</summary>
-    MultipleLinear
-}
-
-/// <summary>Outcome of one fit. <see cref="Ok"/> is the single gate; a fit
-/// that is not Ok carries no usable coefficients.</summary>
-public enum RegressionStatus
-{
-    Ok,
-    /// <summary>Fewer points than required (n: actual/needed in <see cref="RegressionFit.Reason"/>).</summary>
-    TooFewPoints,
-    /// <summary>x or y outside the form's domain (x&lt;=0: count / y&lt;=0: count in the reason),
-    /// or too few / inconsistent predictors for the multiple form.</summary>
-    NotApplicable,
-    /// <summary>Rank-deficient normal equations or constant x:
-    /// the model cannot be identified over the sample rows.</summary>
-    Degenerate
-}
-
 /// <summary>One observation. <see cref="X"/> carries the independent variables
 /// (one for the simple curves, k for the multiple form); <see cref="Y"/> is the
 /// dependent value.</summary>

@@ -1,5 +1,6 @@
 namespace Soltelix.Core.Statistics;
 
+/// <summary>The supported model forms.</summary>
 public enum RegressionForm
 {
     /// <summary>
@@ -9,6 +10,6 @@ public enum RegressionForm
     Power,
     Logarithmic,
     Exponential,
-    /// <summary>Множественная линейная.</summary>
+    /// <summary>Множественная линейная: multiple linear — y = a + Σ bₖ·xₖ over ≥2 predictors.</summary>
     MultipleLinear,
 }
