@@ -29,16 +29,16 @@ public sealed class HttpAuthApi : IAuthApi
         return resp.StatusCode switch
         {
             HttpStatusCode.NoContent => MfaEmailStatus.Sent,
-            HttpStatusCode.NotFound => MfaEmailStatus.NoEmail,
-            HttpStatusCode.TooManyRequests => MfaEmailStatus.CoolingDown,
-            HttpStatusCode.ServiceUnavailable => MfaEmailStatus.SendFailed,
+            HttpStatusCode.NotFound => MfaEmailStatus.ChallengeDead,
+            HttpStatusCode.TooManyRequests => MfaEmailStatus.TooSoon,
+            HttpStatusCode.ServiceUnavailable => MfaEmailStatus.MailFailed,
             _ => throw new HttpRequestException($"Unexpected {(int)resp.StatusCode} from /auth/mfa/email"),
         };
     }
 
     /// <summary>Maps the three outcomes without throwing on them: 401 splits into a wrong code
     ///   (with the attempts left) versus a spent challenge. A 200 carries tokens; an empty
-    ///   body counts as rejected.</summary>
+    ///   body counts as a spent challenge.</summary>
     public async Task<MfaVerifyResult> VerifyMfaAsync(MfaVerifyRequest request)
     {
         var resp = await _http.PostAsJsonAsync("/auth/mfa/verify", request);
@@ -49,10 +49,10 @@ public sealed class HttpAuthApi : IAuthApi
             VerifyFailure? failure;
             try { failure = await resp.Content.ReadFromJsonAsync<VerifyFailure>(); }
             catch (Exception ex) when (ex is JsonException or NotSupportedException) { failure = null; }
-            // A null body or any reason other than "code" falls through to Rejected.
+            // A null body or any reason other than "code" falls through to ChallengeDead.
             return failure?.Reason == "code"
                 ? new MfaVerifyResult { Status = MfaVerifyStatus.WrongCode, AttemptsLeft = failure.AttemptsLeft }
-                : new MfaVerifyResult { Status = MfaVerifyStatus.Rejected };
+                : new MfaVerifyResult { Status = MfaVerifyStatus.ChallengeDead };
         }
 
         // Any failure other than 401 throws here.
@@ -60,7 +60,7 @@ public sealed class HttpAuthApi : IAuthApi
         var auth = await resp.Content.ReadFromJsonAsync<AuthResponse>();
         return new MfaVerifyResult
         {
-            Status = auth is null ? MfaVerifyStatus.Rejected : MfaVerifyStatus.Ok,
+            Status = auth is null ? MfaVerifyStatus.ChallengeDead : MfaVerifyStatus.Success,
             Auth = auth,
         };
     }

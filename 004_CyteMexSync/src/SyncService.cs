@@ -4,22 +4,6 @@ using CyteMex.Data.Merge;
 
 namespace CyteMex.Sync;
 
-/// <summary>One document we had to merge during a pull.</summary>
-public sealed record MergeNote(
-    Guid Id,
-    string Name,
-    int AppliedLocalOps,
-    int ConflictedLocalOps,
-    int SkippedLocalOps,
-    bool Fatal,
-    bool PushDeferred);
-
-/// <summary>What a manual sync did, for the toast.</summary>
-public sealed record SyncReport(
-    IReadOnlyList<MergeNote> Merged,
-    int DeferredForReview,
-    IReadOnlyList<Guid> ChangedDocumentIds);
-
 /// <summary>Seam for testability: anything that can move sync document batches.</summary>
 public interface ISyncApiClient
 {
@@ -163,7 +147,7 @@ public sealed class SyncService
                     var replay = OpEngine.Replay(
                         c.Local.Type, c.State.PendingRemoteJson, c.Local.PayloadJson, c.Ops);
                     if (!replay.Fatal && replay.Outcomes.All(o =>
-                            o.Result is ReplayResult.Applied or ReplayResult.Healed))
+                            o.Result is ReplayResult.Applied or ReplayResult.AlreadyApplied))
                     {
                         merges.Add(await MergeAndPush(c.Local, c.State, c.Ops, changedIds));
                         continue;
@@ -186,7 +170,7 @@ public sealed class SyncService
         {
             var candidates_ = toPrompt.Select(c => new MergeCandidate(
                 c.Item1.Id, c.Item1.Type, OpEngine.NameOf(c.Item1.Type, c.Item1.PayloadJson),
-                WasCreatedHere: c.Item2.BaseJson is null && c.Item3.Any(o => o.OpKind == "ReplaceDocument"),
+                IsLegacyReplace: c.Item2.BaseJson is null && c.Item3.Any(o => o.OpKind == "ReplaceDocument"),
                 OpEngine.Describe(c.Item1.Type, c.Item2.BaseJson, c.Item2.PendingRemoteJson),
                 c.Item2.PendingRemoteDeviceId ?? "?",
                 c.Item2.PendingRemoteUpdatedUtc ?? default,
@@ -273,14 +257,14 @@ public sealed class SyncService
         var watermark = state.ApprovedThroughOpId!.Value; // caller sets it
 
         var result = OpEngine.Replay(local.Type, state.PendingRemoteJson, local.PayloadJson, ops);
-        var applied = result.Outcomes.Count(o => o.Result is ReplayResult.Applied or ReplayResult.Healed);
-        var conflicts = result.Outcomes.Count(o => o.Result == ReplayResult.Conflicted);
-        var skipped = result.Outcomes.Count(o => o.Result == ReplayResult.Skipped);
+        var applied = result.Outcomes.Count(o => o.Result is ReplayResult.Applied or ReplayResult.AlreadyApplied);
+        var conflicts = result.Outcomes.Count(o => o.Result == ReplayResult.AppliedConflictTabletWon);
+        var skipped = result.Outcomes.Count(o => o.Result == ReplayResult.SkippedTargetMissing);
 
         if (result.Fatal)
         {
             // Leave both alone; the row re-prompts on the next pull.
-            return new MergeNote(local.Id, name, 0, 0, 0, Fatal: true, PushDeferred: false);
+            return new MergeNote(local.Id, name, 0, 0, 0, Fatal: true, Lost: false);
         }
 
         var merged = new SyncDocument
@@ -344,12 +328,12 @@ public sealed class SyncService
                 });
             }
             return new MergeNote(merged.Id, name, applied, conflicts, skipped,
-                Fatal: false, PushDeferred: false);
+                Fatal: false, Lost: false);
         }
 
         // The push was not acknowledged as sent; the next sync tries again.
         return new MergeNote(merged.Id, name, applied, conflicts, skipped,
-            Fatal: false, PushDeferred: true);
+            Fatal: false, Lost: true);
     }
 
     private static DateTime StrictlyAfter(DateTime than)
