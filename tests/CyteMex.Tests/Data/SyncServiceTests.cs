@@ -1,0 +1,108 @@
+using CyteMex.Data;
+using CyteMex.Sync;
+using Soltelix.Core.Sync;
+using Soltelix.Core.Z2;
+
+namespace CyteMex.Tests.Data;
+
+public class SyncServiceTests
+{
+    /// <summary>The server side: keeps documents, numbers each accepted write, echoes it back.</summary>
+    private sealed class Server : ISyncApiClient
+    {
+        public readonly Dictionary<Guid, SyncDocument> Docs = new();
+        private long _token;
+
+        public void Put(SyncDocument d) { d.Version = ++_token; Docs[d.Id] = d; }
+
+        public Task<SyncPullResponse> Pull(long since) => Task.FromResult(new SyncPullResponse
+        {
+            ServerToken = _token,
+            Changes = Docs.Values.Where(d => d.Version > since).Select(Copy).ToList(),
+        });
+
+        public Task<SyncPushResponse> Push(SyncPushRequest req)
+        {
+            foreach (var d in req.Changes) Put(Copy(d));
+            return Task.FromResult(new SyncPushResponse
+            {
+                ServerToken = _token,
+                Accepted = req.Changes.Select(d => Copy(Docs[d.Id])).ToList(),
+            });
+        }
+    }
+
+    private sealed class Asked(MergeDecision decision) : ISyncInteraction
+    {
+        public readonly List<MergeCandidate> Candidates = new();
+
+        public Task<IReadOnlyDictionary<Guid, MergeDecision>> PromptMerges(IReadOnlyList<MergeCandidate> candidates)
+        {
+            Candidates.AddRange(candidates);
+            return Task.FromResult<IReadOnlyDictionary<Guid, MergeDecision>>(
+                candidates.ToDictionary(c => c.DocumentId, _ => decision));
+        }
+    }
+
+    private static SyncDocument Copy(SyncDocument d) => new()
+    {
+        Id = d.Id, Type = d.Type, PayloadJson = d.PayloadJson, DeviceId = d.DeviceId,
+        CreatedUtc = d.CreatedUtc, UpdatedUtc = d.UpdatedUtc, Version = d.Version, Deleted = d.Deleted,
+    };
+
+    private static SyncDocument Z2Doc(Z2Analysis a, string device) => new()
+    {
+        Id = a.Id, Type = "Z2Analysis", PayloadJson = SyncJson.Serialize(a), DeviceId = device,
+        CreatedUtc = DateTime.UtcNow, UpdatedUtc = DateTime.UtcNow,
+    };
+
+    private static Z2Analysis Read(SyncDocument d) => SyncJson.Deserialize<Z2Analysis>(d.PayloadJson)!;
+
+    [Theory]
+    [InlineData(MergeDecision.Accept)]
+    [InlineData(MergeDecision.Defer)]
+    public async Task Sync_pushes_dirty_applies_pulled_and_asks_about_a_document_changed_on_both_sides(MergeDecision decision)
+    {
+        using var db = new TempSyncDb();
+        var store = new SqliteLocalStore(db.Factory, db.OpLog);
+        var server = new Server();
+        var asked = new Asked(decision);
+        var sync = new SyncService(store, server, "tablet", db.OpLog, asked);
+
+        // Shared: synced to the tablet, then edited on both sides.
+        var shared = new Z2Analysis { Id = Guid.NewGuid(), Name = "Shared" };
+        server.Put(Z2Doc(shared, "pc"));
+        await sync.SyncAsync();
+        var mine = Read((await store.Get(shared.Id))!);
+        mine.Name = "Shared, renamed here";
+        await store.SaveLocal(Z2Doc(mine, "tablet"));
+        var theirs = new Z2Analysis { Id = shared.Id, Name = "Shared", Header = { Worker = "Ana" } };
+        server.Put(Z2Doc(theirs, "pc"));
+
+        var dirty = Z2Doc(new Z2Analysis { Id = Guid.NewGuid(), Name = "Made here" }, "tablet");
+        await store.SaveLocal(dirty);
+        var pulled = Z2Doc(new Z2Analysis { Id = Guid.NewGuid(), Name = "Made there" }, "pc");
+        server.Put(pulled);
+
+        var report = await sync.SyncAsync();
+
+        Assert.Equal("Made here", Read(server.Docs[dirty.Id]).Name);
+        Assert.Equal("Made there", Read((await store.Get(pulled.Id))!).Name);
+        Assert.Contains(pulled.Id, report.ChangedDocumentIds);
+        Assert.Equal(shared.Id, Assert.Single(asked.Candidates).DocumentId);
+        if (decision == MergeDecision.Accept)
+        {
+            var merged = Read(server.Docs[shared.Id]);
+            Assert.Equal(("Shared, renamed here", "Ana"), (merged.Name, merged.Header.Worker));
+            Assert.Equal(merged.Name, Read((await store.Get(shared.Id))!).Name);
+            Assert.Equal(1, Assert.Single(report.Merges).Applied);
+            Assert.Empty(db.OpLog.DocumentsWithOps());
+        }
+        else
+        {
+            Assert.Equal(1, report.Deferred);
+            Assert.Equal("Ana", Read(server.Docs[shared.Id]).Header.Worker);
+            Assert.Equal(new[] { shared.Id }, db.OpLog.DocumentsWithOps());
+        }
+    }
+}
