@@ -57,8 +57,9 @@ public static class OpHelpers
     public static OpOutcome ApplyRemove<T>(OpRecord op, IList<T> list, Func<T, Guid> key)
     {
         if (op.TargetId is not { } k) return Invalid(op);
-        var i = list.ToList().FindIndex(x => key(x) == k);
-        if (i < 0) return new OpOutcome(op, ReplayResult.AlreadyApplied, null);
+        var i = 0;
+        while (i < list.Count && key(list[i]) != k) i++;
+        if (i == list.Count) return new OpOutcome(op, ReplayResult.AlreadyApplied, null);
         var edited = op.SeenJson is not null && J(list[i]) != op.SeenJson;
         list.RemoveAt(i);
         return new OpOutcome(op, edited ? ReplayResult.AppliedConflictTabletWon : ReplayResult.Applied, null);
