@@ -5,11 +5,17 @@ function cards(slider) {
     return Array.from(slider.children);
 }
 
+// A card's centre, measured from the slider's visible left edge.
+function centre(slider, card) {
+    const r = card.getBoundingClientRect();
+    return r.left + r.width / 2 - slider.getBoundingClientRect().left;
+}
+
 function nearest(slider) {
-    const mid = slider.scrollLeft + slider.clientWidth / 2;
+    const mid = slider.clientWidth / 2;
     let best = 0, bestDist = Infinity;
     cards(slider).forEach((c, i) => {
-        const d = Math.abs(c.offsetLeft - slider.offsetLeft + c.offsetWidth / 2 - mid);
+        const d = Math.abs(centre(slider, c) - mid);
         if (d < bestDist) { bestDist = d; best = i; }
     });
     return best;
@@ -38,8 +44,8 @@ export function scrollToIndex(slider, index) {
     if (!card) return;
     const state = observed.get(slider);
     if (state) state.last = index;
-    const left = card.offsetLeft - slider.offsetLeft - (slider.clientWidth - card.offsetWidth) / 2;
-    slider.scrollTo({ left: Math.max(0, left), behavior: 'smooth' });
+    const left = slider.scrollLeft + centre(slider, card) - slider.clientWidth / 2;
+    slider.scrollTo({ left: Math.max(0, left) });
 }
 
 export function unobserve(slider) {

@@ -11,7 +11,7 @@ async function open() {
     });
     video.srcObject = stream;
     video.muted = true;
-    await video.play();
+    video.play().catch(() => { /* the preview starts once the element may play */ });
     if (!video.videoWidth) await new Promise(r => video.addEventListener('loadedmetadata', r, { once: true }));
     const devices = await navigator.mediaDevices.enumerateDevices();
     cameraCount = devices.filter(d => d.kind === 'videoinput').length;
