@@ -70,7 +70,7 @@ public static class MauiProgram
             sp.GetRequiredService<IOfflineBundleStore>(),
             sp.GetRequiredService<AuthState>(),
             sp.GetRequiredService<IDeviceInfo>().DeviceId,
-            userAgent: $"{Microsoft.Maui.Devices.DeviceInfo.Current.Platform.ToString().ToLowerInvariant()}/{AppInfo.Current.VersionString} ({AppInfo.Current.BuildString})"));
+            client: $"{Microsoft.Maui.Devices.DeviceInfo.Current.Platform.ToString().ToLowerInvariant()}/{AppInfo.Current.VersionString} ({AppInfo.Current.BuildString})"));
 
         // Transient because the HTTP client factory needs a new handler instance for each handler
         // pipeline it builds.

@@ -105,7 +105,7 @@ public sealed partial class AuthService
     {
         if (PendingMfa is null)
         {
-            return MfaEmailStatus.NotFound;
+            return MfaEmailStatus.ChallengeDead;
         }
 
         var status = await _api.SendMfaEmailAsync(new MfaEmailRequest { ChallengeId = PendingMfa.ChallengeId });
@@ -115,7 +115,7 @@ public sealed partial class AuthService
             // reloading.
             PendingMfa.EmailSent = true;
         }
-        else if (status == MfaEmailStatus.NotFound)
+        else if (status == MfaEmailStatus.ChallengeDead)
         {
             // The server no longer knows this challenge, so the split login is abandoned along
             // with its PIN.

@@ -6,15 +6,19 @@ namespace CyteMex.UI.Services;
 
 /// <summary>
 /// One group of a saved KIM sheet's read-only rendering: a heading and the lines under it.
+/// One group of the questionnaire as entered.
 /// </summary>
 /// <param name="Title">The group's heading key.</param>
 /// <param name="Lines">The rows under it; a group with none is dropped.</param>
 public sealed record KimEntryGroup(string? Title, IReadOnlyList<KimEntryLine> Lines);
 
+/// <summary>One entered row of a KIM group.</summary>
 /// <param name="Label">The field's label, or the title of a grid.</param>
 /// <param name="Values">What is filled in or ticked for it.</param>
 public sealed record KimEntryLine(string Label, IReadOnlyList<KimEntryValue> Values);
 
+/// <summary>One entered score cell. Which fields are set depends on the
+/// column's score type.</summary>
 /// <param name="Parts">What is ticked (a key, its units, a flag's name). One value may carry several.</param>
 /// <param name="Number">The count or the minutes, for a line that carries one.</param>
 /// <param name="Points">A grid cell's points.</param>
@@ -87,7 +91,7 @@ public static class KimEntrySummary
             x.TimeMode switch
             {
                 PpTimeMode.Distance => Number("kim.pp.distanceM", x.DistanceM),
-                PpTimeMode.FixedDuration => Number("kim.pp.durationMin", x.DurationMin),
+                PpTimeMode.Duration => Number("kim.pp.durationMin", x.DurationMin),
                 _ => Choice("kim.pp.tableClass", x.TableClass),
             }),
 

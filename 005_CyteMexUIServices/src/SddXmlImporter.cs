@@ -31,10 +31,10 @@ public static class SddXmlImporter
     // dimensions, fixed here because the display codes are.
     private static readonly (CategoryDimension Dim, string Field)[] Dims =
     [
-        (CategoryDimension.Subject, "M"),
-        (CategoryDimension.SupportSystem, "B"),
-        (CategoryDimension.Phase, "A"),
-        (CategoryDimension.Situation, "V"),
+        (CategoryDimension.M, "M"),
+        (CategoryDimension.B, "B"),
+        (CategoryDimension.A, "A"),
+        (CategoryDimension.V, "V"),
     ];
 
     /// <param name="categoryStore">Receives newly coded original system values.</param>
@@ -57,7 +57,7 @@ public static class SddXmlImporter
             var sysName = s.Element("naziv")?.Value?.Trim();
             // The fallback name is one-based: ID 0 becomes "Sistem 1".
             if (string.IsNullOrEmpty(sysName)) sysName = $"Sistem {id + 1}";
-            var sys = store.AddSystem(analysis.Id, sysName, SddSystemKind.RealWorld);
+            var sys = store.AddSystem(analysis.Id, sysName, SddSystemKind.Person);
             store.SetSystemScope(analysis.Id, sys.Id, false); // out of scope until the operator scopes it
             // A repeated ID adds another system, but the map keeps only the last one, so
             // measurements attach to that one.

@@ -220,7 +220,7 @@ public sealed class SqliteMmaStore : IMmaStore
     {
         // Seeds only when no study documents are listed at all.
         if (_docs.GetByType(StudyType).Count > 0) return;
-        var s = new MmaStudy { Id = Guid.NewGuid(), Name = "Demo analiza", CreatedUtc = DateTime.UtcNow.AddHours(-3), Confidence = MmaConfidenceLevel.P95, RecordingMode = MmaRecordingMode.Turbo, AutoAdvance = true };
+        var s = new MmaStudy { Id = Guid.NewGuid(), Name = "Demo analiza", CreatedUtc = DateTime.UtcNow.AddHours(-3), Confidence = MmaConfidenceLevel.P95, RecordingMode = MmaRecordingMode.Obhod, AutoAdvance = true };
         var acts = new[] {
             new MmaActivity { Id = Guid.NewGuid(), Name = "Montaža", Category = "Glavno delo" }, new MmaActivity { Id = Guid.NewGuid(), Name = "Obdelava", Category = "Glavno delo" },
             new MmaActivity { Id = Guid.NewGuid(), Name = "Kontrola", Category = "Glavno delo" }, new MmaActivity { Id = Guid.NewGuid(), Name = "Pakiranje", Category = "Glavno delo" },

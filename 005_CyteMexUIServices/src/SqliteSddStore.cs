@@ -302,15 +302,15 @@ public sealed class SqliteSddStore : ISddStore
         // Demo activities are tagged from the category catalog by code; a code not found leaves
         // that tag null instead of failing.
         var catalog = new SqliteCategoryStore(_docs, _device).GetCatalog();
-        var mechs = catalog.Values(CategoryDimension.Mechanism);
-        var bodys = catalog.Values(CategoryDimension.Body);
+        var mechs = catalog.Values(CategoryDimension.M);
+        var bodys = catalog.Values(CategoryDimension.B);
         Guid? ByCode(IReadOnlyList<Category> cats, string code) => cats.FirstOrDefault(i => i.Code == code)?.Id;
         var activities = new[]
         {
-            new SddActivity { Id = Guid.NewGuid(), Name = "Montaža", CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.Mechanism] = ByCode(mechs, "MH"), [CategoryDimension.Body] = ByCode(bodys, "BH") } },
-            new SddActivity { Id = Guid.NewGuid(), Name = "Transport", CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.Mechanism] = ByCode(mechs, "MP"), [CategoryDimension.Body] = ByCode(bodys, "BP") } },
-            new SddActivity { Id = Guid.NewGuid(), Name = "Kontrola", CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.Mechanism] = ByCode(mechs, "MZ"), [CategoryDimension.Body] = ByCode(bodys, "BZ") } },
-            new SddActivity { Id = Guid.NewGuid(), Name = "Odmor", CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.Mechanism] = ByCode(mechs, "MX"), [CategoryDimension.Body] = ByCode(bodys, "BX") } }
+            new SddActivity { Id = Guid.NewGuid(), Name = "Montaža", CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.M] = ByCode(mechs, "MH"), [CategoryDimension.B] = ByCode(bodys, "BH") } },
+            new SddActivity { Id = Guid.NewGuid(), Name = "Transport", CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.M] = ByCode(mechs, "MP"), [CategoryDimension.B] = ByCode(bodys, "BP") } },
+            new SddActivity { Id = Guid.NewGuid(), Name = "Kontrola", CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.M] = ByCode(mechs, "MZ"), [CategoryDimension.B] = ByCode(bodys, "BZ") } },
+            new SddActivity { Id = Guid.NewGuid(), Name = "Odmor", CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.M] = ByCode(mechs, "MX"), [CategoryDimension.B] = ByCode(bodys, "BX") } }
         };
 
         // Demo events span the last hour, from start to start+35 minutes, so they land in a recent
@@ -326,7 +326,7 @@ public sealed class SqliteSddStore : ISddStore
             new SddEvent { Id = Guid.NewGuid(), TimestampUtc = start.AddMinutes(35),     ActivityId = activities[0].Id, Performance = 110, Connected = true }
         };
 
-        var system = new SddSystem { Id = Guid.NewGuid(), Name = "Delavec 1", Kind = SddSystemKind.Worker, Events = new List<SddEvent>(events) };
+        var system = new SddSystem { Id = Guid.NewGuid(), Name = "Delavec 1", Kind = SddSystemKind.Person, Events = new List<SddEvent>(events) };
         var seed = new SddAnalysis
         {
             Id = Guid.NewGuid(),

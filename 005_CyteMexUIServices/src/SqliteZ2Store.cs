@@ -550,7 +550,7 @@ public sealed class SqliteZ2Store : IZ2Store
             return;
         }
 
-        IReadOnlyList<Category> z2Lines = new SqliteCategoryStore(_docs, _device).GetCatalog().Values(CategoryDimension.Z2Line);
+        IReadOnlyList<Category> z2Lines = new SqliteCategoryStore(_docs, _device).GetCatalog().Values(CategoryDimension.M);
         // A missing catalog code gives a null tag rather than failing, so seeding still works with
         // an incomplete catalog.
         Guid? ByCode(IReadOnlyList<Category> cats, string code) =>
@@ -559,12 +559,12 @@ public sealed class SqliteZ2Store : IZ2Store
         var prijemanje = new Z2Section
         {
             Id = Guid.NewGuid(), Name = "Prijemanje", MeasurementPoint = "MP-01", DefaultQuantity = 1,
-            CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.Z2Line] = ByCode(z2Lines, "MH") },
+            CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.M] = ByCode(z2Lines, "MH") },
         };
         var montaza = new Z2Section
         {
             Id = Guid.NewGuid(), Name = "Montaža", MeasurementPoint = "MP-02", DefaultQuantity = 1,
-            CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.Z2Line] = ByCode(z2Lines, "MN") },
+            CategoryTags = new Dictionary<CategoryDimension, Guid?> { [CategoryDimension.M] = ByCode(z2Lines, "MN") },
         };
         var odlaganje = new Z2Section
         {

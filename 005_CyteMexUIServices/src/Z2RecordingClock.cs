@@ -36,6 +36,8 @@ public sealed class Z2RecordingClock
     public double ElapsedSeconds =>
         _stoppedAtSeconds ?? (_startedAt is { } t ? _fromSeconds + (_mono.Now - t).TotalSeconds : 0);
 
+    public bool Running => _startedAt is not null;
+
     public void Stop()
     {
         // Reads ElapsedSeconds before clearing _startedAt so the running time is captured; a

@@ -49,6 +49,7 @@ public sealed partial class Z2RecordingSession
     public Guid? LastMeasurementId { get; private set; }
     public int InterruptionCount => _a.Interruptions.Count;
     public double? InterruptionStartSeconds => _pendingInterruptionStartSec;
+    public bool InterruptionInProgress => _pendingInterruptionStartSec is not null;
     public bool CanUndo => _undo.Count > 0;
 
     Z2Analysis Fetch() => _store.GetAnalysis(_analysisId)
@@ -347,6 +348,35 @@ public sealed partial class Z2RecordingSession
     }
 
     public Z2ResumeOffer? PendingResume { get; private set; }
+
+    /// <summary>
+    /// Reads this analysis's checkpoint into the resume offer. It can be resumed while the
+    /// section and the measurement it points at still stand in the stored analysis.
+    /// </summary>
+    void LoadPendingResume()
+    {
+        _pending = _checkpoints?.Load(_analysisId);
+        if (_pending is not { } cp) { PendingResume = null; return; }
+        var section = _a.Sections.FirstOrDefault(s => s.Id == cp.SelectedSectionId);
+        bool canResume = (cp.SelectedSectionId is null || section is not null)
+                         && (cp.LastMeasurementId is null || _a.Measurements.Any(m => m.Id == cp.LastMeasurementId));
+        PendingResume = new Z2ResumeOffer(cp.AnchorUtc.ToLocalTime(), cp.CurrentCycle, section?.Name,
+            canResume, cp.PendingInterruptionStartSec is not null);
+    }
+
+    /// <summary>
+    /// Ends the interrupted recording instead of resuming it; true when an open interruption was
+    /// dropped with it.
+    /// </summary>
+    public bool FinishInterrupted()
+    {
+        if (_pending is not { } cp) return false;
+        _pending = null;
+        PendingResume = null;
+        StampRecordingEnd();
+        ClearCheckpoint();
+        return cp.PendingInterruptionStartSec is not null;
+    }
 
     public double Resume()
     {

@@ -164,9 +164,9 @@ public sealed class SddAiSuggestService
             return;
         }
         var catalog = _categories.GetCatalog();
-        // Only the primary dimension, R and S are ever asked for.
-        var dims = SddClassification.RequestedDimensions(activity, analysis, catalog, alsoAsk: false)
-            .Where(d => d == primary || d is CategoryDimension.R or CategoryDimension.S)
+        // Only the primary dimension, V and Custom are ever asked for.
+        var dims = SddClassification.RequestedDimensions(activity, analysis, catalog, allDimensions: false)
+            .Where(d => d == primary || d is CategoryDimension.V or CategoryDimension.Custom)
             .ToList();
         if (dims.Count == 0)
         {
@@ -202,8 +202,8 @@ public sealed class SddAiSuggestService
                 SystemName: system.Name,
                 SystemKind: system.Kind?.ToString(),
                 SystemDescription: system.Description,
-                DimensionsRequested: dims.Select(d => d.ToString()).ToList(),
-                MethodOfMeasurementCode: requiredMethodCode), deadline.Token);
+                Dimensions: dims.Select(d => d.ToString()).ToList(),
+                MCode: requiredMethodCode), deadline.Token);
         }
         catch (OperationCanceledException)
         {
@@ -238,11 +238,11 @@ public sealed class SddAiSuggestService
             if (freshActivity.CategoryTags.GetValueOrDefault(dim) is not null) continue; // fylla tomma — aldrig skriva över
             // The id must exist in the catalog snapshot read before the request.
             if (catalog.Find(dim, s.CategoryId) is null) continue;
-            // A suggested R must be compatible with the M code in force
+            // A suggested V must be compatible with the M code in force
             // (stored, or suggested in this same answer).
-            if (dim == CategoryDimension.R)
+            if (dim == CategoryDimension.V)
             {
-                // The M suggestion is considered even when it comes later in the list than this R.
+                // The M suggestion is considered even when it comes later in the list than this V.
                 string compareAgainst = MCodeInForce(freshActivity, catalog, toWrite, answer) ?? "";
                 if (!RefaMethodology.IsCompatible(compareAgainst, catalog.Find(dim, s.CategoryId)!.Code)) continue;
             }
@@ -277,7 +277,7 @@ public sealed class SddAiSuggestService
         activity.CategoryTags.GetValueOrDefault(dim) is { } id ? catalog.Find(dim, id)?.Code : null;
 
     /// The M code in force once this same response's own M suggestion
-    /// lands (see the R check above).
+    /// lands (see the V check above).
     private static string? MCodeInForce(SddActivity fresh, CategoryCatalog catalog,
         HashSet<CategoryDimension> written, AiSuggestResponse response)
     {

@@ -7,9 +7,11 @@ namespace CyteMex.UI.Services.Demo;
 /// <summary>
 /// Crea la base local de una cuenta que todavía no se inicializó.
 /// </summary>
-public static partial class SandboxDocumentStoreFactory
+public sealed partial class SandboxDocumentStoreFactory
 {
-    /// <summary>Factory con path fijo conectado a esa dirección.</summary>
+    /// <summary>Factory con path fijo conectado a esa dirección.
+    /// Opens a database at any given file path instead of following the signed-in user.
+    /// </summary>
     private sealed class PathFactory : IDbContextFactory<SyncDbContext>
     {
         private readonly string _path;
@@ -19,6 +21,9 @@ public static partial class SandboxDocumentStoreFactory
         /// file, whoever is signed in.
         /// </summary>
         public PathFactory(string path) => _path = path;
+        /// <summary>
+        /// Opens the given file directly, with no directory creation or table preparation.
+        /// </summary>
         public SyncDbContext CreateDbContext() => new SyncDbContext(
             new DbContextOptionsBuilder<SyncDbContext>()
                 .UseSqlite($"Data Source={_path}")
