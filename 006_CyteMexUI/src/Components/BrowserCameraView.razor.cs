@@ -181,7 +181,7 @@ public class BrowserCameraView : ComponentBase, IAsyncDisposable
             var thumb = await ReadAllFrom("getLastThumbBlob");
             await OnCaptured.InvokeAsync(new MediaCaptureResult
             {
-                Kind = MediaKind.Image,
+                Kind = MediaKind.Photo,
                 TempFilePath = tempPath,
                 ContentType = "image/jpeg",
                 FileExtension = "jpg",

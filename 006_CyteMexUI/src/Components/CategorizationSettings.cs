@@ -18,14 +18,14 @@ namespace CyteMex.UI.Components
         /// </summary>
         private static readonly CategoryDimension[] _dims =
         {
-            CategoryDimension.Material,
-            CategoryDimension.Operator,
-            CategoryDimension.Activity,
-            CategoryDimension.Vehicle,
+            CategoryDimension.M,
+            CategoryDimension.B,
+            CategoryDimension.A,
+            CategoryDimension.V,
             CategoryDimension.Custom,
         };
 
-        private CategoryDimension _selectedDim = CategoryDimension.Material;
+        private CategoryDimension _selectedDim = CategoryDimension.M;
         private string _newCode = "";
         private string _newName = "";
         private Guid? _renamingId;
@@ -279,10 +279,10 @@ namespace CyteMex.UI.Components
         /// </summary>
         private string DimLabel(CategoryDimension dim) => dim switch
         {
-            CategoryDimension.Material => Loc["mma.colM"],
-            CategoryDimension.Operator => Loc["mma.colB"],
-            CategoryDimension.Activity => Loc["mma.colA"],
-            CategoryDimension.Vehicle  => Loc["mma.colV"],
+            CategoryDimension.M => Loc["mma.colM"],
+            CategoryDimension.B => Loc["mma.colB"],
+            CategoryDimension.A => Loc["mma.colA"],
+            CategoryDimension.V  => Loc["mma.colV"],
             CategoryDimension.Custom   => Loc["mma.custom"],
             _ => dim.ToString(),
         };

@@ -102,7 +102,7 @@ public class KimAssessmentView : ComponentBase, IDisposable
             if (ShowMedia)
             {
                 __builder.OpenComponent<CyteMex.UI.Components.MediaButton>(25);
-                __builder.AddComponentParameter(26, "Method", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Soltelix.Core.Media.MediaMethod>(Soltelix.Core.Media.MediaMethod.KimRun));
+                __builder.AddComponentParameter(26, "Method", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Soltelix.Core.Media.MediaMethod>(Soltelix.Core.Media.MediaMethod.Kim));
                 __builder.AddComponentParameter(27, "AnalysisId", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Guid>(Id));
                 __builder.CloseComponent();
             }
@@ -725,7 +725,7 @@ public class KimAssessmentView : ComponentBase, IDisposable
             __builder.AddAttribute(427, "class", "mma-card");
             __builder.AddAttribute(428, "b-2w1yrbjcd1");
             __builder.OpenComponent<CyteMex.UI.Components.MediaGallery>(429);
-            __builder.AddComponentParameter(430, "Method", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Soltelix.Core.Media.MediaMethod>(Soltelix.Core.Media.MediaMethod.KimRun));
+            __builder.AddComponentParameter(430, "Method", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Soltelix.Core.Media.MediaMethod>(Soltelix.Core.Media.MediaMethod.Kim));
             __builder.AddComponentParameter(431, "AnalysisId", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Guid>(Id));
             __builder.CloseComponent();
             __builder.CloseElement();

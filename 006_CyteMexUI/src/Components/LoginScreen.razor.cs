@@ -164,17 +164,17 @@ public partial class LoginScreen : ComponentBase, IDisposable
                     _pin = "";
                     _error = "auth.errWrongPin";
                     break;
-                case OfflineLoginResult.LocalPinLocked:
+                case OfflineLoginResult.BundleWiped:
                     // BackToTiles clears _error, so the message must be set after it.
                     BackToTiles();
                     _error = "auth.errWiped";
                     break;
                 // Expired bundle keeps the user on the PIN screen with an empty entry.
-                case OfflineLoginResult.BundleExpired:
+                case OfflineLoginResult.Expired:
                     _pin = "";
                     _error = "auth.errExpired";
                     break;
-                case OfflineLoginResult.BundleInvalid:
+                case OfflineLoginResult.NoBundle:
                     BackToTiles();
                     _error = "auth.errNoBundle";
                     break;
@@ -202,9 +202,9 @@ public partial class LoginScreen : ComponentBase, IDisposable
             _error = result switch
             {
                 OnlineLoginResult.Success => null,
-                OnlineLoginResult.BadCredentials => "auth.errCreds",
-                OnlineLoginResult.ServiceError => "auth.errServer",
-                OnlineLoginResult.BadPin => "auth.errPin",
+                OnlineLoginResult.InvalidCredentials => "auth.errCreds",
+                OnlineLoginResult.ServerUnreachable => "auth.errServer",
+                OnlineLoginResult.InvalidPin => "auth.errPin",
                 OnlineLoginResult.MfaRequired => null,
                 _ => "auth.errGeneric",
             };
@@ -258,13 +258,13 @@ public partial class LoginScreen : ComponentBase, IDisposable
                     // message.
                     _errorArg = Auth.LastAttemptsLeft.ToString();
                     break;
-                case MfaCompleteResult.ChallengeExpired:
+                case MfaCompleteResult.ChallengeDead:
                     // CancelMfa clears _error, so the expiry message is set afterwards.
                     CancelMfa();                       // back to the login form
                     _error = "auth.mfaExpired";
                     break;
                 // The entered code is kept so the user can retry after a server error.
-                case MfaCompleteResult.ServiceError:
+                case MfaCompleteResult.ServerUnreachable:
                     _error = "auth.errServer";
                     break;
             }
@@ -297,7 +297,7 @@ public partial class LoginScreen : ComponentBase, IDisposable
                 case MfaEmailStatus.MailFailed:
                     _error = "auth.mfaMailFailed";
                     break;
-                case MfaEmailStatus.Expired:
+                case MfaEmailStatus.ChallengeDead:
                     // As in SubmitCode, CancelMfa runs before the error is set because it clears
                     // it.
                     CancelMfa();

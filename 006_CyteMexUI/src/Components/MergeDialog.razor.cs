@@ -49,7 +49,7 @@ public partial class MergeDialog : IDisposable
     {
         // TryAdd keeps choices already made on single cards, so a document deferred earlier stays
         // deferred.
-        foreach (var c in Candidates) _decisions.TryAdd(c.DocumentId, MergeDecision.AcceptRemote);
+        foreach (var c in Candidates) _decisions.TryAdd(c.DocumentId, MergeDecision.Accept);
         return Finish();
     }
 

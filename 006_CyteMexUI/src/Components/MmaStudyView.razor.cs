@@ -65,11 +65,11 @@ public class MmaStudyView : ComponentBase, IAsyncDisposable
     private HashSet<Guid> _flashingTiles = [];
     private IReadOnlyList<MmaActivity> _activityData = [];
     private bool _showCategoryResults;
-    private CategoryDimension _resultsDim = CategoryDimension.Main;
+    private CategoryDimension _resultsDim = CategoryDimension.M;
     private IReadOnlyList<MmaCategoryResult> _categoryRows = [];
     private static readonly CategoryDimension[] _resultsDims =
-        [CategoryDimension.Main, CategoryDimension.Aux,
-         CategoryDimension.Dist, CategoryDimension.Pers, CategoryDimension.Custom];
+        [CategoryDimension.M, CategoryDimension.B,
+         CategoryDimension.A, CategoryDimension.V, CategoryDimension.Custom];
 
     // Slider state
     private int _activePointIdx;
@@ -438,7 +438,7 @@ public class MmaStudyView : ComponentBase, IAsyncDisposable
         // In interleaved rounds each tap is stored with the circuit's current round number and
         // circuit id, so rounds stay separable per circuit. Simple mode stores only activity and
         // point.
-        if (_study.RecordingMode == MmaRecordingMode.InterleavedRounds)
+        if (_study.RecordingMode == MmaRecordingMode.Obhod)
         {
             var circuitId = _activeCircuitId;
             var roundNo = GetActiveRound();
@@ -669,10 +669,10 @@ public class MmaStudyView : ComponentBase, IAsyncDisposable
 
     private string ResultsDimLabel(CategoryDimension dim) => dim switch
     {
-        CategoryDimension.Main   => "M",
-        CategoryDimension.Aux    => "B",
-        CategoryDimension.Dist   => "A",
-        CategoryDimension.Pers   => "V",
+        CategoryDimension.M   => "M",
+        CategoryDimension.B    => "B",
+        CategoryDimension.A   => "A",
+        CategoryDimension.V   => "V",
         CategoryDimension.Custom => Loc["mma.custom"],
         _                        => dim.ToString(),
     };
@@ -775,7 +775,7 @@ public class MmaStudyView : ComponentBase, IAsyncDisposable
     {
         if (_study is null) return;
 
-        var interleaved = _study.RecordingMode == MmaRecordingMode.InterleavedRounds;
+        var interleaved = _study.RecordingMode == MmaRecordingMode.Obhod;
 
         // With no points the slider is not rendered, and the first tap creates a default point.
         if (_study.Points.Count == 0)
@@ -1346,22 +1346,22 @@ public class MmaStudyView : ComponentBase, IAsyncDisposable
         builder.AddAttribute(40, "role", "group");
         builder.AddAttribute(41, "aria-label", Loc["mma.recordingMode"]);
         builder.OpenElement(42, "button");
-        builder.AddAttribute(43, "class", "mma-chip " + (_study.RecordingMode == MmaRecordingMode.Simple ? "active" : ""));
+        builder.AddAttribute(43, "class", "mma-chip " + (_study.RecordingMode == MmaRecordingMode.Prosto ? "active" : ""));
         builder.AddAttribute(44, "onclick",
-            EventCallback.Factory.Create<MouseEventArgs>(this, () => SetRecordingMode(MmaRecordingMode.Simple)));
+            EventCallback.Factory.Create<MouseEventArgs>(this, () => SetRecordingMode(MmaRecordingMode.Prosto)));
         builder.AddContent(45, Loc["mma.modeProsto"]);
         builder.CloseElement();
         builder.OpenElement(46, "button");
-        builder.AddAttribute(47, "class", "mma-chip " + (_study.RecordingMode == MmaRecordingMode.InterleavedRounds ? "active" : ""));
+        builder.AddAttribute(47, "class", "mma-chip " + (_study.RecordingMode == MmaRecordingMode.Obhod ? "active" : ""));
         builder.AddAttribute(48, "onclick",
-            EventCallback.Factory.Create<MouseEventArgs>(this, () => SetRecordingMode(MmaRecordingMode.InterleavedRounds)));
+            EventCallback.Factory.Create<MouseEventArgs>(this, () => SetRecordingMode(MmaRecordingMode.Obhod)));
         builder.AddContent(49, Loc["mma.obhod"]);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
 
         // Circuits
-        if (_study.RecordingMode == MmaRecordingMode.InterleavedRounds)
+        if (_study.RecordingMode == MmaRecordingMode.Obhod)
         {
             builder.OpenElement(50, "div");
             builder.AddAttribute(51, "class", "mma-settings-group");
@@ -1655,10 +1655,10 @@ public class MmaStudyView : ComponentBase, IAsyncDisposable
                 columns.AddComponentParameter(214, "Caption", Loc["mma.activity"]);
                 columns.CloseComponent();
 
-                AddTagColumn(columns, Loc["mma.colM"], CategoryDimension.Main);
-                AddTagColumn(columns, Loc["mma.colB"], CategoryDimension.Aux);
-                AddTagColumn(columns, Loc["mma.colA"], CategoryDimension.Dist);
-                AddTagColumn(columns, Loc["mma.colV"], CategoryDimension.Pers);
+                AddTagColumn(columns, Loc["mma.colM"], CategoryDimension.M);
+                AddTagColumn(columns, Loc["mma.colB"], CategoryDimension.B);
+                AddTagColumn(columns, Loc["mma.colA"], CategoryDimension.A);
+                AddTagColumn(columns, Loc["mma.colV"], CategoryDimension.V);
                 AddTagColumn(columns, Loc["mma.custom"], CategoryDimension.Custom);
             }));
             builder.CloseComponent();

@@ -4,7 +4,7 @@ using CyteMex.UI.Services;
 namespace CyteMex.UI.Components;
 
 /// <summary>
-/// Shows the study list when the AllergyChecker module is on, otherwise redirects to the first
+/// Shows the study list when the Mma module is on, otherwise redirects to the first
 /// enabled module in Fallback order, or shows the off notice when none is on.
 /// </summary>
 public class ModuleHome : ComponentBase
@@ -17,7 +17,7 @@ public class ModuleHome : ComponentBase
     {
         // Must test the same module as OnInitialized, or the page could render the list and
         // redirect at once.
-        if (Soltelix.Core.Auth.ModuleAccess.IsEnabled(State.CurrentUser, Soltelix.Core.Auth.TenantModules.AllergyChecker))
+        if (Soltelix.Core.Auth.ModuleAccess.IsEnabled(State.CurrentUser, Soltelix.Core.Auth.TenantModules.Mma))
         {
             __builder.OpenComponent<MmaStudyList>(0);
             __builder.CloseComponent();
@@ -36,14 +36,14 @@ public class ModuleHome : ComponentBase
     // page so the left rail still does something meaningful instead of
     // rendering MMA off-module.
     private string? Fallback =>
-        Soltelix.Core.Auth.ModuleAccess.IsEnabled(State.CurrentUser, Soltelix.Core.Auth.TenantModules.AidaCapture) ? "/sdd"
-        : Soltelix.Core.Auth.ModuleAccess.IsEnabled(State.CurrentUser, Soltelix.Core.Auth.TenantModules.Questionnaire) ? "/z2"
-        : Soltelix.Core.Auth.ModuleAccess.IsEnabled(State.CurrentUser, Soltelix.Core.Auth.TenantModules.Admission) ? "/kim"
+        Soltelix.Core.Auth.ModuleAccess.IsEnabled(State.CurrentUser, Soltelix.Core.Auth.TenantModules.Sdd) ? "/sdd"
+        : Soltelix.Core.Auth.ModuleAccess.IsEnabled(State.CurrentUser, Soltelix.Core.Auth.TenantModules.Z2) ? "/z2"
+        : Soltelix.Core.Auth.ModuleAccess.IsEnabled(State.CurrentUser, Soltelix.Core.Auth.TenantModules.Kim) ? "/kim"
         : null;
 
     protected override void OnInitialized()
     {
-        if (Soltelix.Core.Auth.ModuleAccess.IsEnabled(State.CurrentUser, Soltelix.Core.Auth.TenantModules.AllergyChecker))
+        if (Soltelix.Core.Auth.ModuleAccess.IsEnabled(State.CurrentUser, Soltelix.Core.Auth.TenantModules.Mma))
             return;
         // Navigation happens here rather than while rendering, which must not have side effects;
         // the render pass only leaves the page blank.

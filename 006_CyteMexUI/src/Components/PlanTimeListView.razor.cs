@@ -517,8 +517,8 @@ public class PlanTimeListView : ComponentBase, IDisposable
     {
         var id = d.Header.StandardTaskId;
         // This returns null when there is no task id, master data is missing, or the id is not in
-        // CheckTasks.
-        return id is null ? null : _master?.Find(MasterRegistry.CheckTasks, id.Value)?.Name;
+        // StandardTask.
+        return id is null ? null : _master?.Find(MasterRegistry.StandardTask, id.Value)?.Name;
     }
 
     private static void ToggleSel(HashSet<Guid> set, Guid id, ChangeEventArgs e)

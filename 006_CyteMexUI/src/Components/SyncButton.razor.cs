@@ -376,7 +376,7 @@ public class SyncButton : ComponentBase, IDisposable
         }
         // A sync still waiting on its prompt completes with every candidate
         // kept separate rather than hanging against a dead component tree.
-        _mergeTcs?.TrySetResult(_mergeCandidates?.ToDictionary(c => c.DocumentId, _ => MergeDecision.CreateSeparately)
+        _mergeTcs?.TrySetResult(_mergeCandidates?.ToDictionary(c => c.DocumentId, _ => MergeDecision.Defer)
             ?? new Dictionary<Guid, MergeDecision>());
         // Both fields are cleared so a later decision callback or second Dispose finds nothing
         // left to complete.
@@ -463,7 +463,7 @@ public class SyncButton : ComponentBase, IDisposable
                 // A pending re-authentication takes precedence over whatever exception surfaced,
                 // so the row reads as an expired sign-in instead of a generic transfer error.
                 Status.Failed(AuthState.ReauthRequired
-                    ? new TransferFailure(TransferFailureKind.Unauthorized)
+                    ? new TransferFailure(TransferFailureKind.Auth)
                     : TransferFailure.From(e));
             }
         }

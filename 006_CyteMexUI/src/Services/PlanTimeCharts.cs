@@ -36,7 +36,7 @@ public static class PlanTimeCharts
     {
         RegressionForm.Exponential => SddResultCharts.Palette[0],
         RegressionForm.Power => SddResultCharts.Palette[1],
-        RegressionForm.TwoVariableLinear => SddResultCharts.Palette[2],
+        RegressionForm.Linear => SddResultCharts.Palette[2],
         RegressionForm.Logarithmic => SddResultCharts.Palette[3],
         _ => SddResultCharts.Palette[4],
     };

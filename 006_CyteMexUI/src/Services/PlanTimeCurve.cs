@@ -15,3 +15,7 @@ public sealed record PlanTimeCurve(RegressionForm Form, RegressionFit Fit, bool 
 
 /// <summary>A predicted-vs-measured point, and whether it counts (false = excluded).</summary>
 public sealed record PlanTimePredictedPoint(double Predicted, double Measured, bool Included);
+
+/// <summary>A point of the two-factor surface: both factor values (x1, x2), the measured
+/// time (y), and whether it counts (false = excluded).</summary>
+public sealed record PlanTimeSurfacePoint(double X1, double X2, double Y, bool Included);

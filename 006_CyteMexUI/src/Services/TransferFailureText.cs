@@ -15,8 +15,8 @@ public static class TransferFailureText
         TransferFailureKind.Network => loc[area + ".fail.network"],
         TransferFailureKind.Server => f.StatusCode is { } c
             ? loc.F(area + ".fail.server", c) : loc[area + ".fail.serverNoCode"],
-        TransferFailureKind.PermissionDenied => loc[area == "sync" ? "sync.needLogin" : "media.fail.auth"],
-        TransferFailureKind.Local => loc[area + ".fail.local"],
+        TransferFailureKind.Auth => loc[area == "sync" ? "sync.needLogin" : "media.fail.auth"],
+        TransferFailureKind.LocalStorage => loc[area + ".fail.local"],
         _ => loc[area + ".fail.unknown"],
     };
 }

@@ -1,5 +1,4 @@
 using Soltelix.Core;
-using CyteMex.Application;
 using CyteMex.Data;
 
 namespace CyteMex.UI.Services;
@@ -30,6 +29,6 @@ public sealed class MergeInteractionBridge : CyteMex.Sync.ISyncInteraction
         IReadOnlyList<CyteMex.Sync.MergeCandidate> candidates) =>
         Handler is null
             ? Task.FromResult<IReadOnlyDictionary<Guid, CyteMex.Sync.MergeDecision>>(
-                candidates.ToDictionary(c => c.DocumentId, _ => CyteMex.Sync.MergeDecision.Separate))
+                candidates.ToDictionary(c => c.DocumentId, _ => CyteMex.Sync.MergeDecision.Defer))
             : Handler(candidates);
 }

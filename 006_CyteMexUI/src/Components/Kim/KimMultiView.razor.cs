@@ -245,7 +245,7 @@ public class KimMultiView : ComponentBase
         for (var index = 0; index < _summary.Rows.Count; index++)
         {
             var result = _summary.Rows[index];
-            var scored = result.State == KimMultiRowState.Complete;
+            var scored = result.State == KimMultiRowState.Scored;
             var method = result.Row.Method;
 
             builder.OpenElement(24, "tr");

@@ -70,7 +70,7 @@ public class KimPpForm : ComponentBase
         __builder.CloseComponent();
         // Only the input for the current mode is shown. Switching mode leaves the hidden fields'
         // values in the model.
-        if (Value.TimeMode == Soltelix.Core.Kim.PpTimeMode.PrimeMover)
+        if (Value.TimeMode == Soltelix.Core.Kim.PpTimeMode.Distance)
         {
             __builder.OpenComponent<CyteMex.UI.Components.Kim.KimNumber>(15);
             __builder.AddComponentParameter(16, "KeyPrefix", "kim.pp.distanceM");
@@ -87,7 +87,7 @@ public class KimPpForm : ComponentBase
             __builder.AddComponentParameter(23, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<double>(this, v => Set(x => x.DistanceM = (int)v)));
             __builder.CloseComponent();
         }
-        else if (Value.TimeMode == Soltelix.Core.Kim.PpTimeMode.MachineTime)
+        else if (Value.TimeMode == Soltelix.Core.Kim.PpTimeMode.Duration)
         {
             __builder.OpenComponent<CyteMex.UI.Components.Kim.KimNumber>(24);
             __builder.AddComponentParameter(25, "KeyPrefix", "kim.pp.durationMin");

@@ -74,7 +74,7 @@ namespace CyteMex.UI.Components.Kim
                     __builder.CloseElement();
                     // A calculated outcome with a null Result falls through to the final branch
                     // and shows the blank text, the same as an unfilled method.
-                    KimMethodResult kimCalculoDeOMetodo = outcome.State == KimOutcomeState.Calculado ? outcome.Result : null;
+                    KimMethodResult kimCalculoDeOMetodo = outcome.State == KimOutcomeState.Scored ? outcome.Result : null;
                     if (kimCalculoDeOMetodo != null)
                     {
                         __builder.OpenElement(28, "td");
@@ -129,7 +129,7 @@ namespace CyteMex.UI.Components.Kim
                         // tbody early.
                         continue;
                     }
-                    if (outcome.State == KimOutcomeState.ParesImpossiveis)
+                    if (outcome.State == KimOutcomeState.Invalid)
                     {
                         __builder.OpenElement(56, "td");
                         // Spans the men, women and advice columns so the four-column header still
@@ -139,7 +139,7 @@ namespace CyteMex.UI.Components.Kim
                         __builder.AddContent(59, Loc["kim.results.invalid"]);
                         __builder.CloseElement();
                     }
-                    else if (outcome.State == KimOutcomeState.Incompleto)
+                    else if (outcome.State == KimOutcomeState.Incomplete)
                     {
                         __builder.OpenElement(60, "td");
                         __builder.AddAttribute(61, "colspan", "3");
@@ -244,7 +244,7 @@ namespace CyteMex.UI.Components.Kim
             {
                 // Uses the same condition as the table rows, so a card is marked current only for
                 // a band shown in some row.
-                if (outcome.State != KimOutcomeState.Calculado || outcome.Result == null)
+                if (outcome.State != KimOutcomeState.Scored || outcome.Result == null)
                 {
                     continue;
                 }

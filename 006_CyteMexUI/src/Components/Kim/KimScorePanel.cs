@@ -50,7 +50,7 @@ namespace CyteMex.UI.Components.Kim
             __builder.CloseElement();
             __builder.CloseElement();
             // Result is read without a null check here, so a calculated outcome must carry one.
-            if (Outcome.State == KimOutcomeState.Calculado)
+            if (Outcome.State == KimOutcomeState.Scored)
             {
                 KimMethodResult result = Outcome.Result;
                 // Each row is its own fragment, so its sequence numbers restart at 0 without
@@ -81,8 +81,8 @@ namespace CyteMex.UI.Components.Kim
                 // Any state other than the two named ones shows the blank text.
                 string text = Outcome.State switch
                 {
-                    KimOutcomeState.Incompleto => Loc["kim.results.incomplete"] + KimMethodScore.MissingText(Outcome, Loc),
-                    KimOutcomeState.ParesImpossiveis => Loc["kim.results.invalid"],
+                    KimOutcomeState.Incomplete => Loc["kim.results.incomplete"] + KimMethodScore.MissingText(Outcome, Loc),
+                    KimOutcomeState.Invalid => Loc["kim.results.invalid"],
                     _ => Loc["kim.results.blank"],
                 };
                 __builder.AddContent(31, text);

@@ -48,7 +48,7 @@ public class PlanTimeRelationshipTab : ComponentBase, IAsyncDisposable
     {
         var ch = Doc.Choice;
         if (ch is null || ch.Form != c.Form) return false;
-        return c.Form == RegressionForm.Relationship || ch.ParameterId == c.ParameterId;
+        return c.Form == RegressionForm.MultipleLinear || ch.ParameterId == c.ParameterId;
     }
 
     /// <summary>
@@ -58,7 +58,7 @@ public class PlanTimeRelationshipTab : ComponentBase, IAsyncDisposable
     private Task Choose(PlanTimeCandidate c) => OnChoose.InvokeAsync(new PlanTimeChoice
     {
         Form = c.Form,
-        ParameterId = c.Form == RegressionForm.Relationship ? null : c.ParameterId,
+        ParameterId = c.Form == RegressionForm.MultipleLinear ? null : c.ParameterId,
     });
 
     /// <summary>
@@ -68,8 +68,8 @@ public class PlanTimeRelationshipTab : ComponentBase, IAsyncDisposable
     private bool Selectable(PlanTimeCandidate c) =>
         c.Fit.Ok && View switch
         {
-            "surface" => c.Form == RegressionForm.Relationship,
-            "scatter" => c.Form != RegressionForm.Relationship,
+            "surface" => c.Form == RegressionForm.MultipleLinear,
+            "scatter" => c.Form != RegressionForm.MultipleLinear,
             _ => true,
         };
 
@@ -80,7 +80,7 @@ public class PlanTimeRelationshipTab : ComponentBase, IAsyncDisposable
     {
         _view = "surface";
         // Going to the surface also chooses it, when it fitted and is not chosen yet.
-        var surface = Candidates.First(c => c.Form == RegressionForm.Relationship);
+        var surface = Candidates.First(c => c.Form == RegressionForm.MultipleLinear);
         if (surface.Fit.Ok && !IsChosen(surface)) await Choose(surface);
     }
 
@@ -115,7 +115,7 @@ public class PlanTimeRelationshipTab : ComponentBase, IAsyncDisposable
         // The surface form depends on more than one factor and has no curve against a single axis.
         // Each curve is rescaled from seconds into the display unit.
         var curves = Candidates
-            .Where(c => c.Form != RegressionForm.Relationship)
+            .Where(c => c.Form != RegressionForm.MultipleLinear)
             .Select(c => new PlanTimeCurve(c.Form, c.Fit.Scaled(v => PlanTimeUnits.ToUnit(v, unit)),
                 IsChosen(c), Loc["plantime.form." + c.Form]))
             .ToList();
@@ -158,7 +158,7 @@ public class PlanTimeRelationshipTab : ComponentBase, IAsyncDisposable
     private string Surface()
     {
         var unit = Doc.Header.DisplayUnit;
-        var fit = PlanTimeEvaluation.Fit(Doc, RegressionForm.Relationship);
+        var fit = PlanTimeEvaluation.Fit(Doc, RegressionForm.MultipleLinear);
         // Status text is shown only when the fit failed.
         var status = fit.Ok ? "" :
             "<p class=\"plantime-rel-surface-status mma-empty-hint\">" +
@@ -198,7 +198,7 @@ public class PlanTimeRelationshipTab : ComponentBase, IAsyncDisposable
         });
         // Lists the values the other factors are held at, such as "x1 = 2.5, x2 = 10".
         var held = string.Join(", ", PlanTimeEvaluation.Means(Doc).Select(m =>
-            Doc.SymbolOf(Doc.Parameters.First(x => x.Id == m.id)) + " = " + F(m.mean)));
+            Doc.SymbolOf(Doc.Parameters.First(x => x.Id == m.ParameterId)) + " = " + F(m.Mean)));
         var note = "<p class=\"plantime-rel-means\">" + WebUtility.HtmlEncode(Loc.F("plantime.rel.heldAtMean", held)) + "</p>";
         return "<div class=\"plantime-rel-partials\">" + string.Concat(parts) + "</div>" + note;
     }
