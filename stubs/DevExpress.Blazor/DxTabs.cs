@@ -15,6 +15,7 @@ public class DxTabs : ComponentBase
     [Parameter] public RenderFragment? ChildContent { get; set; }
 
     internal readonly List<DxTabPage> Pages = new();
+    internal TabStrip? Strip;
 
     internal async Task SelectAsync(int index)
     {
@@ -28,7 +29,7 @@ public class DxTabs : ComponentBase
     {
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", ("tabs " + CssClass).Trim());
-        // The strip is a child rendered after the pages have registered, so it lists all of them.
+        // The strip is a child that the pages refresh whenever they register or change, so it lists all of them.
         builder.OpenComponent<TabStrip>(2);
         builder.AddComponentParameter(3, "Tabs", this);
         builder.CloseComponent();
@@ -44,6 +45,10 @@ public class DxTabs : ComponentBase
 internal sealed class TabStrip : ComponentBase
 {
     [Parameter] public DxTabs Tabs { get; set; } = default!;
+
+    protected override void OnInitialized() => Tabs.Strip = this;
+
+    internal void Refresh() => StateHasChanged();
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -73,7 +78,13 @@ public class DxTabPage : ComponentBase, IDisposable
 
     protected override void OnInitialized() => Tabs?.Pages.Add(this);
 
-    public void Dispose() => Tabs?.Pages.Remove(this);
+    protected override void OnParametersSet() => Tabs?.Strip?.Refresh();
+
+    public void Dispose()
+    {
+        Tabs?.Pages.Remove(this);
+        Tabs?.Strip?.Refresh();
+    }
 
     internal void Refresh() => StateHasChanged();
 
