@@ -11,50 +11,6 @@ namespace CyteMex.UI.Components
 {
     public partial class Z2AnalysisView : ComponentBase, IDisposable
     {
-        /// <summary>Column widths of the print sheet (px): No., section/measurement point, Qty (m), cycles (L/m), Zy, ∑, Avg L, t.</summary>
-        private const int PwSt = 34, PwName = 210, PwKol = 38, PwCyc = 40, PwZy = 28, PwSum = 48, PwAvg = 50, PwT = 46;
-        /// <summary>
-        /// Number of cycle columns per printed page; the sheet is split into one table per group of
-        /// cycles so a wide study does not overflow the page width.
-        /// </summary>
-        private const int PrintCyclesPerPage = 15;
-
-        private Z2Analysis? _analysis;
-        private Z2FormModel _formModel = new();
-        private List<Z2SectionResult> _sectionResults = new();
-        private List<Z2CategoryResult> _categoryResults = new();
-        private List<Z2SegmentRow> _segments = new();
-
-        // Warning about an active recording.
-        private bool _showBackPrompt;
-
-        // "Flow of cycles" view: timeline / automaton.
-        private string _flowView = "timeline";
-        private string _ganttY = "odsek";
-        private string _ganttX = "cas";
-        private double _autoZoom = 1.0;
-        // Results: Section / Category / Unit.
-        private bool _bySection = true;
-        private string _chartType = "bar";
-        private string _secMetric = "avg";
-        private string _catMetric = "cas";
-        private Z2TimeUnit _gridUnit = Z2TimeUnit.Seconds;
-        private int _decimals;
-        // Measured cycle times tᵢ in the print sheet.
-        private bool _showTi;
-        // Target ε (%): per section and for the whole study.
-        private double _targetEps = 15;
-        private double _studyTargetEps = 7;
-        private double _cycleTimeSeconds;
-        private double _overallEpsilon;
-        private Dictionary<Guid, double> _tiTotals = new();
-        // Result categorization by dimension.
-        private List<CategoryDimension> _availableDims = new();
-        private CategoryDimension _selectedDim;
-        private Z2SectionResult? _selectedResultItem;
-        // Selectable time units: second, minute, hour.
-        private static readonly Z2TimeUnit[] _units = { Z2TimeUnit.Seconds, Z2TimeUnit.Minutes, Z2TimeUnit.Hours };
-
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             // Without a loaded analysis, only a not-found message is rendered, and none of the
@@ -280,7 +236,7 @@ namespace CyteMex.UI.Components
                     cell.AddComponentParameter(1, "Method", MediaMethod.Z2);
                     cell.AddComponentParameter(2, "AnalysisId", Id);
                     cell.AddComponentParameter(3, "Small", true);
-                    cell.AddComponentParameter(4, "AnchorKind", MediaAnchorKind.Segment);
+                    cell.AddComponentParameter(4, "AnchorKind", MediaAnchorKind.Z2Measurement);
                     cell.AddComponentParameter(5, "AnchorId", row.Id);
                     cell.CloseComponent();
                 }));
@@ -541,6 +497,140 @@ namespace CyteMex.UI.Components
                 builder.CloseComponent();
             }
             builder.CloseElement();
+        }
+
+        private RenderFragment<GridDataColumnCellDisplayTemplateContext> InterruptionCountedCell =>
+            CellTemplate<Z2Interruption>((cell, i) =>
+            {
+                cell.OpenComponent<DxCheckBox<bool>>(0);
+                cell.AddComponentParameter(1, "Checked", i.Counted);
+                // The toggle passes the interruption id rather than the row object, so
+                // ToggleInterruptionCounted locates the entry itself.
+                cell.AddComponentParameter(2, "CheckedChanged", EventCallback.Factory.Create<bool>(this, v => ToggleInterruptionCounted(i.Id, v)));
+                cell.CloseComponent();
+            });
+
+        private RenderFragment<GridDataColumnCellDisplayTemplateContext> InterruptionActionsCell =>
+            CellTemplate<Z2Interruption>((cell, i) =>
+            {
+                cell.OpenComponent<DxButton>(0);
+                cell.AddComponentParameter(1, "Text", "×");
+                cell.AddComponentParameter(2, "RenderStyle", ButtonRenderStyle.Primary);
+                // Deletion acts at once on a single click, with no confirmation step on this button.
+                cell.AddComponentParameter(3, "Click", ClickCallback(() => DeleteInterruption(i.Id)));
+                cell.CloseComponent();
+            });
+
+        /// <summary>
+        /// The form edits the model given by the grid. Values typed here reach the analysis only
+        /// through the saving handler.
+        /// </summary>
+        private RenderFragment SectionEditForm(GridEditFormTemplateContext context) => form =>
+        {
+            var sec = (Z2Section)context.EditModel;
+            form.OpenComponent<DxFormLayout>(0);
+            form.AddAttribute(1, "ChildContent", (RenderFragment)(items =>
+            {
+                AddFormItem(items, 0, Loc["z2.colName"], 12, editor =>
+                {
+                    editor.OpenComponent<DxTextBox>(0);
+                    editor.AddComponentParameter(1, "Text", sec.Name);
+                    editor.AddComponentParameter(2, "TextChanged", EventCallback.Factory.Create<string>(this, v => sec.Name = v));
+                    editor.CloseComponent();
+                });
+                AddFormItem(items, 4, Loc["z2.measPoint"], 12, editor =>
+                {
+                    editor.OpenComponent<DxTextBox>(0);
+                    editor.AddComponentParameter(1, "Text", sec.MeasurementPoint);
+                    editor.AddComponentParameter(2, "TextChanged", EventCallback.Factory.Create<string>(this, v => sec.MeasurementPoint = v));
+                    editor.CloseComponent();
+                });
+                // The default quantity m has a range of 0.01 to 9999. Zero is not allowed.
+                AddFormItem(items, 8, Loc["z2.defQtyM"], 4, editor =>
+                    AddSpinEdit(editor, sec.DefaultQuantity, 0.01, 9999d, null, v => sec.DefaultQuantity = v));
+                // The default rating L has a range of 70 to 130, in steps of 5.
+                AddFormItem(items, 12, Loc["z2.defL"], 4, editor =>
+                    AddSpinEdit(editor, sec.DefaultRating, 70, 130, 5, v => sec.DefaultRating = v));
+                // The target epsilon is in percent, from 0.1 to 100, in steps of 0.5.
+                AddFormItem(items, 16, Loc["z2.targetEpsPct"], 4, editor =>
+                    AddSpinEdit(editor, sec.TargetEpsilon, 0.1, 100d, 0.5, v => sec.TargetEpsilon = v));
+                // The parameters editor is shown only when ParamsOn is true.
+                if (ParamsOn)
+                {
+                    AddFormItem(items, 20, null, 12, editor =>
+                    {
+                        editor.OpenElement(0, "div");
+                        editor.AddAttribute(1, "class", "z2-params-editor");
+                        editor.OpenComponent<CyteMex.UI.Components.Z2.Z2ParametersEditor>(2);
+                        editor.AddComponentParameter(3, "Title", Loc["z2.params.sectionTitle"]);
+                        editor.AddComponentParameter(4, "Parameters", (IReadOnlyList<Z2Parameter>)_editParams);
+                        // The labels returned by LegacyLabels are passed as taken, so the editor
+                        // can refuse them for new parameters.
+                        editor.AddComponentParameter(5, "TakenLabels", LegacyLabels());
+                        editor.AddComponentParameter(6, "ValueCount", new Func<Guid, int>(id => Z2Parameters.ValueCount(_analysis, id)));
+                        // A new parameter gets a fresh id and is tied to the section being edited.
+                        editor.AddComponentParameter(7, "OnAdd", EventCallback.Factory.Create<(string Name, string Symbol, string Unit, double Default)>(this,
+                            p => _editParams.Add(new Z2Parameter { Id = Guid.NewGuid(), SectionId = sec.Id, Name = p.Name, Symbol = p.Symbol, Unit = p.Unit, Default = p.Default })));
+                        editor.AddComponentParameter(8, "OnUpdate", EventCallback.Factory.Create<(Guid Id, string Name, string Symbol, string Unit, double Default)>(this, p =>
+                        {
+                            // An update whose id is not in _editParams is ignored.
+                            var f = _editParams.FirstOrDefault(x => x.Id == p.Id);
+                            if (f != null)
+                            {
+                                f.Name = p.Name;
+                                f.Symbol = p.Symbol;
+                                f.Unit = p.Unit;
+                                f.Default = p.Default;
+                            }
+                        }));
+                        editor.AddComponentParameter(9, "OnRemove", EventCallback.Factory.Create<Guid>(this, pid => _editParams.RemoveAll(x => x.Id == pid)));
+                        editor.CloseComponent();
+                        editor.CloseElement();
+                    });
+                }
+                // One category picker appears per dimension, each in a quarter-width column.
+                foreach (var dim in _availableDims)
+                {
+                    AddFormItem(items, 24, dim.ToString(), 3, editor =>
+                    {
+                        editor.OpenComponent<DxComboBox<Category, Category>>(0);
+                        // The choices offered are the catalogue values for that dimension only.
+                        editor.AddComponentParameter(1, "Data", _catalog.Values(dim));
+                        editor.AddComponentParameter(2, "Value", GetSectionTagObject(sec, dim));
+                        // A null choice stores null under the dimension key, and the key itself
+                        // stays present.
+                        editor.AddComponentParameter(3, "ValueChanged", EventCallback.Factory.Create<Category>(this, c => sec.CategoryTags[dim] = c?.Id));
+                        editor.AddComponentParameter(4, "TextFieldName", "Code");
+                        editor.AddComponentParameter(5, "NullText", "—");
+                        editor.AddComponentParameter(6, "ValidationEnabled", (bool?)false);
+                        editor.AddComponentParameter(7, "ClearButtonDisplayMode", DataEditorClearButtonDisplayMode.Never);
+                        editor.CloseComponent();
+                    });
+                }
+            }));
+            form.CloseComponent();
+        };
+
+        private static void AddFormItem(RenderTreeBuilder builder, int sequence, string? caption, int colSpanMd, RenderFragment editor)
+        {
+            builder.OpenComponent<DxFormLayoutItem>(sequence);
+            builder.AddComponentParameter(sequence + 1, "Caption", caption);
+            builder.AddComponentParameter(sequence + 2, "ColSpanMd", colSpanMd);
+            builder.AddAttribute(sequence + 3, "ChildContent", (RenderFragment<object>)(_ => editor));
+            builder.CloseComponent();
+        }
+
+        private void AddSpinEdit<T>(RenderTreeBuilder builder, T value, T min, T max, T? increment, Action<T> set)
+            where T : struct, IComparable<T>
+        {
+            builder.OpenComponent<DxSpinEdit<T>>(0);
+            builder.AddComponentParameter(1, "MinValue", (T?)min);
+            builder.AddComponentParameter(2, "MaxValue", (T?)max);
+            if (increment != null)
+                builder.AddComponentParameter(3, "Increment", increment);
+            builder.AddComponentParameter(4, "Value", value);
+            builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<T>(this, set));
+            builder.CloseComponent();
         }
 
         private void RenderSettingsTab(RenderTreeBuilder builder)

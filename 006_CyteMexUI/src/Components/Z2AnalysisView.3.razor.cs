@@ -6,7 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using CyteMex.UI.Services;
 using Soltelix.Core.Z2;
-using Soltelix.Core.Z4;
 
 namespace CyteMex.UI.Components;
 
@@ -17,7 +16,7 @@ public partial class Z2AnalysisView : ComponentBase, IDisposable
 
     private static string UnitLabel(Z2TimeUnit u) => u switch
     {
-        Z2TimeUnit.HourMinute => "HM",
+        Z2TimeUnit.Hm => "HM",
         Z2TimeUnit.Seconds => "s",
         Z2TimeUnit.Minutes => "min",
         Z2TimeUnit.Hours => "h",
@@ -214,8 +213,8 @@ public partial class Z2AnalysisView : ComponentBase, IDisposable
         if (_analysis is null) return;
         // The copy carries sections but no records. Navigating to it starts an unlocked study, and
         // the original stays untouched.
-        var copy = Store.DuplicateAnalysis(_analysis.Id, copyRecords: false,
-            namePrefix: Loc.F("z2.copyPrefix", _analysis.Name));
+        var copy = Store.DuplicateAnalysis(_analysis.Id, includeData: false,
+            newName: Loc.F("z2.copyPrefix", _analysis.Name));
         _showDataPrompt = false;
         Nav.NavigateTo($"/z2/{copy.Id}");
     }
@@ -243,7 +242,7 @@ public partial class Z2AnalysisView : ComponentBase, IDisposable
 
     private double InUnit(double seconds) => _gridUnit switch
     {
-        Z2TimeUnit.HourMinute => Z2Time.HmFromSeconds(seconds),
+        Z2TimeUnit.Hm => Z2Time.HmFromSeconds(seconds),
         Z2TimeUnit.Seconds => seconds,
         Z2TimeUnit.Minutes => seconds / 60.0,
         Z2TimeUnit.Hours => seconds / 3600.0,
@@ -493,8 +492,8 @@ public partial class Z2AnalysisView : ComponentBase, IDisposable
             var sName = analysis.Sections.FirstOrDefault(s => s.Id == cur.SectionId)?.Name ?? "—";
             rows.Add(new Z2SegmentRow(
                 cur.Id, i + 1, sName, cur.CycleNumber,
-                Z2Time.Format(cur.FrameSeconds, Z2TimeUnit.HourMinute),
-                Z2Time.Format(_tiById.GetValueOrDefault(cur.Id), Z2TimeUnit.HourMinute),
+                Z2Time.Format(cur.FrameSeconds, Z2TimeUnit.Hm),
+                Z2Time.Format(_tiById.GetValueOrDefault(cur.Id), Z2TimeUnit.Hm),
                 cur.Performance, cur.Quantity.ToString("0.##"),
                 _session.LastMeasurementId == cur.Id));
         }

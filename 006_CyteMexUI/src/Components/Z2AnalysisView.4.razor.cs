@@ -21,7 +21,7 @@ namespace CyteMex.UI.Components;
 /// </summary>
 public partial class Z2AnalysisView : ComponentBase, IDisposable
 {
-    private bool ParamsOn => ModuleAccess.IsEnabled(State.CurrentUser, TenantModules.Parameters);
+    private bool ParamsOn => ModuleAccess.IsEnabled(State.CurrentUser, TenantModules.PlanTime);
 
     /// <summary>
     /// Common tail of every capture action. If another device has taken

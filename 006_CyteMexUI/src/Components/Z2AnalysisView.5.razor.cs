@@ -6,11 +6,9 @@ using CyteMex.UI.Services;
 using CyteMex.UI.Services.Demo;
 using Soltelix.Core.Categories;
 using Soltelix.Core.Z2;
-using CyteMex.Application;
 using CyteMex.Sync;
 using Soltelix.Core;
 using System.Linq;
-using ToastLevel = CyteMex.UI.Services.ToastLevel;
 
 namespace CyteMex.UI.Components;
 
@@ -48,10 +46,10 @@ public partial class Z2AnalysisView : ComponentBase, IDisposable
     private List<Z2Parameter> _segParamsBefore = [];
 
     private static readonly CategoryDimension[] _availableDims =
-        [CategoryDimension.People, CategoryDimension.Materials, CategoryDimension.Machines, CategoryDimension.Tools];
+        [CategoryDimension.M, CategoryDimension.B, CategoryDimension.A, CategoryDimension.V];
 
     private static readonly Z2TimeUnit[] _units =
-        [Z2TimeUnit.Seconds, Z2TimeUnit.Minutes, Z2TimeUnit.Hours, Z2TimeUnit.Days];
+        [Z2TimeUnit.Seconds, Z2TimeUnit.Minutes, Z2TimeUnit.Hours];
 
     private static readonly string[] _flowPalette =
         ["#e8622c", "#00897b", "#3949ab", "#6a1b9a", "#c62828", "#558b2f", "#00838f", "#ad1457", "#1565c0", "#ef6c00"];

@@ -11,7 +11,7 @@ namespace CyteMex.UI.Components;
 
 public partial class Z2AnalysisView : ComponentBase, IDisposable
 {
-    private void RenderAnalysisBody(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3)
+    private void RenderRecordingTab(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3)
     {
         __builder3.OpenElement(67, "div");
         __builder3.AddAttribute(68, "class", "z2-status");
@@ -177,10 +177,10 @@ public partial class Z2AnalysisView : ComponentBase, IDisposable
         if (_session.SelectedSectionId is { } mediaAnchor)
         {
             __builder3.OpenComponent<MediaButton>(186);
-            __builder3.AddComponentParameter(187, "Method", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Soltelix.Core.Media.MediaMethod>(Soltelix.Core.Media.MediaMethod.Camera));
+            __builder3.AddComponentParameter(187, "Method", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Soltelix.Core.Media.MediaMethod>(Soltelix.Core.Media.MediaMethod.Z2));
             __builder3.AddComponentParameter(188, "AnalysisId", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Guid>(Id));
             __builder3.AddComponentParameter(189, "Small", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-            __builder3.AddComponentParameter(190, "AnchorKind", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Soltelix.Core.Media.MediaAnchorKind>(Soltelix.Core.Media.MediaAnchorKind.AnalysisItem));
+            __builder3.AddComponentParameter(190, "AnchorKind", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Soltelix.Core.Media.MediaAnchorKind>(Soltelix.Core.Media.MediaAnchorKind.Z2Section));
             __builder3.AddComponentParameter(191, "AnchorId", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<System.Guid>>(mediaAnchor));
             __builder3.CloseComponent();
         }

@@ -285,6 +285,42 @@ namespace CyteMex.UI.Components
             return (Microsoft.AspNetCore.Components.MarkupString)sb.ToString();
         }
 
+        // Raztros odseka: vsak odčitek t_i kot pika po vrstnem redu, črtkana črta je povprečje
+        // veljavnih odčitkov v pasu; ostali so sivi.
+        Microsoft.AspNetCore.Components.MarkupString DispersionSvg(Guid sectionId)
+        {
+            var section = _analysis?.Sections.FirstOrDefault(s => s.Id == sectionId);
+            if (section is null) return (Microsoft.AspNetCore.Components.MarkupString)"";
+            var readings = Z2Statistics.SectionReadingSeries(_analysis!, sectionId);
+            if (readings.Count == 0) return (Microsoft.AspNetCore.Components.MarkupString)"";
+            var used = readings.Where(r => r.Valid && Z2Statistics.InBand(section, r.WorkingSeconds)).ToList();
+            double left = 70, right = 16, top = 12, plotH = 180, bottom = 22, plotW = 480;
+            double W = left + plotW + right, H = top + plotH + bottom;
+            // The floor keeps the division finite when every reading is zero.
+            double max = Math.Max(readings.Max(r => r.WorkingSeconds), 1e-9) * 1.1;
+            double Y(double v) => top + plotH - v / max * plotH;
+            double X(int i) => left + (i + 0.5) * plotW / readings.Count;
+            var sb = new System.Text.StringBuilder();
+            sb.Append($"<svg id=\"z2dispchart\" viewBox=\"0 0 {Pct(W)} {Pct(H)}\" xmlns=\"http://www.w3.org/2000/svg\" style=\"width:100%;max-width:{Pct(W)}px;height:auto;background:#ffffff\">");
+            sb.Append($"<line x1=\"{Pct(left)}\" y1=\"{Pct(top + plotH)}\" x2=\"{Pct(left + plotW)}\" y2=\"{Pct(top + plotH)}\" stroke=\"#bbb\"/>");
+            sb.Append($"<text x=\"{Pct(left - 6)}\" y=\"{Pct(top + 4)}\" font-size=\"10\" font-family=\"sans-serif\" fill=\"#888\" text-anchor=\"end\">{Fdec(max)} {UnitLabel(_gridUnit)}</text>");
+            if (used.Count > 0)
+            {
+                double avg = used.Average(r => r.WorkingSeconds);
+                sb.Append($"<line x1=\"{Pct(left)}\" y1=\"{Pct(Y(avg))}\" x2=\"{Pct(left + plotW)}\" y2=\"{Pct(Y(avg))}\" stroke=\"#888\" stroke-dasharray=\"4 3\"/>");
+                sb.Append($"<text x=\"{Pct(left - 6)}\" y=\"{Pct(Y(avg))}\" font-size=\"10\" font-family=\"sans-serif\" fill=\"#555\" text-anchor=\"end\" dominant-baseline=\"central\">Ø {Fdec(avg)}</text>");
+            }
+            for (int i = 0; i < readings.Count; i++)
+            {
+                var r = readings[i];
+                string col = used.Contains(r) ? SectionColor(sectionId) : "#bbb";
+                sb.Append($"<circle cx=\"{Pct(X(i))}\" cy=\"{Pct(Y(r.WorkingSeconds))}\" r=\"4\" fill=\"{col}\"><title>{System.Net.WebUtility.HtmlEncode(Loc["z2.cycle"])} {r.CycleNumber}: {Fdec(r.WorkingSeconds)}</title></circle>");
+                sb.Append($"<text x=\"{Pct(X(i))}\" y=\"{Pct(H - 6)}\" font-size=\"10\" font-family=\"sans-serif\" fill=\"#888\" text-anchor=\"middle\">{r.CycleNumber}</text>");
+            }
+            sb.Append("</svg>");
+            return (Microsoft.AspNetCore.Components.MarkupString)sb.ToString();
+        }
+
         void OnResultRowSelected(object? item)
         {
             // Any item that is not a Z2SectionResult clears the selection.

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Soltelix.Core.Categories;
-using Soltelix.Core.Excel.Z2;
 using Soltelix.Core.Z2;
 using CyteMex.Sync;
 using CyteMex.UI.Services;
@@ -37,7 +36,7 @@ public partial class Z2AnalysisView : ComponentBase, IDisposable
     System.Timers.Timer? _lockedTap;
     Guid? _dragSectionId;
 
-    Z2TimeUnit _gridUnit;
+    Z2TimeUnit _gridUnit = Z2TimeUnit.Seconds;
 
     /// <summary>
     /// Keys under which display preferences are stored, so renaming one loses the value saved under
