@@ -56,8 +56,7 @@ public class DxGrid : ComponentBase, IGrid
 
     internal readonly List<DxGridColumn> DeclaredColumns = new();
     internal List<object> Rows = new();
-    private bool _editing;
-    private object? _editKey;
+    private object? _editItem;
     internal object? EditModel;
     internal EditContext? EditContext;
 
@@ -73,8 +72,7 @@ public class DxGrid : ComponentBase, IGrid
         // The form edits a copy unless the screen gives its own model, so the row stays as it was until Save.
         var e = new GridCustomizeEditModelEventArgs { DataItem = item, EditModel = CloneMethod.Invoke(item, null)! };
         await CustomizeEditModel.InvokeAsync(e);
-        _editing = true;
-        _editKey = KeyOf(item);
+        _editItem = item;
         EditModel = e.EditModel;
         EditContext = new EditContext(EditModel);
         StateHasChanged();
@@ -96,7 +94,7 @@ public class DxGrid : ComponentBase, IGrid
 
     private void EndEdit()
     {
-        _editing = false;
+        _editItem = null;
         EditModel = null;
         EditContext = null;
         StateHasChanged();
@@ -112,19 +110,21 @@ public class DxGrid : ComponentBase, IGrid
         }
         if (EditMode == GridEditMode.EditCell && !IsEditing(item))
         {
-            if (_editing)
+            if (_editItem != null)
                 await SaveAsync();
-            if (!_editing)
+            if (_editItem == null)
                 await StartEditAsync(item);
         }
         StateHasChanged();
     }
 
-    internal bool IsEditing(object item) => _editing && Equals(KeyOf(item), _editKey);
+    internal bool IsEditing(object item) => SameRow(item, _editItem);
 
     internal bool IsSelected(object item) =>
-        (SelectedDataItem != null && Equals(KeyOf(item), KeyOf(SelectedDataItem)))
-        || (SelectedDataItems?.Any(s => Equals(KeyOf(item), KeyOf(s))) ?? false);
+        SameRow(item, SelectedDataItem) || (SelectedDataItems?.Any(s => SameRow(item, s)) ?? false);
+
+    /// <summary>Rows are the same when their KeyFieldName values are equal (each render may pass new objects).</summary>
+    private bool SameRow(object item, object? other) => other != null && KeyOf(item) is { } key && key.Equals(KeyOf(other));
 
     private object? KeyOf(object item) => KeyFieldName == null ? item : FieldValue(item, KeyFieldName);
 

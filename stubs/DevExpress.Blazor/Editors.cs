@@ -68,7 +68,7 @@ public class DxSpinEdit<T> : ComponentBase where T : struct, IComparable<T>
     {
         T value;
         try { value = (T)Convert.ChangeType(e.Value?.ToString() ?? "", typeof(T), CultureInfo.InvariantCulture); }
-        catch (FormatException) { StateHasChanged(); return; }
+        catch (Exception ex) when (ex is FormatException or OverflowException) { StateHasChanged(); return; }
         if (MinValue is { } min && value.CompareTo(min) < 0) value = min;
         if (MaxValue is { } max && value.CompareTo(max) > 0) value = max;
         Value = value;
