@@ -158,7 +158,7 @@ public class PlanTimeRelationshipTab : ComponentBase, IAsyncDisposable
     private string Surface()
     {
         var unit = Doc.Header.DisplayUnit;
-        var fit = PlanTimeEvaluation.Fit(Doc, RegressionForm.MultipleLinear);
+        var fit = PlanTimeEvaluation.Fit(Doc, RegressionForm.MultipleLinear, null);
         // Status text is shown only when the fit failed.
         var status = fit.Ok ? "" :
             "<p class=\"plantime-rel-surface-status mma-empty-hint\">" +
