@@ -1,0 +1,98 @@
+using Bunit;
+using CyteMex.Data;
+using CyteMex.Sync;
+using CyteMex.UI.Services;
+using CyteMex.UI.Services.Demo;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Soltelix.Core.Auth;
+
+namespace CyteMex.Tests.UI;
+
+/// <summary>
+/// A bunit context with the services wired as 001_CyteMexApp/src/MauiProgram.cs wires them, on a
+/// temporary database file; the backend address points nowhere.
+/// </summary>
+public abstract class UiContext : BunitContext
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("cytemex-ui-").FullName;
+
+    protected UiContext()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        var s = Services;
+        s.AddDevExpressBlazor();
+        var dbPath = Path.Combine(_dir, "cytemex.db");
+        s.AddDbContextFactory<SyncDbContext>(o => o.UseSqlite($"Data Source={dbPath}"), ServiceLifetime.Singleton);
+        s.AddSingleton<IOpLog, SqliteOpLog>();
+        s.AddSingleton<IDocumentStore, SqliteDocumentStore>();
+        s.AddSingleton<IDeviceInfo>(new DeviceInfo("test-device"));
+        s.AddSingleton<IMmaStore, SqliteMmaStore>();
+        s.AddSingleton<ICategoryStore, SqliteCategoryStore>();
+        s.AddSingleton<IMasterDataStore, SqliteMasterDataStore>();
+        s.AddSingleton<IHierarchyReader, SqliteHierarchyReader>();
+        s.AddSingleton<ISddStore, SqliteSddStore>();
+        s.AddSingleton<IZ2Store, SqliteZ2Store>();
+        s.AddSingleton<IMonotonicClock, StopwatchMonotonicClock>();
+        s.AddSingleton<IZ2CheckpointStore, SqliteZ2CheckpointStore>();
+        s.AddSingleton<Z2LiveRecordings>();
+        s.AddSingleton<IKimStore, SqliteKimStore>();
+        s.AddSingleton<IPlanTimeStore, SqlitePlanTimeStore>();
+        s.AddSingleton<IZ2StudySource, Z2StoreStudySource>();
+        s.AddSingleton<IGridLayoutStore, SqliteGridLayoutStore>();
+        s.AddSingleton<LocService>();
+        s.AddSingleton<DisplayScaleService>();
+        s.AddSingleton<SavedSignatures>();
+        s.AddSingleton<ToastService>();
+        s.AddSingleton<BusyService>();
+        s.AddSingleton(new DemoOptions());
+        s.AddSingleton<DemoLimits>();
+        s.AddSingleton<IDemoActivityLogger, NullDemoActivityLogger>();
+        s.AddSingleton<DemoTourState>();
+        s.AddSingleton<AuthState>();
+        s.AddSingleton<StoreEvents>();
+        s.AddSingleton<SyncStatus>();
+        s.AddSingleton<IMediaStore, SqliteMediaStore>();
+        s.AddSingleton<IMediaFileStore>(new FileMediaStore(() => Path.Combine(_dir, "media")));
+        s.AddSingleton(new MediaCaptureOptions());
+        s.AddSingleton<IConnectivityInfo, AlwaysOnConnectivity>();
+        s.AddSingleton<Soltelix.Core.Media.IMediaApi>(new HttpMediaApiClient(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }));
+        s.AddSingleton(sp => new MediaUploadService(
+            sp.GetRequiredService<IMediaStore>(),
+            sp.GetRequiredService<IMediaFileStore>(),
+            sp.GetRequiredService<Soltelix.Core.Media.IMediaApi>(),
+            sp.GetRequiredService<IConnectivityInfo>(),
+            sp.GetRequiredService<IDeviceInfo>(),
+            sp.GetRequiredService<DemoLimits>(),
+            TimeProvider.System));
+        s.AddSingleton<MediaService>();
+        s.AddSingleton<IMediaUrlResolver, NoMediaUrls>();
+
+        var factory = Services.GetRequiredService<IDbContextFactory<SyncDbContext>>();
+        using var db = factory.CreateDbContext();
+        db.Database.EnsureCreated();
+        SchemaUpgrader.EnsureAuxiliaryTables(factory);
+    }
+
+    /// <summary>The app's resolver serves files from the web view's media root; here there is none.</summary>
+    private sealed class NoMediaUrls : IMediaUrlResolver
+    {
+        public string? UrlFor(Soltelix.Core.Media.MediaItem item) => null;
+    }
+
+    protected T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>Signs a user in with the given modules, as a sign-in does.</summary>
+    protected void SignIn(TenantModules modules) =>
+        Get<AuthState>().SetSession(new AuthUserInfo { Id = Guid.NewGuid(), Username = "ana", DisplayName = "Ana", Modules = modules },
+            "token", DateTime.UtcNow.AddHours(1));
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        if (!disposing) return;
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+}
