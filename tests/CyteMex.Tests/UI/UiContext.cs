@@ -18,7 +18,7 @@ public abstract class UiContext : BunitContext
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("cytemex-ui-").FullName;
 
-    protected UiContext()
+    protected UiContext(IMonotonicClock? clock = null)
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
         var s = Services;
@@ -34,7 +34,7 @@ public abstract class UiContext : BunitContext
         s.AddSingleton<IHierarchyReader, SqliteHierarchyReader>();
         s.AddSingleton<ISddStore, SqliteSddStore>();
         s.AddSingleton<IZ2Store, SqliteZ2Store>();
-        s.AddSingleton<IMonotonicClock, StopwatchMonotonicClock>();
+        s.AddSingleton(clock ?? new StopwatchMonotonicClock());
         s.AddSingleton<IZ2CheckpointStore, SqliteZ2CheckpointStore>();
         s.AddSingleton<Z2LiveRecordings>();
         s.AddSingleton<IKimStore, SqliteKimStore>();

@@ -1,13 +1,12 @@
 using System.Globalization;
 using Bunit;
 using CyteMex.UI.Services;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace CyteMex.Tests.Z2;
 
 public class Z2AnalysisViewTests : Z2Screen
 {
-    private string L(string key) => Services.GetRequiredService<LocService>()[key];
+    private string L(string key) => Get<LocService>()[key];
 
     private static string F(double seconds) => seconds.ToString("F2", CultureInfo.CurrentCulture);
 
