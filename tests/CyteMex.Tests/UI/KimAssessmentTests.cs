@@ -2,6 +2,7 @@ using Bunit;
 using CyteMex.UI.Components;
 using CyteMex.UI.Components.Kim;
 using CyteMex.UI.Services;
+using Microsoft.AspNetCore.Components;
 using Soltelix.Core.Auth;
 using Soltelix.Core.Kim;
 
@@ -9,6 +10,23 @@ namespace CyteMex.Tests.UI;
 
 public class KimAssessmentTests : UiContext
 {
+    /// <summary>The list's markup handlers (@bind, @onclick) run only through the project's _Imports.razor.</summary>
+    [Fact]
+    public void The_list_creates_an_assessment_and_opens_it()
+    {
+        SignIn(TenantModules.Kim);
+        var list = Render<KimListView>();
+
+        list.Find("input.mma-input-flex").Input("Loading bay");
+        list.Find("button.mma-btn-primary").Click();
+
+        var a = Assert.Single(Get<IKimStore>().GetAssessments(), x => x.Name == "Loading bay");
+        list.WaitForAssertion(() => Assert.EndsWith($"/kim/{a.Id}", Get<NavigationManager>().Uri));
+        Get<NavigationManager>().NavigateTo("/kim");
+        list.Find("li.mma-study-item .mma-open-btn").Click();
+        Assert.EndsWith($"/kim/{a.Id}", Get<NavigationManager>().Uri);
+    }
+
     [Fact]
     public void Scores_an_LHC_method_entered_through_its_form()
     {
