@@ -272,9 +272,12 @@ public class DxGridDataColumn : DxGridColumn
     [Parameter] public RenderFragment<GridDataColumnCellDisplayTemplateContext>? CellDisplayTemplate { get; set; }
     [Parameter] public RenderFragment<GridDataColumnCellEditTemplateContext>? CellEditTemplate { get; set; }
 
-    internal override string? CellStyle(bool header) =>
-        string.Join(";", new[] { base.CellStyle(header), header && MinWidth > 0 ? $"min-width:{MinWidth}px" : null,
+    internal override string? CellStyle(bool header)
+    {
+        var style = string.Join(";", new[] { base.CellStyle(header), header && MinWidth > 0 ? $"min-width:{MinWidth}px" : null,
             TextAlignment == GridTextAlignment.Center ? "text-align:center" : null }.Where(s => s != null));
+        return style.Length == 0 ? null : style;
+    }
 
     internal override RenderFragment Cell(DxGrid grid, object item, int visibleIndex, bool editing)
     {
