@@ -13,7 +13,7 @@ namespace CyteMex.App;
 
 public static class MauiProgram
 {
-    private const string SyncBaseUrl = "https://api.capture-sync.example";
+    private static readonly string SyncBaseUrl = Environment.GetEnvironmentVariable("CYTEMEX_SYNC_URL") ?? "https://api.capture-sync.example";
 
     public static MauiApp CreateMauiApp()
     {
