@@ -11,7 +11,7 @@ string Setting(string arg, string env, string fallback)
 
 var dataDir = Path.GetFullPath(Setting("--data", "CYTEMEX_DATA",
     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyteMex")));
-var port = int.Parse(Setting("--port", "CYTEMEX_PORT", "5080"));
+var port = int.Parse(Setting("--port", "CYTEMEX_PORT", "5090"));
 
 HostEssentials.Install(dataDir, typeof(MauiProgram).Assembly);
 var loop = new MainLoop();
