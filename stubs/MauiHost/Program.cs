@@ -1,6 +1,7 @@
 // Stands in for the MAUI platform's start of the app: Essentials, the UI thread, the window and its web view.
 using CyteMex.App;
 using Microsoft.AspNetCore.Components.WebView.Maui;
+using System.Runtime.InteropServices;
 using MauiHost;
 
 string Setting(string arg, string env, string fallback)
@@ -19,6 +20,7 @@ loop.Install();
 
 using var stop = new CancellationTokenSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
+using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Cancel(); });
 
 loop.Post(async _ =>
 {
@@ -29,7 +31,9 @@ loop.Post(async _ =>
         var window = (Window)application.CreateWindow(new ActivationState(new MauiContext(app.Services)));
         var webView = (BlazorWebView)((ContentPage)window.Page!).Content;
         var address = await webView.StartAsync(app.Services, port);
+        var native = await new NativeScreen(window, loop).StartAsync(port + 1);
         Console.WriteLine($"CyteMex is running: open {address} (data folder {dataDir}). Ctrl+C stops it.");
+        Console.WriteLine($"Pages the app shows over the web view (the camera) are drawn at {native}");
     }
     catch (Exception e)
     {
