@@ -107,6 +107,16 @@ public class AppStartTests(AppFixture fixture) : IClassFixture<AppFixture>
         Assert.Empty(await Until(() => fixture.Window.Navigation.ModalStack.Count == 0 ? fixture.Window.Navigation.ModalStack : null));
     }
 
+    [Fact]
+    public async Task Z2_export_hands_a_workbook_to_the_share_sheet()
+    {
+        var analysis = fixture.App.Services.GetRequiredService<IZ2Store>().CreateAnalysis("Linija 1");
+        await fixture.App.Services.GetRequiredService<IZ2ExcelExporter>().Export(analysis.Id);
+
+        var shared = File.ReadAllBytes(Path.Combine(fixture.DataDir, "shared", "Linija 1.xlsx"));
+        Assert.Equal("PK"u8.ToArray(), shared.Take(2));
+    }
+
     private static Button Button(Page page, string name) => (Button)page.FindByName(name);
 
     /// <summary>Polls on the UI loop until <paramref name="probe"/> gives a value.</summary>
