@@ -64,10 +64,7 @@ public class AppStartTests(AppFixture fixture) : IClassFixture<AppFixture>
         var repo = bin;
         while (!File.Exists(Path.Combine(repo.FullName, "CyteMex.sln"))) repo = repo.Parent!;
         var host = Path.Combine(repo.FullName, "stubs", "MauiHost", "bin", bin.Parent!.Name, bin.Name, "MauiHost.dll");
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePortPair();
 
         using var process = Process.Start(new ProcessStartInfo("dotnet", [host, "--data", Path.Combine(fixture.DataDir, "host"), "--port", $"{port}"])
             { RedirectStandardOutput = true })!;
@@ -130,6 +127,21 @@ public class AppStartTests(AppFixture fixture) : IClassFixture<AppFixture>
             await Task.Delay(50);
         }
         throw new TimeoutException();
+    }
+
+    /// <summary>A free port whose next port is free too: the program takes both.</summary>
+    private static int FreePortPair()
+    {
+        while (true)
+        {
+            var first = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            first.Start();
+            var port = ((IPEndPoint)first.LocalEndpoint).Port;
+            var second = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port + 1);
+            try { second.Start(); second.Stop(); return port; }
+            catch (System.Net.Sockets.SocketException) { }
+            finally { first.Stop(); }
+        }
     }
 
     private static object ServiceDescriptors(IServiceProvider services)
