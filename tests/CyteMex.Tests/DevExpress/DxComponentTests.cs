@@ -6,6 +6,10 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace CyteMex.Tests.DevExpress;
 
+/// <summary>
+/// Grid row selection and the edit form, tested directly: only the Z2 and SDD analysis views use
+/// them, and those are not in the build yet. The other behaviours go through screens in DxScreenTests.
+/// </summary>
 public class DxComponentTests : BunitContext
 {
     public class Row
@@ -91,69 +95,5 @@ public class DxComponentTests : BunitContext
         Assert.Equal(rows[1].Id, saved!.Id);
         Assert.Empty(cut.FindAll(".grid-edit-form"));
         Assert.Contains("renamed", cut.FindAll("tbody td").Select(td => td.TextContent));
-    }
-
-    [Fact]
-    public void Tabs_keep_every_page_rendered_and_switch_the_visible_one()
-    {
-        int? reported = null;
-        RenderFragment pages = b =>
-        {
-            foreach (var text in new[] { "one", "two" })
-            {
-                b.OpenComponent<DxTabPage>(0);
-                b.AddComponentParameter(1, "Text", text);
-                b.AddAttribute(2, "ChildContent", (RenderFragment)(c => c.AddMarkupContent(0, $"<p class=\"{text}\">{text}</p>")));
-                b.CloseComponent();
-            }
-        };
-        var cut = Render<DxTabs>(p => p
-            .Add(t => t.RenderMode, TabsRenderMode.AllTabs)
-            .Add(t => t.ChildContent, pages)
-            .Add(t => t.ActiveTabIndexChanged, (int i) => reported = i));
-
-        Assert.Equal(new[] { "one", "two" }, cut.FindAll("[role=tab]").Select(t => t.TextContent));
-        Assert.True(cut.Find("p.two").ParentElement!.HasAttribute("hidden"));
-        cut.FindAll("[role=tab]")[1].Click();
-
-        Assert.Equal(1, reported);
-        Assert.True(cut.Find("p.one").ParentElement!.HasAttribute("hidden"));
-        Assert.False(cut.Find("p.two").ParentElement!.HasAttribute("hidden"));
-    }
-
-    [Fact]
-    public void ComboBox_lists_items_by_text_field_and_reports_the_value_field()
-    {
-        var items = new List<Row> { new() { Name = "x" }, new() { Name = "y" } };
-        Guid? reported = null;
-        var cut = Render<DxComboBox<Row, Guid?>>(p => p
-            .Add(c => c.Data, items)
-            .Add(c => c.TextFieldName, "Name")
-            .Add(c => c.ValueFieldName, "Id")
-            .Add(c => c.NullText, "none")
-            .Add(c => c.ValueChanged, (Guid? v) => reported = v));
-
-        Assert.Equal(new[] { "none", "x", "y" }, cut.FindAll("option").Select(o => o.TextContent));
-        cut.Find("select").Change("1");
-
-        Assert.Equal(items[1].Id, reported);
-        Assert.True(cut.FindAll("option")[2].HasAttribute("selected"));
-    }
-
-    [Fact]
-    public void DropDown_closes_on_an_outside_click_and_reports_it()
-    {
-        bool? reported = null;
-        var cut = Render<DxDropDown>(p => p
-            .Add(d => d.IsOpen, true)
-            .Add(d => d.CloseOnOutsideClick, true)
-            .Add(d => d.BodyContentTemplate, _ => b => b.AddMarkupContent(0, "<a class=\"item\">menu</a>"))
-            .Add(d => d.IsOpenChanged, (bool open) => reported = open));
-
-        Assert.NotNull(cut.Find("a.item"));
-        cut.Find(".dropdown-backdrop").Click();
-
-        Assert.False(reported);
-        Assert.Empty(cut.FindAll("a.item"));
     }
 }

@@ -51,7 +51,15 @@ public abstract class UiContext : BunitContext
         s.AddSingleton<IDemoActivityLogger, NullDemoActivityLogger>();
         s.AddSingleton<DemoTourState>();
         s.AddSingleton<AuthState>();
+        s.AddSingleton<IOfflineBundleStore>(new FileOfflineBundleStore(Path.Combine(_dir, "auth")));
+        s.AddSingleton(sp => new AuthService(new HttpAuthApi(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }),
+            sp.GetRequiredService<IOfflineBundleStore>(), sp.GetRequiredService<AuthState>(), "test-device"));
         s.AddSingleton<StoreEvents>();
+        s.AddSingleton<ILocalStore, SqliteLocalStore>();
+        s.AddSingleton<ISyncApiClient>(new HttpSyncApiClient(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }));
+        s.AddSingleton<MergeInteractionBridge>();
+        s.AddScoped(sp => new SyncService(sp.GetRequiredService<ILocalStore>(), sp.GetRequiredService<ISyncApiClient>(),
+            "test-device", sp.GetRequiredService<IOpLog>(), sp.GetRequiredService<MergeInteractionBridge>()));
         s.AddSingleton<SyncStatus>();
         s.AddSingleton<IMediaStore, SqliteMediaStore>();
         s.AddSingleton<IMediaFileStore>(new FileMediaStore(() => Path.Combine(_dir, "media")));
