@@ -11,6 +11,7 @@ namespace DevExpress.Blazor;
 public interface IGrid
 {
     object GetDataItem(int visibleIndex);
+    void ShowColumnChooser(string positionTarget);
 }
 
 /// <summary>
@@ -55,6 +56,8 @@ public class DxGrid : ComponentBase, IGrid
         typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
     internal readonly List<DxGridColumn> DeclaredColumns = new();
+    internal readonly HashSet<DxGridColumn> HiddenColumns = new();
+    private bool _chooserOpen;
     internal List<object> Rows = new();
     private object? _editItem;
     internal object? EditModel;
@@ -62,6 +65,13 @@ public class DxGrid : ComponentBase, IGrid
 
     public object GetDataItem(int visibleIndex) =>
         visibleIndex >= 0 && visibleIndex < Rows.Count ? Rows[visibleIndex] : null!;
+
+    /// <summary>Opens (or closes) a list of the columns under the grid, each with a check box that shows or hides it.</summary>
+    public void ShowColumnChooser(string positionTarget)
+    {
+        _chooserOpen = !_chooserOpen;
+        StateHasChanged();
+    }
 
     public Task StartEditRowAsync(int visibleIndex) => StartEditAsync(GetDataItem(visibleIndex));
 
@@ -158,6 +168,24 @@ public class DxGrid : ComponentBase, IGrid
         builder.OpenComponent<GridTable>(4);
         builder.AddComponentParameter(5, "Grid", this);
         builder.CloseComponent();
+        if (!_chooserOpen)
+            return;
+        builder.OpenElement(6, "div");
+        builder.AddAttribute(7, "class", "grid-column-chooser");
+        foreach (var c in DeclaredColumns.Where(c => c.Visible))
+        {
+            var column = c;
+            builder.OpenElement(8, "label");
+            builder.OpenElement(9, "input");
+            builder.AddAttribute(10, "type", "checkbox");
+            builder.AddAttribute(11, "checked", !HiddenColumns.Contains(column));
+            builder.AddAttribute(12, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
+                () => { if (!HiddenColumns.Remove(column)) HiddenColumns.Add(column); }));
+            builder.CloseElement();
+            builder.AddContent(13, " " + column.Caption);
+            builder.CloseElement();
+        }
+        builder.CloseElement();
     }
 }
 
@@ -168,7 +196,7 @@ internal sealed class GridTable : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder b)
     {
         var g = Grid;
-        var cols = g.DeclaredColumns.Where(c => c.Visible).ToList();
+        var cols = g.DeclaredColumns.Where(c => c.Visible && !g.HiddenColumns.Contains(c)).ToList();
         g.Rows = g.ComputeRows();
         b.OpenElement(0, "table");
         b.AddAttribute(1, "class", ("grid " + g.CssClass).Trim());

@@ -8,9 +8,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Logging;
 using Soltelix.Core.Sdd;
-using CyteMex.Application.Abstractions;
 using CyteMex.Sync;
-using CyteMex.UI.Models;
 using CyteMex.UI.Services;
 
 namespace CyteMex.UI.Components
@@ -167,7 +165,7 @@ namespace CyteMex.UI.Components
                 // delete passes the card's own id.
                 __builder3.AddComponentParameter(64, "NewestId", NewestEventId);
                 __builder3.AddComponentParameter(65, "OnRestamp", EventCallback.Factory.Create(this, ReStampNewest));
-                __builder3.AddComponentParameter(66, "OnDelete", EventCallback.Factory.Create<Guid>(this, id => DeleteEventById(id)));
+                __builder3.AddComponentParameter(66, "OnDelete", EventCallback.Factory.Create<Guid>(this, id => RequestDelete(id)));
                 __builder3.CloseComponent();
 
                 // Mód régi eseménnyel — a felvételi blokk marad a tábla ALATT.
@@ -241,7 +239,7 @@ namespace CyteMex.UI.Components
                 __builder3.AddAttribute(104, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ConfirmDurationInsert));
                 // A reference to the confirm button is kept so code can move focus to it once the
                 // dialog opens.
-                __builder3.AddElementReferenceCapture(105, value => _durationInsOkBtn = value);
+                __builder3.AddElementReferenceCapture(105, value => _durationConfirmBtn = value);
                 __builder3.AddContent(106, Loc["sdd.insert"]);
                 __builder3.CloseElement();
                 __builder3.CloseElement();

@@ -237,27 +237,8 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
     }
 
     // === Celice mreže ===
-    private RenderFragment<GridDataColumnCellDisplayTemplateContext> ExclusiveCellTemplate => context => builder =>
-    {
-        // The cast assumes every data item in this grid is an SddEventRow; any other item type
-        // throws InvalidCastException here.
-        var row = (SddEventRow)context.DataItem;
-        builder.OpenElement(223, "input");
-        builder.AddAttribute(224, "type", "checkbox");
-        builder.AddAttribute(225, "class", "sdd-excl-check");
-        builder.AddAttribute(226, "checked", row.Exclusive);
-        // Only the row Id is handed to the handler, not the row object, so the change is applied
-        // by identity.
-        builder.AddAttribute(227, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => OnExclusiveChanged(row.Id, e)));
-        // Stopping propagation of click and mousedown keeps toggling this checkbox from also
-        // reaching the grid row underneath.
-        builder.AddEventStopPropagationAttribute(228, "onclick", true);
-        builder.AddEventStopPropagationAttribute(229, "onmousedown", true);
-        builder.CloseElement();
-    };
-
     private RenderFragment<GridDataColumnCellDisplayTemplateContext> PrimaryCodeCellTemplate => context => builder =>
-        builder.AddContent(239, CodeCell((SddEventRow)context.DataItem, CategoryDimension.Primary));
+        builder.AddContent(239, CodeCell((SddEventRow)context.DataItem, SddClassification.DimensionOrder(_activeSystem?.Kind)[0]));
 
     private static void SetRowActivityName(SddEventRow row, string value) => row.ActivityName = value;
 

@@ -133,7 +133,7 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
         __builder2.AddComponentParameter(532, "Visible", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_paneColIndex));
         // Index and Performance use shared edit templates defined elsewhere in the class, so their
         // edit behaviour changes there and not in this column list.
-        __builder2.AddAttribute(533, "CellEditTemplate", indexEditTemplate);
+        __builder2.AddAttribute(533, "CellEditTemplate", (RenderFragment<GridDataColumnCellEditTemplateContext>)IndexEditTemplate);
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(541, "\r\n                    ");
         __builder2.OpenComponent<DevExpress.Blazor.DxGridDataColumn>(542);
@@ -143,7 +143,7 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
         __builder2.AddComponentParameter(546, "AllowSort", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool?>(false));
         __builder2.AddComponentParameter(547, "TextAlignment", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DevExpress.Blazor.GridTextAlignment>(DevExpress.Blazor.GridTextAlignment.Center));
         __builder2.AddComponentParameter(548, "Visible", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_paneColL));
-        __builder2.AddAttribute(549, "CellEditTemplate", flagEditTemplate);
+        __builder2.AddAttribute(549, "CellEditTemplate", (RenderFragment<GridDataColumnCellEditTemplateContext>)PerformanceEditTemplate);
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(558, "\r\n                    ");
         __builder2.OpenComponent<DevExpress.Blazor.DxGridDataColumn>(559);
@@ -201,7 +201,7 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
         __builder2.AddComponentParameter(594, "FieldName", "CodeM");
         // The caption comes from the dimension rather than from a Loc key, so renaming a
         // dimension's caption is done in ClassCaption.
-        __builder2.AddComponentParameter(595, "Caption", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ClassCaption(CategoryDimension.Meaning)));
+        __builder2.AddComponentParameter(595, "Caption", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ClassCaption(CategoryDimension.M)));
         __builder2.AddComponentParameter(596, "Width", "110");
         __builder2.AddComponentParameter(597, "AllowSort", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool?>(false));
         __builder2.AddComponentParameter(598, "TextAlignment", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DevExpress.Blazor.GridTextAlignment>(DevExpress.Blazor.GridTextAlignment.Center));
@@ -212,18 +212,18 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
             // All five classification columns use the same pair of helpers and differ only in the
             // CategoryDimension passed. Add a sixth dimension by copying one block and changing
             // the field name, the dimension and the visibility flag together.
-            __builder3.AddContent(601, ClassLabel(r, CategoryDimension.Meaning));
+            __builder3.AddContent(601, CodeCell(r, CategoryDimension.M));
         }));
         __builder2.AddAttribute(602, "CellEditTemplate", (Microsoft.AspNetCore.Components.RenderFragment<DevExpress.Blazor.GridDataColumnCellEditTemplateContext>)((context) => (__builder3) => {
             // classEditor gets the untyped EditModel, so the choice of editor for each dimension
             // is made in that helper, not here.
-            __builder3.AddContent(603, classEditor(context.EditModel, CategoryDimension.Meaning));
+            __builder3.AddContent(603, classEditor(context.EditModel, CategoryDimension.M));
         }));
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(614, "\r\n                    ");
         __builder2.OpenComponent<DevExpress.Blazor.DxGridDataColumn>(615);
         __builder2.AddComponentParameter(616, "FieldName", "CodeB");
-        __builder2.AddComponentParameter(617, "Caption", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ClassCaption(CategoryDimension.Desiderate)));
+        __builder2.AddComponentParameter(617, "Caption", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ClassCaption(CategoryDimension.B)));
         __builder2.AddComponentParameter(618, "Width", "110");
         __builder2.AddComponentParameter(619, "AllowSort", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool?>(false));
         __builder2.AddComponentParameter(620, "TextAlignment", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DevExpress.Blazor.GridTextAlignment>(DevExpress.Blazor.GridTextAlignment.Center));
@@ -231,16 +231,16 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
         __builder2.AddAttribute(622, "CellDisplayTemplate", (Microsoft.AspNetCore.Components.RenderFragment<DevExpress.Blazor.GridDataColumnCellDisplayTemplateContext>)((context) => (__builder3) => {
             SddAnalysisView.SddEventRow r = (SddAnalysisView.SddEventRow)context.DataItem;
 
-            __builder3.AddContent(623, ClassLabel(r, CategoryDimension.Desiderate));
+            __builder3.AddContent(623, CodeCell(r, CategoryDimension.B));
         }));
         __builder2.AddAttribute(624, "CellEditTemplate", (Microsoft.AspNetCore.Components.RenderFragment<DevExpress.Blazor.GridDataColumnCellEditTemplateContext>)((context) => (__builder3) => {
-            __builder3.AddContent(625, classEditor(context.EditModel, CategoryDimension.Desiderate));
+            __builder3.AddContent(625, classEditor(context.EditModel, CategoryDimension.B));
         }));
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(636, "\r\n                    ");
         __builder2.OpenComponent<DevExpress.Blazor.DxGridDataColumn>(637);
         __builder2.AddComponentParameter(638, "FieldName", "CodeA");
-        __builder2.AddComponentParameter(639, "Caption", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ClassCaption(CategoryDimension.Action)));
+        __builder2.AddComponentParameter(639, "Caption", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ClassCaption(CategoryDimension.A)));
         __builder2.AddComponentParameter(640, "Width", "110");
         __builder2.AddComponentParameter(641, "AllowSort", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool?>(false));
         __builder2.AddComponentParameter(642, "TextAlignment", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DevExpress.Blazor.GridTextAlignment>(DevExpress.Blazor.GridTextAlignment.Center));
@@ -248,16 +248,16 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
         __builder2.AddAttribute(644, "CellDisplayTemplate", (Microsoft.AspNetCore.Components.RenderFragment<DevExpress.Blazor.GridDataColumnCellDisplayTemplateContext>)((context) => (__builder3) => {
             SddAnalysisView.SddEventRow r = (SddAnalysisView.SddEventRow)context.DataItem;
 
-            __builder3.AddContent(645, ClassLabel(r, CategoryDimension.Action));
+            __builder3.AddContent(645, CodeCell(r, CategoryDimension.A));
         }));
         __builder2.AddAttribute(646, "CellEditTemplate", (Microsoft.AspNetCore.Components.RenderFragment<DevExpress.Blazor.GridDataColumnCellEditTemplateContext>)((context) => (__builder3) => {
-            __builder3.AddContent(647, classEditor(context.EditModel, CategoryDimension.Action));
+            __builder3.AddContent(647, classEditor(context.EditModel, CategoryDimension.A));
         }));
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(658, "\r\n                    ");
         __builder2.OpenComponent<DevExpress.Blazor.DxGridDataColumn>(659);
         __builder2.AddComponentParameter(660, "FieldName", "CodeV");
-        __builder2.AddComponentParameter(661, "Caption", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ClassCaption(CategoryDimension.Value)));
+        __builder2.AddComponentParameter(661, "Caption", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ClassCaption(CategoryDimension.V)));
         __builder2.AddComponentParameter(662, "Width", "110");
         __builder2.AddComponentParameter(663, "AllowSort", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool?>(false));
         __builder2.AddComponentParameter(664, "TextAlignment", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DevExpress.Blazor.GridTextAlignment>(DevExpress.Blazor.GridTextAlignment.Center));
@@ -265,10 +265,10 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
         __builder2.AddAttribute(666, "CellDisplayTemplate", (Microsoft.AspNetCore.Components.RenderFragment<DevExpress.Blazor.GridDataColumnCellDisplayTemplateContext>)((context) => (__builder3) => {
             SddAnalysisView.SddEventRow r = (SddAnalysisView.SddEventRow)context.DataItem;
 
-            __builder3.AddContent(667, ClassLabel(r, CategoryDimension.Value));
+            __builder3.AddContent(667, CodeCell(r, CategoryDimension.V));
         }));
         __builder2.AddAttribute(668, "CellEditTemplate", (Microsoft.AspNetCore.Components.RenderFragment<DevExpress.Blazor.GridDataColumnCellEditTemplateContext>)((context) => (__builder3) => {
-            __builder3.AddContent(669, classEditor(context.EditModel, CategoryDimension.Value));
+            __builder3.AddContent(669, classEditor(context.EditModel, CategoryDimension.V));
         }));
         __builder2.CloseComponent();
         __builder2.AddMarkupContent(680, "\r\n                    ");
@@ -282,7 +282,7 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
         __builder2.AddAttribute(688, "CellDisplayTemplate", (Microsoft.AspNetCore.Components.RenderFragment<DevExpress.Blazor.GridDataColumnCellDisplayTemplateContext>)((context) => (__builder3) => {
             SddAnalysisView.SddEventRow r = (SddAnalysisView.SddEventRow)context.DataItem;
 
-            __builder3.AddContent(689, ClassLabel(r, CategoryDimension.Custom));
+            __builder3.AddContent(689, CodeCell(r, CategoryDimension.Custom));
         }));
         __builder2.AddAttribute(690, "CellEditTemplate", (Microsoft.AspNetCore.Components.RenderFragment<DevExpress.Blazor.GridDataColumnCellEditTemplateContext>)((context) => (__builder3) => {
             __builder3.AddContent(691, classEditor(context.EditModel, CategoryDimension.Custom));

@@ -3,10 +3,6 @@ using System.Net.Http.Json;
 using DevExpress.Blazor;
 using Soltelix.Core.Categories;
 using Soltelix.Core.Sdd;
-using CyteMex.Application.Abstractions;
-using CyteMex.Application.Sdd;
-using CyteMex.Data.Sdd;
-using CyteMex.UI.Infrastructure;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -14,7 +10,6 @@ using QRCoder;
 
 namespace CyteMex.UI.Components;
 
-[Route("/sdd/{Id:guid}")]
 public partial class SddAnalysisView : ComponentBase, IDisposable
 {
     private RenderFragment<GridDataColumnCellDisplayTemplateContext> ExclusiveCellTemplate(Guid systemId) => context => builder =>

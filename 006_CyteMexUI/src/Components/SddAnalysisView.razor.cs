@@ -1,10 +1,8 @@
 using DevExpress.Blazor;
-using DevExpress.Data;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
-using CyteMex.Application;
 using CyteMex.Data;
 using CyteMex.UI.Services;
 using Soltelix.Core.Categories;
@@ -137,7 +135,6 @@ namespace CyteMex.UI.Components
         private bool _paneColCustom;
 
         // Sort applied to the Palette list.
-        private enum PaletteSort { Fixed, Alpha, Timestamps }
         private PaletteSort _paletteSort;
 
         // Rename / delete targets.
