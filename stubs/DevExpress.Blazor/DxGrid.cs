@@ -308,12 +308,31 @@ public class DxGridDataColumn : DxGridColumn
     {
         if (editing && CellEditTemplate != null && !ReadOnly)
             return CellEditTemplate(new GridDataColumnCellEditTemplateContext { EditModel = grid.EditModel! });
+        // Without a template, a text or flag field gets the plain editor of its type, as the grid's integrated editors do.
+        if (editing && !ReadOnly && FieldName != null && grid.EditModel!.GetType().GetProperty(FieldName) is { CanWrite: true } p
+            && (p.PropertyType == typeof(string) || p.PropertyType == typeof(bool)))
+            return FieldEditor(grid, p);
         var source = editing ? grid.EditModel! : item;
         var value = DxGrid.FieldValue(source, FieldName);
         if (CellDisplayTemplate != null)
             return CellDisplayTemplate(new GridDataColumnCellDisplayTemplateContext { DataItem = source, Value = value });
         return b => b.AddContent(0, value);
     }
+
+    private RenderFragment FieldEditor(DxGrid grid, PropertyInfo p) => b =>
+    {
+        var model = grid.EditModel!;
+        var flag = p.PropertyType == typeof(bool);
+        b.OpenElement(0, "input");
+        b.AddAttribute(1, "type", flag ? "checkbox" : "text");
+        b.AddAttribute(2, flag ? "checked" : "value", p.GetValue(model));
+        b.AddAttribute(3, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e =>
+        {
+            p.SetValue(model, flag ? e.Value is true : e.Value?.ToString() ?? "");
+            grid.EditContext?.NotifyFieldChanged(new FieldIdentifier(model, p.Name));
+        }));
+        b.CloseElement();
+    };
 }
 
 public class DxGridCommandColumn : DxGridColumn
