@@ -1,46 +1,18 @@
 using Bunit;
-using CyteMex.Tests.Services;
+using CyteMex.Tests.UI;
 using CyteMex.UI.Components;
 using CyteMex.UI.Services;
 using CyteMex.UI.Services.Ai;
-using CyteMex.UI.Services.Demo;
-using Microsoft.Extensions.DependencyInjection;
-using Soltelix.Core.Ai;
 using Soltelix.Core.Sdd;
 
 namespace CyteMex.Tests.Sdd;
 
-/// <summary>The SDD screen on the app's stores (a temporary database), wired as MauiProgram wires them.</summary>
-public class SddAnalysisViewTests : BunitContext
+/// <summary>The SDD screen on the app's services (a temporary database); the backend address points nowhere.</summary>
+public class SddAnalysisViewTests : UiContext
 {
-    private readonly ServiceHost _host = new();
     private readonly ISddStore _store;
 
-    public SddAnalysisViewTests()
-    {
-        _store = _host.Get<ISddStore>();
-        Services.AddSingleton(_store);
-        Services.AddSingleton(_host.Get<ICategoryStore>());
-        Services.AddSingleton(_host.Get<LocService>());
-        Services.AddSingleton<StoreEvents>();
-        Services.AddSingleton(new DemoOptions());
-        Services.AddSingleton<DemoLimits>();
-        Services.AddSingleton<IDevicePrefs>(new FileDevicePrefs(Path.Combine(_host.Dir, "prefs.json")));
-        Services.AddSingleton<IConnectivityInfo, AlwaysOnConnectivity>();
-        Services.AddSingleton<IAiSuggestApi, NullAiSuggestApi>();
-        Services.AddSingleton<SddAiSuggestSettings>();
-        Services.AddSingleton<SddAiSuggestService>();
-        // The media button and gallery are the media jobs' own; here they stay empty.
-        ComponentFactories.AddStub<MediaButton>();
-        ComponentFactories.AddStub<MediaGallery>();
-        JSInterop.Mode = JSRuntimeMode.Loose;
-    }
-
-    protected override void Dispose(bool disposing)
-    {
-        base.Dispose(disposing);
-        if (disposing) _host.Dispose();
-    }
+    public SddAnalysisViewTests() => _store = Get<ISddStore>();
 
     private IRenderedComponent<SddAnalysisView> Open(Guid id) => Render<SddAnalysisView>(p => p.Add(v => v.Id, id));
 
@@ -120,5 +92,26 @@ public class SddAnalysisViewTests : BunitContext
         cut.Find("table input.timeedit").Change("08:07:00");
         cut.Find(".grid-save").Click();
         Assert.Equal(DateTime.Today.AddHours(8).AddMinutes(7).ToUniversalTime(), Events(a.Id)[2].TimestampUtc);
+    }
+
+    [Fact]
+    public async Task FirstUseOfAnActivity_AsksForItsCategories_WhenTheLiveSwitchIsOn()
+    {
+        var (a, _) = Seeded();
+        var ai = Get<SddAiSuggestService>();
+        var cut = Open(a.Id);
+
+        cut.Find("input.sdd-record-act").Input("Kontrola");   // switch off: nothing is asked
+        cut.Find(".sdd-stamp-btn").Click();
+        await ai.Idle;
+        Assert.Null(ai.LastFailure);
+
+        Get<SddAiSuggestSettings>().Enabled = true;
+        cut.Find("input.sdd-record-act").Input("Transport");
+        cut.Find(".sdd-stamp-btn").Click();
+        await ai.Idle;
+
+        Assert.Equal("unreachable", ai.LastFailure);
+        cut.WaitForAssertion(() => Assert.Contains("ni dosegljiv: unreachable", cut.Markup));
     }
 }

@@ -68,6 +68,10 @@ public abstract class UiContext : BunitContext
             TimeProvider.System));
         s.AddSingleton<MediaService>();
         s.AddSingleton<IMediaUrlResolver, NoMediaUrls>();
+        s.AddSingleton<Soltelix.Core.Ai.IAiSuggestApi>(new HttpAiSuggestApi(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }));
+        s.AddSingleton<IDevicePrefs>(new FileDevicePrefs(Path.Combine(_dir, "prefs.json")));
+        s.AddSingleton<SddAiSuggestSettings>();
+        s.AddSingleton<CyteMex.UI.Services.Ai.SddAiSuggestService>();
 
         var factory = Services.GetRequiredService<IDbContextFactory<SyncDbContext>>();
         using var db = factory.CreateDbContext();
