@@ -18,7 +18,7 @@ public abstract class UiContext : BunitContext
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("cytemex-ui-").FullName;
 
-    protected UiContext()
+    protected UiContext(IMonotonicClock? clock = null)
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
         var s = Services;
@@ -34,7 +34,7 @@ public abstract class UiContext : BunitContext
         s.AddSingleton<IHierarchyReader, SqliteHierarchyReader>();
         s.AddSingleton<ISddStore, SqliteSddStore>();
         s.AddSingleton<IZ2Store, SqliteZ2Store>();
-        s.AddSingleton<IMonotonicClock, StopwatchMonotonicClock>();
+        s.AddSingleton(clock ?? new StopwatchMonotonicClock());
         s.AddSingleton<IZ2CheckpointStore, SqliteZ2CheckpointStore>();
         s.AddSingleton<Z2LiveRecordings>();
         s.AddSingleton<IKimStore, SqliteKimStore>();
@@ -51,7 +51,15 @@ public abstract class UiContext : BunitContext
         s.AddSingleton<IDemoActivityLogger, NullDemoActivityLogger>();
         s.AddSingleton<DemoTourState>();
         s.AddSingleton<AuthState>();
+        s.AddSingleton<IOfflineBundleStore>(new FileOfflineBundleStore(Path.Combine(_dir, "auth")));
+        s.AddSingleton(sp => new AuthService(new HttpAuthApi(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }),
+            sp.GetRequiredService<IOfflineBundleStore>(), sp.GetRequiredService<AuthState>(), "test-device"));
         s.AddSingleton<StoreEvents>();
+        s.AddSingleton<ILocalStore, SqliteLocalStore>();
+        s.AddSingleton<ISyncApiClient>(new HttpSyncApiClient(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }));
+        s.AddSingleton<MergeInteractionBridge>();
+        s.AddScoped(sp => new SyncService(sp.GetRequiredService<ILocalStore>(), sp.GetRequiredService<ISyncApiClient>(),
+            "test-device", sp.GetRequiredService<IOpLog>(), sp.GetRequiredService<MergeInteractionBridge>()));
         s.AddSingleton<SyncStatus>();
         s.AddSingleton<IMediaStore, SqliteMediaStore>();
         s.AddSingleton<IMediaFileStore>(new FileMediaStore(() => Path.Combine(_dir, "media")));
