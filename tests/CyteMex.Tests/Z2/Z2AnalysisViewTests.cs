@@ -25,12 +25,12 @@ public class Z2AnalysisViewTests : Z2Screen
     }
 
     [Fact]
-    public void Taps_on_the_sections_record_cycles_in_section_order_and_show_in_the_results()
+    public async Task Taps_on_the_sections_record_cycles_in_section_order_and_show_in_the_results()
     {
         var (id, cut) = Create();
         // The first tap starts the clock; each later tap closes a reading of the tapped section.
         foreach (var (section, at) in new[] { ("A", 0d), ("A", 10), ("B", 25), ("A", 40), ("B", 52), ("A", 60), ("B", 75) })
-            Tap(cut, section, at);
+            await Tap(cut, section, at);
 
         var analysis = Store.GetAnalysis(id)!;
         var names = analysis.Sections.ToDictionary(s => s.Id, s => s.Name);
@@ -47,17 +47,17 @@ public class Z2AnalysisViewTests : Z2Screen
     }
 
     [Fact]
-    public void A_counted_interruption_is_taken_off_the_reading_until_it_is_unticked()
+    public async Task A_counted_interruption_is_taken_off_the_reading_until_it_is_unticked()
     {
         var (id, cut) = Create();
-        Tap(cut, "A", 0);
-        Tap(cut, "A", 10);
+        await Tap(cut, "A", 0);
+        await Tap(cut, "A", 10);
         Clock.Now = TimeSpan.FromSeconds(12);
-        cut.Find("button.z2-interrupt").Click();
-        cut.Find("#z2-intr-desc").Input("telefon");
+        await cut.Find("button.z2-interrupt").ClickAsync(new());
+        await cut.Find("#z2-intr-desc").InputAsync(new() { Value = "telefon" });
         Clock.Now = TimeSpan.FromSeconds(16);
-        cut.Find(".z2-modal .mma-btn-primary").Click();
-        Tap(cut, "B", 25);
+        await cut.Find(".z2-modal .mma-btn-primary").ClickAsync(new());
+        await Tap(cut, "B", 25);
 
         var interruption = Assert.Single(Store.GetAnalysis(id)!.Interruptions);
         Assert.Equal("telefon", interruption.Description);
@@ -65,7 +65,7 @@ public class Z2AnalysisViewTests : Z2Screen
         Assert.Equal(F(11), ResultRow(cut, 3, "B")[5]);
 
         // The interruptions tab: untick "counted", and the whole 15 s count again.
-        cut.FindAll(".tab-page")[2].QuerySelector("input[type=checkbox]")!.Change(false);
+        await cut.FindAll(".tab-page")[2].QuerySelector("input[type=checkbox]")!.ChangeAsync(new() { Value = false });
         Assert.False(Store.GetAnalysis(id)!.Interruptions[0].Counted);
         Assert.Equal(F(15), ResultRow(cut, 3, "B")[5]);
     }

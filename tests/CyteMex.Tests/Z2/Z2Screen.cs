@@ -24,11 +24,15 @@ public abstract class Z2Screen : UiContext
 
     protected IRenderedComponent<Z2AnalysisPage> Open(Guid id) => Render<Z2AnalysisPage>(p => p.Add(x => x.Id, id));
 
-    /// <summary>A tap on the section's row in the recording tab at the given clock time.</summary>
-    protected void Tap(IRenderedComponent<Z2AnalysisPage> cut, string section, double atSeconds)
+    /// <summary>
+    /// A tap on the section's row in the recording tab at the given clock time. Awaited: while the
+    /// clock runs, the readout's timer renders on another thread, and bunit's Click only queues
+    /// the event behind that render.
+    /// </summary>
+    protected Task Tap(IRenderedComponent<Z2AnalysisPage> cut, string section, double atSeconds)
     {
         Clock.Now = TimeSpan.FromSeconds(atSeconds);
-        cut.FindAll("tbody.z2-seg").First(b => b.QuerySelector(".z2-fz-name")!.TextContent.Contains(section))
-            .QuerySelector("tr")!.Click(new MouseEventArgs { Detail = 1 });
+        return cut.FindAll("tbody.z2-seg").First(b => b.QuerySelector(".z2-fz-name")!.TextContent.Contains(section))
+            .QuerySelector("tr")!.ClickAsync(new MouseEventArgs { Detail = 1 });
     }
 }
