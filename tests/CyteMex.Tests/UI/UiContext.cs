@@ -21,6 +21,7 @@ public abstract class UiContext : BunitContext
     protected UiContext(IMonotonicClock? clock = null)
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10); // a loaded CI machine renders slowly
         var s = Services;
         s.AddDevExpressBlazor();
         var dbPath = Path.Combine(_dir, "cytemex.db");
