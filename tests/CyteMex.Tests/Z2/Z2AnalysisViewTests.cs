@@ -71,6 +71,23 @@ public class Z2AnalysisViewTests : Z2Screen
     }
 
     [Fact]
+    public async Task Clicking_a_section_results_row_shows_that_sections_dispersion_chart()
+    {
+        var (_, cut) = Create();
+        await Tap(cut, "A", 0);
+        await Tap(cut, "A", 10);
+        await Tap(cut, "B", 25);
+        Assert.Empty(cut.FindAll("#z2dispchart"));
+
+        await cut.FindAll(".tab-page")[3].QuerySelectorAll("table.grid tbody tr")
+            .First(r => r.QuerySelectorAll("td")[1].TextContent == "B").ClickAsync(new());
+
+        Assert.Contains(cut.FindAll(".tab-page")[3].QuerySelectorAll(".z2-rez-chart-head .mma-eyebrow"),
+            e => e.TextContent == Get<LocService>().F("z2.dispersionOf", "B"));
+        Assert.Single(cut.FindAll("#z2dispchart"));
+    }
+
+    [Fact]
     public void The_sections_grid_edit_form_saves_a_renamed_section()
     {
         var (id, cut) = Create();
