@@ -89,6 +89,7 @@ public class MmaStudyView : ComponentBase, IAsyncDisposable
 
     // ── Slider JS interop ─────────────────────────────────────────────────────
     private ElementReference _sliderRef;
+    private string? _observedSliderId;
     private IJSObjectReference? _module;
     private DotNetObjectReference<MmaStudyView>? _dotNetRef;
     private bool _jsReady;
@@ -289,6 +290,13 @@ public class MmaStudyView : ComponentBase, IAsyncDisposable
                 if (ActiveCircuitPoints.Count > 0)
                     await _module.InvokeVoidAsync("scrollToIndex", _sliderRef, _activePointIdx);
             }
+            catch (JSException) { /* circuit already disconnected */ }
+        }
+        // A study opened without points renders its slider later: observe the slider once it exists.
+        else if (_jsReady && _module is not null && _sliderRef.Id is not null && _sliderRef.Id != _observedSliderId)
+        {
+            _observedSliderId = _sliderRef.Id;
+            try { await _module.InvokeVoidAsync("observe", _sliderRef, _dotNetRef); }
             catch (JSException) { /* circuit already disconnected */ }
         }
     }
