@@ -22,7 +22,8 @@ function nearest(slider) {
 }
 
 export function observe(slider, dotNetRef) {
-    if (!slider || observed.has(slider)) return;
+    // A reference to a slider not yet rendered arrives as a plain object, not an element.
+    if (!(slider instanceof Element) || observed.has(slider)) return;
     const state = { timer: 0, last: nearest(slider) };
     state.onScroll = () => {
         clearTimeout(state.timer);
