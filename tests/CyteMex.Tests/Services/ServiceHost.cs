@@ -15,7 +15,15 @@ public sealed class ServiceHost : IDisposable
     public ServiceHost()
     {
         var s = new ServiceCollection();
-        var dbPath = Path.Combine(Dir, "cytemex.db");
+        AddStores(s, Dir);
+        Services = s.BuildServiceProvider();
+        CreateSchema(Services);
+    }
+
+    /// <summary>The database, the stores, the session state and the language service, with the database file in <paramref name="dir"/>.</summary>
+    public static void AddStores(IServiceCollection s, string dir)
+    {
+        var dbPath = Path.Combine(dir, "cytemex.db");
         s.AddDbContextFactory<SyncDbContext>(o => o.UseSqlite($"Data Source={dbPath}"), ServiceLifetime.Singleton);
         s.AddSingleton<IOpLog, SqliteOpLog>();
         s.AddSingleton<IDocumentStore, SqliteDocumentStore>();
@@ -31,9 +39,12 @@ public sealed class ServiceHost : IDisposable
         s.AddSingleton<IMediaStore, SqliteMediaStore>();
         s.AddSingleton<AuthState>();
         s.AddSingleton<LocService>();
-        Services = s.BuildServiceProvider();
+    }
 
-        var factory = Services.GetRequiredService<IDbContextFactory<SyncDbContext>>();
+    /// <summary>Creates the schema as MauiProgram does before any store runs.</summary>
+    public static void CreateSchema(IServiceProvider services)
+    {
+        var factory = services.GetRequiredService<IDbContextFactory<SyncDbContext>>();
         using var db = factory.CreateDbContext();
         db.Database.EnsureCreated();
         SchemaUpgrader.EnsureAuxiliaryTables(factory);

@@ -1,10 +1,10 @@
 using Bunit;
 using CyteMex.Data;
 using CyteMex.Sync;
+using CyteMex.Tests.Services;
 using CyteMex.UI.Services;
 using CyteMex.UI.Services.Demo;
 using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Soltelix.Core.Auth;
 
@@ -24,25 +24,12 @@ public abstract class UiContext : BunitContext
         DefaultWaitTimeout = TimeSpan.FromSeconds(10); // a loaded CI machine renders slowly
         var s = Services;
         s.AddDevExpressBlazor();
-        var dbPath = Path.Combine(_dir, "cytemex.db");
-        s.AddDbContextFactory<SyncDbContext>(o => o.UseSqlite($"Data Source={dbPath}"), ServiceLifetime.Singleton);
-        s.AddSingleton<IOpLog, SqliteOpLog>();
-        s.AddSingleton<IDocumentStore, SqliteDocumentStore>();
-        s.AddSingleton<IDeviceInfo>(new DeviceInfo("test-device"));
-        s.AddSingleton<IMmaStore, SqliteMmaStore>();
-        s.AddSingleton<ICategoryStore, SqliteCategoryStore>();
+        ServiceHost.AddStores(s, _dir);
         s.AddSingleton<IMasterDataStore, SqliteMasterDataStore>();
         s.AddSingleton<IHierarchyReader, SqliteHierarchyReader>();
-        s.AddSingleton<ISddStore, SqliteSddStore>();
-        s.AddSingleton<IZ2Store, SqliteZ2Store>();
         s.AddSingleton(clock ?? new StopwatchMonotonicClock());
-        s.AddSingleton<IZ2CheckpointStore, SqliteZ2CheckpointStore>();
         s.AddSingleton<Z2LiveRecordings>();
-        s.AddSingleton<IKimStore, SqliteKimStore>();
-        s.AddSingleton<IPlanTimeStore, SqlitePlanTimeStore>();
         s.AddSingleton<IZ2StudySource, Z2StoreStudySource>();
-        s.AddSingleton<IGridLayoutStore, SqliteGridLayoutStore>();
-        s.AddSingleton<LocService>();
         s.AddSingleton<DisplayScaleService>();
         s.AddSingleton<SavedSignatures>();
         s.AddSingleton<ToastService>();
@@ -51,7 +38,6 @@ public abstract class UiContext : BunitContext
         s.AddSingleton<DemoLimits>();
         s.AddSingleton<IDemoActivityLogger, NullDemoActivityLogger>();
         s.AddSingleton<DemoTourState>();
-        s.AddSingleton<AuthState>();
         s.AddSingleton<IOfflineBundleStore>(new FileOfflineBundleStore(Path.Combine(_dir, "auth")));
         s.AddSingleton(sp => new AuthService(new HttpAuthApi(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }),
             sp.GetRequiredService<IOfflineBundleStore>(), sp.GetRequiredService<AuthState>(), "test-device"));
@@ -62,7 +48,6 @@ public abstract class UiContext : BunitContext
         s.AddScoped(sp => new SyncService(sp.GetRequiredService<ILocalStore>(), sp.GetRequiredService<ISyncApiClient>(),
             "test-device", sp.GetRequiredService<IOpLog>(), sp.GetRequiredService<MergeInteractionBridge>()));
         s.AddSingleton<SyncStatus>();
-        s.AddSingleton<IMediaStore, SqliteMediaStore>();
         s.AddSingleton<IMediaFileStore>(new FileMediaStore(() => Path.Combine(_dir, "media")));
         s.AddSingleton(new MediaCaptureOptions());
         s.AddSingleton<IConnectivityInfo, AlwaysOnConnectivity>();
@@ -82,10 +67,7 @@ public abstract class UiContext : BunitContext
         s.AddSingleton<SddAiSuggestSettings>();
         s.AddSingleton<CyteMex.UI.Services.Ai.SddAiSuggestService>();
 
-        var factory = Services.GetRequiredService<IDbContextFactory<SyncDbContext>>();
-        using var db = factory.CreateDbContext();
-        db.Database.EnsureCreated();
-        SchemaUpgrader.EnsureAuxiliaryTables(factory);
+        ServiceHost.CreateSchema(Services);
     }
 
     /// <summary>The app's resolver serves files from the web view's media root; here there is none.</summary>
