@@ -8,14 +8,12 @@ namespace CommunityToolkit.Maui.Views;
 public class CameraView : View
 {
     private const int FrameWidth = 640, FrameHeight = 480;
-    private static readonly IReadOnlyList<CameraInfo> Cameras = [new("Front camera", "front-0", CameraPosition.Front)];
+    private static readonly IReadOnlyList<CameraInfo> Cameras = [new(CameraPosition.Front)];
 
     private Stream? _recording;
     private DateTime _recordingStart;
 
     public CameraInfo? SelectedCamera { get; set; }
-
-    public bool IsPreviewing { get; private set; } = true;
 
     public Task<IReadOnlyList<CameraInfo>> GetAvailableCameras(CancellationToken token) => Task.FromResult(Cameras);
 
@@ -50,13 +48,10 @@ public class CameraView : View
         await stream.FlushAsync(token);
     }
 
-    public void StopCameraPreview() => IsPreviewing = false;
+    /// <summary>The drawn frames need no preview to be paused or resumed.</summary>
+    public void StopCameraPreview() { }
 
-    public Task StartCameraPreview(CancellationToken token)
-    {
-        IsPreviewing = true;
-        return Task.CompletedTask;
-    }
+    public Task StartCameraPreview(CancellationToken token) => Task.CompletedTask;
 
     private static byte[] Box(string type, byte[] body)
     {
