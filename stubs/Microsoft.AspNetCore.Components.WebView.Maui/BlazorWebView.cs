@@ -6,12 +6,8 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui;
 
 public class BlazorWebView : View
 {
-    private BrowserWebViewManager? _manager;
-
     /// <summary>Path of the host page, relative to the app's folder (e.g. "wwwroot/index.html").</summary>
     public string? HostPage { get; set; }
-
-    public string StartPath { get; set; } = "/";
 
     public RootComponentsCollection RootComponents { get; } = new();
 
@@ -28,21 +24,14 @@ public class BlazorWebView : View
         var hostPage = Path.Combine(AppContext.BaseDirectory, HostPage ?? throw new InvalidOperationException("HostPage is not set."));
         var contentRootDir = Path.GetDirectoryName(hostPage)!;
         var baseUri = new Uri($"http://127.0.0.1:{port}/");
-        _manager = new BrowserWebViewManager(services, Components.Dispatcher.CreateDefault(), baseUri,
+        var manager = new BrowserWebViewManager(services, Components.Dispatcher.CreateDefault(), baseUri,
             CreateFileProvider(contentRootDir), new JSComponentConfigurationStore(), Path.GetFileName(hostPage));
         foreach (var root in RootComponents)
         {
-            var parameters = root.Parameters is null ? ParameterView.Empty : ParameterView.FromDictionary(root.Parameters);
-            await _manager.Dispatcher.InvokeAsync(() => _manager.AddRootComponentAsync(root.ComponentType!, root.Selector!, parameters));
+            await manager.Dispatcher.InvokeAsync(() => manager.AddRootComponentAsync(root.ComponentType!, root.Selector!, ParameterView.Empty));
         }
-        await _manager.StartServerAsync(port);
-        _manager.Navigate(StartPath);
-        return _manager.CurrentUri!;
-    }
-
-    public async Task StopAsync()
-    {
-        if (_manager is not null) await _manager.DisposeAsync();
-        _manager = null;
+        await manager.StartServerAsync(port);
+        manager.Navigate("/");
+        return manager.CurrentUri!;
     }
 }

@@ -39,7 +39,6 @@ internal sealed class BrowserWebViewManager : WebViewManager
     private readonly Uri _baseUri;
     private readonly string _hostPage;
     private Channel<string>? _outbox;
-    private WebApplication? _server;
 
     public BrowserWebViewManager(IServiceProvider services, Dispatcher dispatcher, Uri baseUri,
         IFileProvider fileProvider, JSComponentConfigurationStore jsComponents, string hostPageRelativePath)
@@ -60,10 +59,10 @@ internal sealed class BrowserWebViewManager : WebViewManager
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.UseKestrel(o => o.Listen(IPAddress.Loopback, port));
-        _server = builder.Build();
-        _server.UseWebSockets();
-        _server.Run(HandleAsync);
-        await _server.StartAsync();
+        var server = builder.Build();
+        server.UseWebSockets();
+        server.Run(HandleAsync);
+        await server.StartAsync();
     }
 
     private async Task HandleAsync(HttpContext context)
@@ -147,11 +146,5 @@ internal sealed class BrowserWebViewManager : WebViewManager
             Interlocked.CompareExchange(ref _outbox, null, outbox);
         }
         try { await sending; } catch (WebSocketException) { }
-    }
-
-    protected override async ValueTask DisposeAsyncCore()
-    {
-        if (_server is not null) await _server.DisposeAsync();
-        await base.DisposeAsyncCore();
     }
 }

@@ -8,8 +8,6 @@ public class RootComponent
     public string? Selector { get; set; }
 
     public Type? ComponentType { get; set; }
-
-    public IDictionary<string, object?>? Parameters { get; set; }
 }
 
 public class RootComponentsCollection : ObservableCollection<RootComponent>
