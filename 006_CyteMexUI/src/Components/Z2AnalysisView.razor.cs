@@ -1,5 +1,4 @@
 using DevExpress.Blazor;
-using DevExpress.Blazor.Grid;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
