@@ -313,7 +313,7 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
         builder.OpenElement(1542, "button");
         builder.AddAttribute(1543, "class", "mma-btn mma-btn-primary");
         builder.AddAttribute(1544, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ConfirmDeletePending));
-        // The reference to the confirm button is kept in _deleteConfirmButton.
+        // The reference to the confirm button is kept in _deleteConfirmBtn.
         builder.AddElementReferenceCapture(1545, element => _deleteConfirmBtn = element);
         builder.AddContent(1546, Loc["sdd.del"]);
         builder.CloseElement();

@@ -520,7 +520,7 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
             e.Style = "background:#fdecea";
     }
 
-    // The stand-in grid keeps no column layout, so there is nothing to load or save.
+    // No column layout is kept for this grid.
     private Task OnGridLayoutLoading(GridPersistentLayoutEventArgs e)
     {
         _gridLayoutLoaded = true;
