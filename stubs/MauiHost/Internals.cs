@@ -1,4 +1,4 @@
-// Reaches the Essentials' own internal installers (SetDefault/SetCurrent), as the platform code does.
+// Stands in for the platform's own calls of the Essentials' internal installers (SetDefault/SetCurrent).
 using System.Reflection;
 
 namespace MauiHost;
