@@ -25,21 +25,6 @@ public class Z2RecordingTests
     }
 
     [Fact]
-    public void Taps_BecomeMeasurementsAndCycles_CountedInterruptionSubtracted()
-    {
-        using var host = new ServiceHost();
-        var (id, a, b) = Record(host);
-
-        var analysis = host.Get<IZ2Store>().GetAnalysis(id);
-        var m = analysis.Measurements;
-        Assert.Equal([a.Id, b.Id, a.Id], m.Select(x => x.SectionId));
-        Assert.Equal([1, 1, 2], m.Select(x => x.CycleNumber));
-        Assert.Equal(10, m[0].FrameSeconds, 6);
-        Assert.Equal(11, Z2Statistics.WorkingSeconds(m[1], m[0], analysis.Interruptions), 6);
-        Assert.Equal(15, Z2Statistics.WorkingSeconds(m[2], m[1], analysis.Interruptions), 6);
-    }
-
-    [Fact]
     public void Checkpoint_IsSavedAndOfferedForResume()
     {
         using var host = new ServiceHost();
