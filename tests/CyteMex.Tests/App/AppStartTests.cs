@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Reflection;
+using Bunit;
 using CyteMex.App;
 using CyteMex.App.Services;
 using CyteMex.UI.Services;
@@ -84,6 +85,16 @@ public class AppStartTests(AppFixture fixture) : IClassFixture<AppFixture>
         {
             process.Kill();
         }
+    }
+
+    [Fact]
+    public void The_web_views_root_component_shows_the_login_screen_on_the_apps_services()
+    {
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddFallbackServiceProvider(fixture.App.Services);
+        var cut = ctx.Render<CyteMex.App.Components.Routes>();
+        cut.WaitForAssertion(() => Assert.NotNull(cut.Find(".auth-screen .auth-card")), TimeSpan.FromSeconds(10));
     }
 
     [Fact]
