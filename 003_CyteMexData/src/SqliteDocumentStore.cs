@@ -221,6 +221,8 @@ public sealed class SqliteDocumentStore : IDocumentStore
         using var context = _factory.CreateDbContext();
         // This overwrites any stamp the caller set, and it mutates the passed document.
         doc.UpdatedUtc = DateTime.UtcNow;
+        // A local edit is unsent (dirty) until the server acknowledges it.
+        doc.Version = 0;
         var existing = context.Documents.Find(doc.Id);
         // Captured before SetValues overwrites it; it is the diff base. It is null for a new
         // document, so the diff starts from nothing.
@@ -276,6 +278,7 @@ public sealed class SqliteDocumentStore : IDocumentStore
         var oldJson = existing.PayloadJson;
         existing.Deleted = true;
         existing.UpdatedUtc = DateTime.UtcNow;
+        existing.Version = 0;
         // The payload is unchanged, so a Replace step is logged instead of a diff.
         _opLog.Append(context, id, existing.Type, [Merge.OpEngine.Replace()], oldJson);
         context.SaveChanges();
@@ -297,6 +300,7 @@ public sealed class SqliteDocumentStore : IDocumentStore
         var oldJson = existing.PayloadJson;
         existing.Deleted = false;
         existing.UpdatedUtc = DateTime.UtcNow;
+        existing.Version = 0;
         _opLog.Append(context, id, existing.Type, [Merge.OpEngine.Replace()], oldJson);
         context.SaveChanges();
     }

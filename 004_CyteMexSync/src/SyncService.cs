@@ -78,8 +78,8 @@ public sealed class SyncService
                     FirstPendingOpUtc = DateTime.UtcNow,
                 };
 
-                // A payload equal to our base, with the same deleted flag as the local row,
-                // is not a remote edit.
+                // A payload equal to our base, with the same deleted flag as the local row or
+                // pushed by this device (our own push coming back), is not a remote edit.
                 var samePayload = state.BaseJson is { } basePayload
                     && basePayload == incoming.PayloadJson;
                 if (samePayload)
@@ -87,7 +87,7 @@ public sealed class SyncService
                     var localRow = await _store.Get(incoming.Id);
                     // A missing local row gives null, which never equals the incoming flag, so the
                     // change is parked.
-                    samePayload = localRow?.Deleted == incoming.Deleted;
+                    samePayload = localRow?.Deleted == incoming.Deleted || incoming.DeviceId == _deviceId;
                 }
 
                 // Parking overwrites any earlier stash, so only the latest remote version of a

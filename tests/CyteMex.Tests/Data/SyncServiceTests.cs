@@ -105,4 +105,26 @@ public class SyncServiceTests
             Assert.Equal(new[] { shared.Id }, db.OpLog.DocumentsWithOps());
         }
     }
+
+    [Fact]
+    public async Task A_document_deleted_here_after_its_push_is_pushed_as_deleted_without_asking()
+    {
+        using var db = new TempSyncDb();
+        var store = new SqliteLocalStore(db.Factory, db.OpLog);
+        var docs = new SqliteDocumentStore(db.Factory, db.OpLog);
+        var server = new Server();
+        var asked = new Asked(MergeDecision.Defer);
+        var sync = new SyncService(store, server, "tablet", db.OpLog, asked);
+        var doc = Z2Doc(new Z2Analysis { Id = Guid.NewGuid(), Name = "Made here" }, "tablet");
+        docs.Save(doc);
+        await sync.SyncAsync();
+
+        // The next pull brings our own push back, while the document is deleted here.
+        docs.SoftDelete(doc.Id);
+        await sync.SyncAsync();
+
+        Assert.Empty(asked.Candidates);
+        Assert.True(server.Docs[doc.Id].Deleted);
+        Assert.Empty(db.OpLog.DocumentsWithOps());
+    }
 }
