@@ -61,6 +61,7 @@ public class DxGrid : ComponentBase, IGrid
     internal List<object> Rows = new();
     private object? _editItem;
     internal object? EditModel;
+    internal bool EditingNewRow;
     internal EditContext? EditContext;
 
     public object GetDataItem(int visibleIndex) =>
@@ -75,14 +76,18 @@ public class DxGrid : ComponentBase, IGrid
 
     public Task StartEditRowAsync(int visibleIndex) => StartEditAsync(GetDataItem(visibleIndex));
 
-    private async Task StartEditAsync(object? item)
+    /// <summary>Opens the edit form for a new row: CustomizeEditModel gets no DataItem and gives the new model.</summary>
+    public Task StartEditNewRowAsync() => StartEditAsync(null, newRow: true);
+
+    private async Task StartEditAsync(object? item, bool newRow = false)
     {
-        if (item == null)
+        if (item == null && !newRow)
             return;
         // The form edits a copy unless the screen gives its own model, so the row stays as it was until Save.
-        var e = new GridCustomizeEditModelEventArgs { DataItem = item, EditModel = CloneMethod.Invoke(item, null)! };
+        var e = new GridCustomizeEditModelEventArgs { DataItem = item!, EditModel = item == null ? null! : CloneMethod.Invoke(item, null)! };
         await CustomizeEditModel.InvokeAsync(e);
-        _editItem = item;
+        _editItem = item ?? e.EditModel;
+        EditingNewRow = newRow;
         EditModel = e.EditModel;
         EditContext = new EditContext(EditModel);
         StateHasChanged();
@@ -105,6 +110,7 @@ public class DxGrid : ComponentBase, IGrid
     private void EndEdit()
     {
         _editItem = null;
+        EditingNewRow = false;
         EditModel = null;
         EditContext = null;
         StateHasChanged();
@@ -206,16 +212,18 @@ internal sealed class GridTable : ComponentBase
         {
             b.OpenElement(4, "th");
             b.AddAttribute(5, "style", c.CellStyle(header: true));
-            b.AddContent(6, c.Caption);
+            b.AddContent(6, c.Header(g));
             b.CloseElement();
         }
         b.CloseElement();
         b.CloseElement();
         b.OpenElement(7, "tbody");
-        for (int i = 0; i < g.Rows.Count; i++)
+        // A new row's form stands above the rows.
+        var rows = g.EditingNewRow ? g.Rows.Prepend(g.EditModel!).ToList() : g.Rows;
+        for (int i = 0; i < rows.Count; i++)
         {
-            var item = g.Rows[i];
-            var index = i;
+            var item = rows[i];
+            var index = g.EditingNewRow ? i - 1 : i;
             if (!g.IsEditing(item))
             {
                 RenderRow(b, g, cols, item, index, editing: false);
@@ -286,6 +294,8 @@ public abstract class DxGridColumn : ComponentBase, IDisposable
     internal virtual string? CellStyle(bool header) =>
         header && Width != null ? "width:" + (int.TryParse(Width, out _) ? Width + "px" : Width) : null;
 
+    internal virtual RenderFragment Header(DxGrid grid) => b => b.AddContent(0, Caption);
+
     internal abstract RenderFragment Cell(DxGrid grid, object item, int visibleIndex, bool editing);
 }
 
@@ -319,6 +329,16 @@ public class DxGridDataColumn : DxGridColumn
         var value = DxGrid.FieldValue(source, FieldName);
         if (CellDisplayTemplate != null)
             return CellDisplayTemplate(new GridDataColumnCellDisplayTemplateContext { DataItem = source, Value = value });
+        // A flag field shows as a check box that cannot be changed outside the editor.
+        if (value is bool flag)
+            return b =>
+            {
+                b.OpenElement(1, "input");
+                b.AddAttribute(2, "type", "checkbox");
+                b.AddAttribute(3, "checked", flag);
+                b.AddAttribute(4, "disabled", true);
+                b.CloseElement();
+            };
         return b => b.AddContent(0, value);
     }
 
@@ -341,6 +361,21 @@ public class DxGridDataColumn : DxGridColumn
 public class DxGridCommandColumn : DxGridColumn
 {
     [Parameter] public RenderFragment<GridCommandColumnCellDisplayTemplateContext>? CellDisplayTemplate { get; set; }
+    [Parameter] public bool NewButtonVisible { get; set; } = true;
+
+    /// <summary>The caption and, unless NewButtonVisible is false, a New button that opens the form for a new row.</summary>
+    internal override RenderFragment Header(DxGrid grid) => b =>
+    {
+        b.AddContent(0, Caption);
+        if (!NewButtonVisible)
+            return;
+        b.OpenElement(1, "button");
+        b.AddAttribute(2, "type", "button");
+        b.AddAttribute(3, "class", "grid-new");
+        b.AddAttribute(4, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, grid.StartEditNewRowAsync));
+        b.AddContent(5, "+");
+        b.CloseElement();
+    };
 
     internal override RenderFragment Cell(DxGrid grid, object item, int visibleIndex, bool editing) =>
         CellDisplayTemplate?.Invoke(new GridCommandColumnCellDisplayTemplateContext { DataItem = item, VisibleIndex = visibleIndex })

@@ -128,6 +128,16 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
         }
     };
 
+    /// <summary>The start row shows the fixed START label, as the event cards and the Systems tab do.</summary>
+    private RenderFragment<GridDataColumnCellDisplayTemplateContext> ActivityCellTemplate => context => builder =>
+    {
+        var row = (SddEventRow)context.DataItem;
+        if (row.IsStart)
+            builder.AddMarkupContent(0, "<span class=\"sdd-locked-cell\">START</span>");
+        else
+            builder.AddContent(1, row.ActivityName);
+    };
+
     private RenderFragment<GridDataColumnCellEditTemplateContext> ActivityEditTemplate => context => builder =>
     {
         var row = (SddEventRow)context.EditModel;

@@ -226,7 +226,7 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
         var when = _recordingTimeEdited ? _recordTime.ToUniversalTime() : DateTime.UtcNow;
         var activityId = ActivityFor(sys, name);
         _lastEventId = Store.AddEvent(Id, sys.Id, activityId, when, 100, true).Id;
-        AskAiOnFirstUse(sys, activityId);
+        AskAiSuggestions(sys, activityId);
         _recordActivity = "";
         _recordingTimeEdited = false;
         Refresh();
@@ -244,10 +244,13 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
             ?? Store.AddActivity(Id, name, sys.LocalActivities ? sys.Id : null)).Id;
     }
 
-    /// <summary>An activity's first event on a system asks for its categories (when the live switch is on).</summary>
-    private void AskAiOnFirstUse(SddSystem sys, Guid? activityId)
+    /// <summary>
+    /// Each event of an activity asks for its categories (when the live switch is on); the service drops
+    /// a pair that is queued or classified, so one that failed is asked again.
+    /// </summary>
+    private void AskAiSuggestions(SddSystem sys, Guid? activityId)
     {
-        if (activityId is Guid a && !sys.Events.Any(e => e.ActivityId == a))
+        if (activityId is Guid a)
             AiSuggest.Request(Id, sys.Id, a);
     }
 
@@ -392,7 +395,7 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
     {
         AddColumn(builder, 0, "DateText", Loc["col.date"], true);
         AddColumn(builder, 10, "TimeText", Loc["col.time"], false, TimeCellTemplate, TimeEditTemplate);
-        AddColumn(builder, 20, "ActivityName", Loc["col.act"], false, null, ActivityEditTemplate);
+        AddColumn(builder, 20, "ActivityName", Loc["col.act"], false, ActivityCellTemplate, ActivityEditTemplate);
         AddColumn(builder, 30, "Note", Loc["col.note"], false);
         AddColumn(builder, 40, "Index", Loc["col.index"], false, null, IndexEditTemplate);
         AddColumn(builder, 50, "Performance", Loc["col.l"], false, null, PerformanceEditTemplate);
@@ -417,6 +420,8 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
             b.AddMarkupContent(5, "&#128465;");
             b.CloseElement();
         }));
+        // Rows come from stamping, so the grid offers no New button.
+        builder.AddComponentParameter(144, "NewButtonVisible", false);
         builder.CloseComponent();
     }
 
@@ -502,7 +507,7 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
             else if (ev.Exclusive) Store.SetEventTag(Id, sys.Id, ev.Id, d, category);
             else if (activityId is Guid a) Store.SetActivityTag(Id, a, d, category);
         }
-        if (activityId != ev.ActivityId) AskAiOnFirstUse(sys, activityId);
+        if (activityId != ev.ActivityId) AskAiSuggestions(sys, activityId);
         _timeInvalidRowId = null;
         Refresh();
     }

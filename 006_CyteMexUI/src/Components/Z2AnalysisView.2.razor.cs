@@ -262,11 +262,11 @@ namespace CyteMex.UI.Components
             RenderFragment columns = grid =>
             {
                 AddTemplateColumn(grid, 0, Loc["z2.colStartHm"], "120",
-                    CellTemplate<Z2Interruption>((cell, i) => AddMono(cell, 0, Z2Time.Format(i.StartSeconds, Z2TimeUnit.Seconds))));
+                    CellTemplate<Z2Interruption>((cell, i) => AddMono(cell, 0, Z2Time.Format(i.StartSeconds, Z2TimeUnit.Hm))));
                 AddTemplateColumn(grid, 5, Loc["z2.colEndHm"], "110",
-                    CellTemplate<Z2Interruption>((cell, i) => AddMono(cell, 0, Z2Time.Format(i.StopSeconds, Z2TimeUnit.Seconds))));
+                    CellTemplate<Z2Interruption>((cell, i) => AddMono(cell, 0, Z2Time.Format(i.StopSeconds, Z2TimeUnit.Hm))));
                 AddTemplateColumn(grid, 10, Loc["z2.colDuration"], "100",
-                    CellTemplate<Z2Interruption>((cell, i) => AddMono(cell, 0, Z2Time.Format(i.DurationSeconds, Z2TimeUnit.Seconds))));
+                    CellTemplate<Z2Interruption>((cell, i) => AddMono(cell, 0, Z2Time.Format(i.DurationSeconds, Z2TimeUnit.Hm))));
                 AddMinWidthColumn(grid, 15, "Description", Loc["z2.colDesc"], PwName);
                 AddTemplateColumn(grid, 20, Loc["z2.colCounted"], "70", InterruptionCountedCell, "Counted");
                 AddTemplateColumn(grid, 25, "", "46", InterruptionActionsCell);

@@ -95,7 +95,7 @@ public class SddAnalysisViewTests : UiContext
     }
 
     [Fact]
-    public async Task FirstUseOfAnActivity_AsksForItsCategories_WhenTheLiveSwitchIsOn()
+    public async Task EachStampOfAnActivity_AsksForItsCategories_WhenTheLiveSwitchIsOn()
     {
         var (a, _) = Seeded();
         var ai = Get<SddAiSuggestService>();
@@ -113,5 +113,13 @@ public class SddAnalysisViewTests : UiContext
 
         Assert.Equal("unreachable", ai.LastFailure);
         cut.WaitForAssertion(() => Assert.Contains("ni dosegljiv: unreachable", cut.Markup));
+
+        // The failed activity is asked again on its next stamp.
+        var asked = 0;
+        ai.Changed += () => asked++;
+        cut.Find("input.sdd-record-act").Input("Transport");
+        cut.Find(".sdd-stamp-btn").Click();
+        await ai.Idle;
+        Assert.Equal(1, asked);
     }
 }

@@ -63,6 +63,8 @@ public class Z2AnalysisViewTests : Z2Screen
         Assert.Equal("telefon", interruption.Description);
         Assert.True(interruption.Counted);
         Assert.Equal(F(11), ResultRow(cut, 3, "B")[5]);
+        // Start, end and duration show in HM, as the captions say: 12 s, 16 s and 4 s.
+        Assert.Equal(["20", "27", "7"], cut.FindAll(".tab-page")[2].QuerySelectorAll("tbody td").Take(3).Select(td => td.TextContent));
 
         // The interruptions tab: untick "counted", and the whole 15 s count again.
         await cut.FindAll(".tab-page")[2].QuerySelector("input[type=checkbox]")!.ChangeAsync(new() { Value = false });
@@ -88,7 +90,7 @@ public class Z2AnalysisViewTests : Z2Screen
     }
 
     [Fact]
-    public void The_sections_grid_edit_form_saves_a_renamed_section()
+    public void The_sections_grid_edit_form_saves_a_renamed_section_and_adds_a_new_one()
     {
         var (id, cut) = Create();
         var sections = cut.FindAll(".tab-page")[4];
@@ -99,5 +101,11 @@ public class Z2AnalysisViewTests : Z2Screen
 
         Assert.Equal(["Prijemanje", "B"], Store.GetAnalysis(id)!.Sections.OrderBy(s => s.Order).Select(s => s.Name));
         Assert.Contains(cut.FindAll("tbody.z2-seg .z2-fz-name"), td => td.TextContent.Contains("Prijemanje"));
+
+        // The command column's header button opens the form for a new row.
+        cut.FindAll(".tab-page")[4].QuerySelector("th button.grid-new")!.Click();
+        cut.Find("tr.grid-edit-form input.textbox").Change("Odlaganje");
+        cut.Find("tr.grid-edit-form button.grid-save").Click();
+        Assert.Equal(["Prijemanje", "B", "Odlaganje"], Store.GetAnalysis(id)!.Sections.OrderBy(s => s.Order).Select(s => s.Name));
     }
 }
