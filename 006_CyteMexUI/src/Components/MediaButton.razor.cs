@@ -10,7 +10,7 @@ namespace CyteMex.UI.Components;
 /// Camera button for one analysis. Uses the native camera service where one is registered,
 /// otherwise the in-page BrowserCameraView; both paths save through Captured.
 /// </summary>
-public class MediaButton : ComponentBase
+public class MediaButton : ComponentBase, IDisposable
 {
     private bool _browserCapture;
     private bool _capNotice;
@@ -66,6 +66,13 @@ public class MediaButton : ComponentBase
     [Inject] private IServiceProvider Services { get; set; } = default!;
     [Inject] private LocService Loc { get; set; } = default!;
     [Inject] private MediaService Media { get; set; } = default!;
+
+    // A language chosen while the button shows relabels it at once.
+    protected override void OnInitialized() => Loc.Changed += OnLocChanged;
+
+    private void OnLocChanged() => InvokeAsync(StateHasChanged);
+
+    public void Dispose() => Loc.Changed -= OnLocChanged;
 
     private async Task Open()
     {

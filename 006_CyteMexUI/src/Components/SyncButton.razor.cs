@@ -276,6 +276,8 @@ public class SyncButton : ComponentBase, IDisposable
         // Subscribe rather than poll: repaint when the upload queue reports a
         // change.
         Uploads.Changed += OnUploadsChanged;
+        // A language chosen in the user menu relabels the button and its rows at once.
+        Loc.Changed += OnLocChanged;
         // This is the first read, so the device and media rows can show before any sync runs.
         ReadCounts();
     }
@@ -300,6 +302,8 @@ public class SyncButton : ComponentBase, IDisposable
         // Remember which upload this summary was read during.
         _summaryFor = Uploads.Progress?.MediaId;
     }
+
+    private void OnLocChanged() => InvokeAsync(StateHasChanged);
 
     private void OnUploadsChanged() => InvokeAsync(() =>
     {
@@ -367,6 +371,7 @@ public class SyncButton : ComponentBase, IDisposable
     public void Dispose()
     {
         Uploads.Changed -= OnUploadsChanged;
+        Loc.Changed -= OnLocChanged;
 
         // Unbind only if the bridge is still ours, so a re-rendered instance
         // cannot rip away a handler a sibling component has since set.

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using CyteMex.Tests.Services;
@@ -24,12 +23,28 @@ public class LocCatalogTests
         Assert.Equal("Rename", next["act.rename"]);
     }
 
+    private static Dictionary<string, string> Catalog(string code)
+    {
+        using var s = typeof(LocService).Assembly.GetManifestResourceStream("CyteMex.Application.Lang." + code + ".json")!;
+        return JsonSerializer.Deserialize<Dictionary<string, string>>(s)!;
+    }
+
+    [Fact]
+    public void EachBuiltInCatalog_HasEveryKeyOfSlovenian_WithItsPlaceholders()
+    {
+        var sl = Catalog("sl");
+        string Placeholders(string text) => string.Join(",", Regex.Matches(text, @"\{\d+\}").Select(m => m.Value).Order());
+        foreach (var code in new[] { "sl", "hr", "en", "de" })
+        {
+            var catalog = Catalog(code);
+            Assert.Empty(sl.Keys.Where(k => !catalog.TryGetValue(k, out var text) || Placeholders(text) != Placeholders(sl[k])).Select(k => code + ":" + k));
+        }
+    }
+
     [Fact]
     public void EveryLiteralKeyInTheCode_HasASlovenianEntry()
     {
-        var asm = typeof(LocService).Assembly;
-        using var s = asm.GetManifestResourceStream("CyteMex.Application.Lang.sl.json")!;
-        var sl = JsonSerializer.Deserialize<Dictionary<string, string>>(s)!;
+        var sl = Catalog("sl");
 
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "CyteMex.sln"))) root = Path.GetDirectoryName(root)!;

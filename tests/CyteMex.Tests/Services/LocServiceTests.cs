@@ -13,8 +13,8 @@ public class LocServiceTests
         loc.UseLanguage("en");
         Assert.Equal("Rename", loc["act.rename"]);
 
-        // German has no embedded catalog: every key falls back to Slovenian.
-        loc.UseLanguage("de");
+        // An add-on language without its server document has no catalog: every key falls back to Slovenian.
+        loc.UseLanguage("it");
         Assert.Equal("Preimenuj", loc["act.rename"]);
         Assert.Equal("no.such.key", loc["no.such.key"]);
     }
