@@ -111,13 +111,13 @@ public partial class CameraPage : ContentPage
             _timer = new System.Timers.Timer(1000);
             // Timer ticks arrive off the UI thread, so the countdown and stop logic run on the
             // main thread.
-            _timer.Elapsed += (_, _) => MainThread.BeginInvokeOnMainThread(async () =>
+            _timer.Elapsed += (_, _) => MainThread.BeginInvokeOnMainThread(() =>
             {
                 _remaining--;
                 Countdown.Text = $"{_remaining}s";
                 // The countdown stops the recording itself when it reaches zero. With
                 // MaxVideoSeconds 10, this happens on the tenth tick.
-                if (_remaining <= 0) await StopRecording();
+                if (_remaining <= 0) OnStop(this, EventArgs.Empty);
             });
             _timer.Start();
         }
