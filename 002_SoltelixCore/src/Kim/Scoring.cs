@@ -87,8 +87,8 @@ public static class ScreeningScoring
         KimScoring.Grid(s.BmCriteria, 26, nameof(s.BmCriteria));
         KimScoring.Grid(s.BpCriteria, 11, nameof(s.BpCriteria));
 
-        // LHC is an OR: a lifting-frequency hit or an aggravating condition is enough on its own.
-        bool lhc = s.LhcLiftingFrequency.Any(b => b) || s.LhcAggravating.Any(b => b);
+        // LHC is an OR: a lifting-frequency hit, a carrying-frequency hit or an aggravating condition is enough on its own.
+        bool lhc = s.LhcLiftingFrequency.Any(b => b) || s.LhcCarryingFrequency.Any(b => b) || s.LhcAggravating.Any(b => b);
         bool pp = s.PpCriteria.Any(b => b);
         bool mho = s.MhoCriteria.Any(b => b);
 
