@@ -174,12 +174,17 @@ public static class SchemaUpgrader
                 if (column is null || existing.Contains(column)) continue;
                 var type = property.GetColumnType();
                 // SQLite rejects ADD COLUMN ... NOT NULL without a default. The default is 0 when
-                // the type name contains INT or REAL (INTEGER gives 0) and '' otherwise (TEXT
-                // gives '').
+                // the type name contains INT or REAL (INTEGER gives 0). Otherwise it is the text of
+                // the CLR default for date, GUID and decimal properties, and '' for anything else.
+                var clr = property.ClrType;
+                var textDefault = clr == typeof(DateTime) ? "'0001-01-01 00:00:00'"
+                    : clr == typeof(DateTimeOffset) ? "'0001-01-01 00:00:00+00:00'"
+                    : clr == typeof(Guid) ? "'00000000-0000-0000-0000-000000000000'"
+                    : clr == typeof(decimal) ? "'0.0'" : "''";
                 var sql = property.IsNullable
                     ? $"ALTER TABLE \"{tableName}\" ADD COLUMN \"{column}\" {type} NULL"
                     : $"ALTER TABLE \"{tableName}\" ADD COLUMN \"{column}\" {type} NOT NULL DEFAULT " +
-                      (type.Contains("INT", StringComparison.OrdinalIgnoreCase) || type.Contains("REAL", StringComparison.OrdinalIgnoreCase) ? "0" : "''");
+                      (type.Contains("INT", StringComparison.OrdinalIgnoreCase) || type.Contains("REAL", StringComparison.OrdinalIgnoreCase) ? "0" : textDefault);
                 db.Database.ExecuteSqlRaw(sql);
             }
         }
