@@ -82,6 +82,7 @@ public sealed class SqliteLocalStore : ILocalStore
                     Detail = $"Kept {ack.Type} {ack.Id} (v{ack.Version}) from {ack.DeviceId}; " +
                              $"local change dropped."
                 });
+                db.Entry(d).CurrentValues.SetValues(ack);
             }
             // The version is taken from the ack even on mismatch, which ends the document's
             // Version == 0 state.
