@@ -38,6 +38,7 @@ public sealed class SqliteOpLog : IOpLog
             // The base is captured before the new ops are added; if the Documents row is absent
             // the version falls back to 0 and the timestamp to now.
             var doc = db.Documents.Find(documentId);
+            if (doc is not null && db.Entry(doc).State == EntityState.Added) doc = null;
             db.SyncDocState.Add(new DocumentSyncStateEntry
             {
                 DocumentId = documentId,
