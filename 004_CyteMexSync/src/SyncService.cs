@@ -208,7 +208,11 @@ public sealed class SyncService
                 d => _opLog.ForDocument(d.Id) is { Count: > 0 } o ? o[^1].OpId : 0L);
 
             var pushed = await _api.Push(new SyncPushRequest { DeviceId = _deviceId, Changes = dirty });
-            await _store.ApplyServerAck(pushed.Accepted);
+            // Rows that gained ops during the push keep their local copy; the ack is not applied.
+            await _store.ApplyServerAck([.. pushed.Accepted.Where(a =>
+                !watermarks.TryGetValue(a.Id, out var w)
+                || _opLog.ForDocument(a.Id) is not { Count: > 0 } o
+                || o[^1].OpId <= w)]);
 
             foreach (var ack in pushed.Accepted)
             {
@@ -313,9 +317,9 @@ public sealed class SyncService
         if (ack is not null && ack.DeviceId == _deviceId && ack.UpdatedUtc == merged.UpdatedUtc)
         {
             _opLog.Clear(merged.Id, watermark);
-            // With leftovers, applying the ack would overwrite the folded-in local copy with the
-            // pushed payload.
-            if (leftover.Count == 0) await _store.ApplyServerAck([ack]);
+            // With leftovers, or ops added during the push, applying the ack would overwrite the
+            // newer local copy with the pushed payload.
+            if (_opLog.ForDocument(merged.Id).Count == 0) await _store.ApplyServerAck([ack]);
             if (_opLog.ForDocument(merged.Id).Count > 0)
             {
                 _opLog.UpsertState(new DocumentSyncStateEntry
