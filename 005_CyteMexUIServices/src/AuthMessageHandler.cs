@@ -26,6 +26,9 @@ public sealed class AuthMessageHandler : DelegatingHandler
     /// expiry so a request never leaves carrying a token that dies midway.</summary>
     private static readonly TimeSpan ExpirySlack = TimeSpan.FromSeconds(60);
 
+    /// <summary>Lets only one refresh run at a time, so a rotating refresh token is used once.</summary>
+    private static readonly SemaphoreSlim RefreshLock = new(1, 1);
+
     /// <summary>
     /// A request can trigger up to two refreshes: one before sending and one after a 401.
     /// </summary>
@@ -39,15 +42,28 @@ public sealed class AuthMessageHandler : DelegatingHandler
             // a refresh on its first request.
             if (_state.AccessToken is null || _state.AccessTokenExpiresUtc <= DateTime.UtcNow + ExpirySlack)
             {
-                await _auth.TryRefreshAsync();
+                await RefreshLock.WaitAsync(cancellationToken);
+                try
+                {
+                    // Another request may have refreshed while this one waited.
+                    if (_state.AccessToken is null || _state.AccessTokenExpiresUtc <= DateTime.UtcNow + ExpirySlack)
+                    {
+                        await _auth.TryRefreshAsync();
+                    }
+                }
+                finally
+                {
+                    RefreshLock.Release();
+                }
             }
         }
 
         // With no session, or after a failed refresh, the request goes out without an
         // Authorization header.
-        if (_state.AccessToken is not null)
+        var sentToken = _state.AccessToken;
+        if (sentToken is not null)
         {
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _state.AccessToken);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sentToken);
         }
 
         var response = await base.SendAsync(request, cancellationToken);
@@ -58,7 +74,19 @@ public sealed class AuthMessageHandler : DelegatingHandler
         {
             // Access token rejected but the session may still be alive: rotate
             // so the next request carries a fresh token.
-            await _auth.TryRefreshAsync();
+            await RefreshLock.WaitAsync();
+            try
+            {
+                // Skip if another request already rotated the token this one carried.
+                if (_state.AccessToken == sentToken)
+                {
+                    await _auth.TryRefreshAsync();
+                }
+            }
+            finally
+            {
+                RefreshLock.Release();
+            }
         }
 
         return response;
