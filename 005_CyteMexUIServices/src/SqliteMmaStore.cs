@@ -218,8 +218,8 @@ public sealed class SqliteMmaStore : IMmaStore
     /// launch that finds no studies, so there is something to look at and play with. Seeded random.</summary>
     private void EnsureSeeded()
     {
-        // Seeds only when no study documents are listed at all.
-        if (_docs.GetByType(StudyType).Count > 0) return;
+        // Seeds only when no study documents exist at all, active or deleted.
+        if (_docs.GetByType(StudyType).Count > 0 || _docs.GetDeletedByType(StudyType).Any()) return;
         var s = new MmaStudy { Id = Guid.NewGuid(), Name = "Demo analiza", CreatedUtc = DateTime.UtcNow.AddHours(-3), Confidence = MmaConfidenceLevel.P95, RecordingMode = MmaRecordingMode.Obhod, AutoAdvance = true };
         var acts = new[] {
             new MmaActivity { Id = Guid.NewGuid(), Name = "Montaža", Category = "Glavno delo" }, new MmaActivity { Id = Guid.NewGuid(), Name = "Obdelava", Category = "Glavno delo" },
