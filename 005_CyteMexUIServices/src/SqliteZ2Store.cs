@@ -319,8 +319,8 @@ public sealed class SqliteZ2Store : IZ2Store
         }
 
         // A reading must not be lost to a concurrent workstation's write: retry the
-        // load → add → conditional-save round once on a lost race, and only fall back to the
-        // plain save if both attempts lost, so a reading can never be dropped.
+        // load → add → conditional-save round once on a lost race, and make one last conditional
+        // attempt if both attempts lost, so a reading is never silently overwritten.
         for (var attempt = 0; attempt < 2; attempt++)
         {
             // Each attempt reloads, because TryPersist consumes the tracking entry and a failed
@@ -336,8 +336,8 @@ public sealed class SqliteZ2Store : IZ2Store
             }
         }
 
-        // After two lost races the reading is added to a fresh load and written with the
-        // unconditional path, so this step cannot return false.
+        // After two lost races the reading is added to a fresh load and saved once more; losing
+        // that race to another writer's change throws instead of overwriting it.
         Z2Analysis fallback = Load(analysisId);
         fallback.Measurements.Add(measurement);
         Persist(fallback);
@@ -515,11 +515,19 @@ public sealed class SqliteZ2Store : IZ2Store
 
     private void Persist(Z2Analysis analysis, IReadOnlyList<OpRecord>? ops = null)
     {
-        // Every edit first tries the conditional save; only when that is not possible or not won
-        // does it fall back to a plain save of the whole payload.
+        // Every edit first tries the conditional save; only when that is not possible (the instance
+        // was not loaded) or was lost to a write that left the loaded payload as it was (a sync
+        // stamp) does it fall back to a plain save of the whole payload. Losing to another
+        // writer's change throws.
+        _loadedFrom.TryGetValue(analysis, out SyncDocument? loaded);
         if (TryPersist(analysis, ops))
         {
             return;
+        }
+
+        if (loaded is not null && _docs.Get(analysis.Id)?.PayloadJson != loaded.PayloadJson)
+        {
+            throw new InvalidOperationException($"Z2Analysis {analysis.Id} was changed by another writer; reload and retry.");
         }
 
         string payload = SyncJson.Serialize(analysis);
