@@ -225,8 +225,9 @@ public sealed partial class Z2RecordingSession
         // Rating and quantity edits apply only to the last measurement of the selected section and
         // are also remembered as that section's default for later taps.
         if (Stopped || LostToAnotherSession() || LastMeasurementId is not Guid || SelectedSectionId is not Guid) return;
-        var m = _a.Measurements.First(x => x.Id == LastMeasurementId!.Value);
-        var section = _a.Sections.First(s => s.Id == SelectedSectionId!.Value);
+        var m = _a.Measurements.FirstOrDefault(x => x.Id == LastMeasurementId!.Value);
+        var section = _a.Sections.FirstOrDefault(s => s.Id == SelectedSectionId!.Value);
+        if (m is null || section is null) return;
         var prevPerf = m.Performance;
         var prevQty = m.Quantity;
         bool hadSessR = _sessRating.TryGetValue(section.Id, out var prevSessR);
