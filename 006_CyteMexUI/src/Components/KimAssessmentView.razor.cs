@@ -1107,6 +1107,8 @@ public class KimAssessmentView : ComponentBase, IDisposable
         _screenOpen = null;
         _signedEdit = null;
         _signedEditApplied = null;
+        _removeAsk = null;
+        _removeScreeningAsk = false;
         Load();
     }
 
