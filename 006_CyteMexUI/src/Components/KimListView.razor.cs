@@ -76,13 +76,14 @@ public partial class KimListView : ComponentBase, IDisposable
 
     private async Task BulkPurge()
     {
-        foreach (var id in _selectedBin)
+        var ids = _selectedBin.ToList();
+        foreach (var id in ids)
         {
             Store.PurgeAssessment(id);
             await Media.DeleteForAnalysisAsync(id);
         }
         // Logged before RefreshLists for the same reason: _selectedBin is cleared there.
-        ActLog.Log("analysis-purge", $"kim:{_selectedBin.Count}");
+        ActLog.Log("analysis-purge", $"kim:{ids.Count}");
         _bulkPurgeAsk = false;
         RefreshLists();
     }
