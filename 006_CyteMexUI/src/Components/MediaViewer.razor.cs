@@ -30,6 +30,8 @@ public class MediaViewer : ComponentBase, IDisposable
     /// </summary>
     private bool _downloadFailed;
     private bool _confirmingDelete;
+    /// <summary>Id of the item the local check last ran for.</summary>
+    private Guid? _checkedId;
 
     /// <summary>Set while this item is the one going up; the viewer shows its own
     /// progress bar and a Cancel button instead of offering to upload again.</summary>
@@ -214,12 +216,15 @@ public class MediaViewer : ComponentBase, IDisposable
     private void CancelUpload() => Media.Uploads.Cancel();
 
     /// <summary>
-    /// Runs on every parameter set, so each re-render of the gallery repeats EnsureLocalAsync.
+    /// Runs EnsureLocalAsync only when the item id differs from the one last checked.
     /// Setting _loading first makes the render at the first await show the wait indicator. Any
     /// exception counts as a failed download.
     /// </summary>
     protected override async Task OnParametersSetAsync()
     {
+        if (_checkedId == Item.Id)
+            return;
+        _checkedId = Item.Id;
         _loading = true;
         try
         {
