@@ -153,7 +153,8 @@ public class MmaStudyList : ComponentBase, IDisposable
     /// </summary>
     private async Task BulkPurge()
     {
-        foreach (Guid id in _selectedBin)
+        var ids = _selectedBin.ToList();
+        foreach (Guid id in ids)
         {
             Store.PurgeStudy(id);
             // Each id is awaited before the next, so media deletions never overlap. An exception
@@ -161,8 +162,8 @@ public class MmaStudyList : ComponentBase, IDisposable
             await Media.DeleteForAnalysisAsync(id);
         }
 
-        // The count is read before the refresh clears _selectedBin.
-        ActLog.Log("analysis-purge", $"mma:{_selectedBin.Count}");
+        // The count comes from the copy taken before the loop, so a reload cannot change it.
+        ActLog.Log("analysis-purge", $"mma:{ids.Count}");
         _bulkPurgeAsk = false;
         RefreshLists();
     }
