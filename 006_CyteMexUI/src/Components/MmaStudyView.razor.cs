@@ -359,6 +359,9 @@ public class MmaStudyView : ComponentBase, IAsyncDisposable
         // The target accuracy is kept in percent for the input and converted to a fraction here.
         // Example: 2.0 becomes 0.02.
         var tPct = _targetPct / 100.0;
+        var nObs = _rezultatiPointId.HasValue
+            ? _study.Observations.Count(o => o.ObservationPointId == _rezultatiPointId.Value)
+            : _study.Observations.Count;
         _rows = _results.Select(r =>
             {
                 // The required count is computed only for shares strictly between 0 and 1. Shares
@@ -366,9 +369,9 @@ public class MmaStudyView : ComponentBase, IAsyncDisposable
                 int req = r.Proportion > 0 && r.Proportion < 1
                     ? MmaStatistics.RequiredObservationsForAbsoluteTarget(r.Proportion, _study.Confidence, tPct)
                     : 0;
-                // The requirement is compared with the total observation count of the study, even
-                // when the table is filtered to one point.
-                bool ok = req > 0 && _study.Observations.Count >= req;
+                // The requirement is compared with the observation count of the filtered point,
+                // or of the whole study when no point filter is set.
+                bool ok = req > 0 && nObs >= req;
                 return new ResultRow(
                     r.Name,
                     r.Count,
@@ -431,9 +434,11 @@ public class MmaStudyView : ComponentBase, IAsyncDisposable
         var pt = ActivePoint;
         if (pt is null)
         {
-            // Study has no points (legacy study before circuit migration added a default circuit).
+            // Study or active circuit has no points (legacy study before circuit migration added a default circuit).
             // Create a default point and retry recording: better UX than silent observation loss.
             var defaultPoint = Store.AddPoint(_study.Id, Loc["mma.defaultPoint"]);
+            if (_activeCircuitId is { } emptyCircuitId)
+                Store.AddPointToCircuit(_study.Id, emptyCircuitId, defaultPoint.Id);
             // Refresh must run after AddPoint so _study and ActiveCircuitPoints include the new
             // point before the mode branch below reads them.
             Refresh();
