@@ -607,12 +607,16 @@ public class PlanTimeListView : ComponentBase, IDisposable
 
     private async Task BulkPurge()
     {
+        // The selection is taken as a snapshot and cleared up front, so a repeated confirm finds
+        // nothing left to purge.
+        var ids = _selectedBin.ToList();
+        _selectedBin.Clear(); _bulkPurgeAsk = false;
         // Each document is purged and its media deleted in turn, one await at a time.
-        foreach (var id in _selectedBin)
+        foreach (var id in ids)
         { Store.Purge(id); await Media.DeleteForAnalysisAsync(id); }
-        // The count is logged before Refresh clears _selectedBin.
-        ActLog.Log("analysis-purge", $"plantime:{_selectedBin.Count}");
-        _bulkPurgeAsk = false; Refresh();
+        // The count comes from the snapshot taken before the loop.
+        ActLog.Log("analysis-purge", $"plantime:{ids.Count}");
+        Refresh();
     }
 
     // --- Дублирование ---
