@@ -643,14 +643,15 @@ public class SddListView : ComponentBase, IDisposable
     /// </summary>
     private async Task BulkPurge()
     {
-        foreach (var id in _selectedBin)
+        var ids = _selectedBin.ToList();
+        foreach (var id in ids)
         {
             Store.PurgeAnalysis(id);
             await Media.DeleteForAnalysisAsync(id);
         }
-        // The count is read before RefreshLists clears _selectedBin, so it is the number of ids
+        // The count comes from the snapshot taken before the loop, so it is the number of ids
         // that were purged.
-        ActLog.Log("analysis-purge", $"sdd:{_selectedBin.Count}");
+        ActLog.Log("analysis-purge", $"sdd:{ids.Count}");
         _bulkPurgeAsk = false; RefreshLists();
     }
 
