@@ -86,6 +86,7 @@ public partial class Z2ParametersEditor
         // A blank name is ignored without marking the row invalid.
         if (name != null && name.Trim().Length == 0) return Task.CompletedTask;
         if (symbol != null) {
+            symbol = Z2ParameterSymbols.Normalize(symbol);
             // The row's own id is excluded, so keeping its current symbol is not a clash.
             if (symbol.Length == 0 || IsTaken(symbol, p.Id)) {
                 _invalid.Add(p.Id);
