@@ -650,12 +650,13 @@ public class Z2ListView : ComponentBase, IDisposable
 
     /// <summary>
     /// The record is purged before its media is deleted, one id at a time, and each media delete is
-    /// awaited before the next id starts. The selection set is only cleared afterwards by
-    /// RefreshLists, so the loop walks the ids that were selected when the user confirmed.
+    /// awaited before the next id starts. The loop walks a copy of the ids that were selected when
+    /// the user confirmed, so a reload during an await does not change it.
     /// </summary>
     private async System.Threading.Tasks.Task BulkPurge()
     {
-        foreach (var id in _selectedBin)
+        var ids = _selectedBin.ToList();
+        foreach (var id in ids)
         {
             Store.PurgeAnalysis(id);
             // Media is keyed by the analysis id, so the id is still usable for this call after the
@@ -664,7 +665,7 @@ public class Z2ListView : ComponentBase, IDisposable
         }
         // One log entry covers the whole batch, with the count in the detail; for example, three
         // purged items log "z2:3".
-        ActLog.Log("analysis-purge", "z2:" + _selectedBin.Count);
+        ActLog.Log("analysis-purge", "z2:" + ids.Count);
         _bulkPurgeAsk = false;
         RefreshLists();
     }
