@@ -296,9 +296,8 @@ public sealed class SqliteSddStore : ISddStore
     /// <summary>One default analysis (with a few demo rows) so the editor has something to land on.</summary>
     private void EnsureSeeded()
     {
-        // Counts all documents of this type as returned by GetByType, so the demo is seeded only
-        // while that returns none.
-        if (_docs.GetByType(AnalysisType).Count > 0) return;
+        // Seeds only when no documents of this type exist at all, active or deleted.
+        if (_docs.GetByType(AnalysisType).Count > 0 || _docs.GetDeletedByType(AnalysisType).Any()) return;
         // Demo activities are tagged from the category catalog by code; a code not found leaves
         // that tag null instead of failing.
         var catalog = new SqliteCategoryStore(_docs, _device).GetCatalog();

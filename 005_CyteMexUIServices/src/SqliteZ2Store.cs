@@ -553,7 +553,7 @@ public sealed class SqliteZ2Store : IZ2Store
     {
         // Seeding runs only when no document of this type exists at all, so deleting or purging
         // every analysis does not bring the demo back.
-        if (_docs.GetByType(AnalysisType).Count > 0)
+        if (_docs.GetByType(AnalysisType).Count > 0 || _docs.GetDeletedByType(AnalysisType).Any())
         {
             return;
         }
