@@ -43,6 +43,18 @@ public class KimScoringTests
     }
 
     [Fact]
+    public void Screening_needs_lhc_for_a_carrying_frequency_alone_and_abp_force_scores_the_held_cell()
+    {
+        var screening = new KimScreening();
+        screening.LhcCarryingFrequency[3] = true;
+        var force = new bool[28];
+        force[3 * 7 + 1] = true; // very high force, held 20–40 s per minute
+
+        Assert.Equal([KimMethod.Lhc], ScreeningScoring.NeededMethods(screening));
+        Assert.Equal(50, AbpScoring.ForcePoints(force));
+    }
+
+    [Fact]
     public void Legacy_reader_reports_empty_as_absent_and_wrong_token_count_as_unreadable()
     {
         var empty = KimLegacyParser.ReadLhc("");

@@ -11,6 +11,7 @@ public class SyncServiceTests
     private sealed class Server : ISyncApiClient
     {
         public readonly Dictionary<Guid, SyncDocument> Docs = new();
+        public Action? DuringPush;
         private long _token;
 
         public void Put(SyncDocument d) { d.Version = ++_token; Docs[d.Id] = d; }
@@ -24,6 +25,7 @@ public class SyncServiceTests
         public Task<SyncPushResponse> Push(SyncPushRequest req)
         {
             foreach (var d in req.Changes) Put(Copy(d));
+            DuringPush?.Invoke();
             return Task.FromResult(new SyncPushResponse
             {
                 ServerToken = _token,
@@ -125,6 +127,26 @@ public class SyncServiceTests
 
         Assert.Empty(asked.Candidates);
         Assert.True(server.Docs[doc.Id].Deleted);
+        Assert.Empty(db.OpLog.DocumentsWithOps());
+    }
+
+    [Fact]
+    public async Task An_edit_made_while_the_push_is_in_flight_stays_here_and_goes_with_the_next_sync()
+    {
+        using var db = new TempSyncDb();
+        var docs = new SqliteDocumentStore(db.Factory, db.OpLog);
+        var server = new Server();
+        var sync = new SyncService(new SqliteLocalStore(db.Factory, db.OpLog), server, "tablet", db.OpLog, new Asked(MergeDecision.Defer));
+        var a = new Z2Analysis { Id = Guid.NewGuid(), Name = "First" };
+        docs.Save(Z2Doc(a, "tablet"));
+        a.Name = "Second";
+        server.DuringPush = () => { server.DuringPush = null; docs.Save(Z2Doc(a, "tablet")); };
+
+        await sync.SyncAsync();
+        Assert.Equal("Second", Read(docs.Get(a.Id)!).Name);
+        await sync.SyncAsync();
+
+        Assert.Equal("Second", Read(server.Docs[a.Id]).Name);
         Assert.Empty(db.OpLog.DocumentsWithOps());
     }
 }

@@ -58,6 +58,10 @@ public class MethodStoreTests
             Assert.DoesNotContain(id, s.Deleted());
             Assert.DoesNotContain(id, s.List().Select(x => x.Id));
             Assert.Contains(copy, s.List().Select(x => x.Id));
+
+            // With every item deleted, listing again seeds no demo item.
+            foreach (var (rest, _) in s.List().ToList()) s.Delete(rest);
+            Assert.Empty(s.List());
         }
     }
 }

@@ -43,4 +43,23 @@ public class MmaUiTests : UiContext
         Assert.Contains(Rows(), r => r[0] == "Welding" && r[1] == "2" && r[2] == (200 / 3.0).ToString("F1"));
         Assert.Contains(Rows(), r => r[0] == "Waiting" && r[1] == "1");
     }
+
+    [Fact]
+    public void A_tap_in_a_circuit_without_stations_adds_one_station_to_that_circuit()
+    {
+        var store = Get<IMmaStore>();
+        var study = store.CreateStudy("Press shop");
+        store.AddActivity(study.Id, "Welding");
+        store.AddPoint(study.Id, "Press A");
+        store.AddCircuit(study.Id, "Round 1");
+        var view = Render<MmaStudyView>(p => p.Add(v => v.Id, study.Id));
+
+        view.FindAll("button.mma-tile")[0].Click();
+        view.FindAll("button.mma-tile")[0].Click();
+
+        var saved = store.GetStudy(study.Id)!;
+        Assert.Equal(2, saved.Points.Count);
+        Assert.Equal([saved.Points[1].Id], Assert.Single(saved.Circuits).PointIds);
+        Assert.All(saved.Observations, o => Assert.Equal(saved.Points[1].Id, o.ObservationPointId));
+    }
 }
