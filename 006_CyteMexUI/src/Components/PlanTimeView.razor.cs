@@ -376,8 +376,7 @@ public class PlanTimeView : ComponentBase, IDisposable
 
         _loadedId = Id;
         _tab = "header";
-        // _paste is not cleared here, so a paste dialog stays open across an Id change and adds to
-        // the new document.
+        _paste = false;
         _takeOver = false;
         Load();
     }
