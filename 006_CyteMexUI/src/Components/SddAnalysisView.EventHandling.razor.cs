@@ -163,7 +163,7 @@ public partial class SddAnalysisView : ComponentBase, IDisposable
 
     private void RenderTabPages(RenderTreeBuilder builder)
     {
-        AddTabPage(builder, 0, Loc["mma.tabRecording"], RenderModalBody());
+        AddTabPage(builder, 0, Loc["mma.tabRecording"], RenderRecordingTab());
         AddTabPage(builder, 3, Loc["sdd.sysAria"], BuildStationsSplitter);
         AddTabPage(builder, 6, Loc["mma.tabSettings"], BuildSettingsSections);
         AddTabPage(builder, 9, Loc["media.gallery"], BuildMediaGallery);

@@ -16,11 +16,11 @@ namespace CyteMex.UI.Components
     public partial class SddAnalysisView : ComponentBase, IDisposable
     {
         /// <summary>
-        /// Builds the modal body by hand on a RenderTreeBuilder; the sequence numbers in each frame
+        /// Builds the recording tab by hand on a RenderTreeBuilder; the sequence numbers in each frame
         /// are fixed literals so the diff can match frames between renders, and they must stay
         /// unique and must not be reused for a different element.
         /// </summary>
-        private RenderFragment RenderModalBody() => __builder3 =>
+        private RenderFragment RenderRecordingTab() => __builder3 =>
         {
             // The system chip row is shown only when there is more than one system to choose from;
             // with a single system there is nothing to switch.
