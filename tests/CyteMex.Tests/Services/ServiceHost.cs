@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace CyteMex.Tests.Services;
 
-/// <summary>The stores wired as 001_CyteMexApp/src/MauiProgram.cs wires them, on a temporary database file.</summary>
+/// <summary>The stores wired as CyteMex.App/src/MauiProgram.cs wires them, on a temporary database file.</summary>
 public sealed class ServiceHost : IDisposable
 {
     public string Dir { get; } = Directory.CreateTempSubdirectory("cytemex-").FullName;

@@ -11,7 +11,7 @@ using Soltelix.Core.Auth;
 namespace CyteMex.Tests.UI;
 
 /// <summary>
-/// A bunit context with the services wired as 001_CyteMexApp/src/MauiProgram.cs wires them, on a
+/// A bunit context with the services wired as CyteMex.App/src/MauiProgram.cs wires them, on a
 /// temporary database file; the backend address points nowhere.
 /// </summary>
 public abstract class UiContext : BunitContext
