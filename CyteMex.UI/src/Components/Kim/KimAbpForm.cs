@@ -37,14 +37,13 @@ public class KimAbpForm : ComponentBase
 
     Task Set(Action<KimAbp> change) => OnEdit.InvokeAsync(change);
     /// <summary>
-    /// The row index is ignored because Force holds one flag per column, so a click in any row sets
-    /// the flag for the whole column.
+    /// The grid reports its layer and the cell's index in Force, row by row; the one layer is Force.
     /// </summary>
-    Task Toggle((int R, int C, bool Enabled) t) => Set(x =>
+    Task Toggle((int Layer, int Index, bool On) t) => Set(x =>
     {
-        // Columns outside Force are dropped without an error, so a grid wider than the array never
+        // Indexes outside Force are dropped without an error, so a grid larger than the array never
         // throws, but clicks past its end change nothing.
-        if (t.C >= 0 && t.C < x.Force.Length) x.Force[t.C] = t.Enabled;
+        if (t.Index >= 0 && t.Index < x.Force.Length) x.Force[t.Index] = t.On;
     });
 
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
@@ -106,7 +105,7 @@ public class KimAbpForm : ComponentBase
         __builder.AddComponentParameter(42, "LeadKey", "kim.abp.force.lowForcesNote");
         __builder.AddComponentParameter(43, "Notes", GridNotes);
         __builder.AddComponentParameter(44, "Missing", Missing.Contains("Force"));
-        __builder.AddComponentParameter(45, "OnToggle", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<(int R, int C, bool Enabled)>(this, Toggle));
+        __builder.AddComponentParameter(45, "OnToggle", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<(int Layer, int Index, bool On)>(this, Toggle));
         __builder.CloseComponent();
         __builder.AddMarkupContent(46, "\r\n    ");
         __builder.OpenComponent<KimChoice>(47);

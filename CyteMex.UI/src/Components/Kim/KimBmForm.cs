@@ -98,7 +98,7 @@ namespace CyteMex.UI.Components.Kim
             builder.AddComponentParameter(34, "Mark", (Func<int, int, string?>)MarkA);
             builder.AddComponentParameter(35, "Missing", MovementMissing);
             builder.AddComponentParameter(36, "OnToggle",
-                EventCallback.Factory.Create<(int Row, int Col, bool On)>(this, t => Set(x => Assign(x.MovementA, t.Col, t.On))));
+                EventCallback.Factory.Create<(int Layer, int Index, bool On)>(this, t => Set(x => Assign(x.MovementA, t.Index, t.On))));
             builder.CloseComponent();
 
             builder.OpenComponent<KimGrid>(37);
@@ -120,7 +120,7 @@ namespace CyteMex.UI.Components.Kim
             builder.AddComponentParameter(48, "Groups", (IReadOnlyList<KimGridGroup>)LoadCentreGroup);
             builder.AddComponentParameter(49, "Notes", (IReadOnlyList<string>)OneNote);
             builder.AddComponentParameter(50, "OnToggle",
-                EventCallback.Factory.Create<(int Row, int Col, bool On)>(this, ToggleLoadCentre));
+                EventCallback.Factory.Create<(int Layer, int Index, bool On)>(this, ToggleLoadCentre));
             builder.CloseComponent();
 
             builder.OpenComponent<KimGrid>(51);
@@ -136,7 +136,7 @@ namespace CyteMex.UI.Components.Kim
             builder.AddComponentParameter(61, "Groups", (IReadOnlyList<KimGridGroup>)TrunkGroup);
             builder.AddComponentParameter(62, "Notes", (IReadOnlyList<string>)OneNote);
             builder.AddComponentParameter(63, "OnToggle",
-                EventCallback.Factory.Create<(int Row, int Col, bool On)>(this, ToggleTrunk));
+                EventCallback.Factory.Create<(int Layer, int Index, bool On)>(this, ToggleTrunk));
             builder.CloseComponent();
 
             builder.OpenComponent<KimChoice>(64);
@@ -174,7 +174,7 @@ namespace CyteMex.UI.Components.Kim
                 new Func<int, string?>(r => r == 0 ? "_content/CyteMex.UI/kim/bm-b-0.png" : null));
             builder.AddComponentParameter(88, "Missing", MovementMissing);
             builder.AddComponentParameter(89, "OnToggle",
-                EventCallback.Factory.Create<(int Row, int Col, bool On)>(this, t => Set(x => Assign(x.MovementB, t.Col, t.On))));
+                EventCallback.Factory.Create<(int Layer, int Index, bool On)>(this, t => Set(x => Assign(x.MovementB, t.Index, t.On))));
             builder.CloseComponent();
 
             builder.OpenComponent<KimGrid>(90);
@@ -190,7 +190,7 @@ namespace CyteMex.UI.Components.Kim
             builder.AddComponentParameter(98, "Points", (Func<int, int, double>)BmScoring.MovementBPoints);
             builder.AddComponentParameter(99, "Groups", (IReadOnlyList<KimGridGroup>)LoadDriveway);
             builder.AddComponentParameter(100, "OnToggle",
-                EventCallback.Factory.Create<(int Row, int Col, bool On)>(this, t => Set(x => Assign(x.MovementB, t.Col, t.On))));
+                EventCallback.Factory.Create<(int Layer, int Index, bool On)>(this, t => Set(x => Assign(x.MovementB, t.Index, t.On))));
             builder.CloseComponent();
 
             builder.OpenComponent<KimChoice>(101);
@@ -261,22 +261,22 @@ namespace CyteMex.UI.Components.Kim
 
         /// <summary>Cell 0 is the no-load checkbox; cells 3-5 are the near-body row and cells 6-8
         /// the away-from-body row.</summary>
-        private Task ToggleLoadCentre((int Row, int Col, bool On) t) => Set(x =>
+        private Task ToggleLoadCentre((int Layer, int Index, bool On) t) => Set(x =>
         {
-            // Col is used as the position in the flattened 3x3 layer, row × 3 + column. Positions
+            // Index is the position in the flattened 3x3 layer, row × 3 + column. Positions
             // 1 and 2 have no cell because HasCell rejects them, so no branch handles them.
-            if (t.Col == 0) { x.NoLoad = t.On; return; }
-            if (t.Col is >= 3 and <= 5) Assign(x.LoadNearBody, t.Col - 3, t.On);
-            else if (t.Col is >= 6 and <= 8) Assign(x.LoadAwayFromBody, t.Col - 6, t.On);
+            if (t.Index == 0) { x.NoLoad = t.On; return; }
+            if (t.Index is >= 3 and <= 5) Assign(x.LoadNearBody, t.Index - 3, t.On);
+            else if (t.Index is >= 6 and <= 8) Assign(x.LoadAwayFromBody, t.Index - 6, t.On);
         });
 
         // Cells 0-2 are the occasional row, cells 3-5 the frequent row.
-        private Task ToggleTrunk((int Row, int Col, bool On) t) => Set(x =>
+        private Task ToggleTrunk((int Layer, int Index, bool On) t) => Set(x =>
         {
             // Same flattened indexing as the load centre grid, with two rows of three. For
             // example, position 4 is row 1, column 1, which sets TrunkBentFrequent[1].
-            if (t.Col is >= 0 and <= 2) Assign(x.TrunkBentOccasional, t.Col, t.On);
-            else if (t.Col is >= 3 and <= 5) Assign(x.TrunkBentFrequent, t.Col - 3, t.On);
+            if (t.Index is >= 0 and <= 2) Assign(x.TrunkBentOccasional, t.Index, t.On);
+            else if (t.Index is >= 3 and <= 5) Assign(x.TrunkBentFrequent, t.Index - 3, t.On);
         });
 
         /// <summary>

@@ -116,14 +116,14 @@ public class KimBpForm : ComponentBase
             builder.AddComponentParameter(10, "Missing", PosturesMissing);
         }
         builder.AddComponentParameter(11, "OnToggle",
-            EventCallback.Factory.Create<(int Row, int Col, bool On)>(this, t => Toggle(grid, t)));
+            EventCallback.Factory.Create<(int Layer, int Index, bool On)>(this, t => Toggle(grid, t)));
         builder.CloseComponent();
         builder.CloseRegion();
     }
 
     private Task Set(Action<KimBp> change) => OnEdit.InvokeAsync(change);
-    private Task Toggle(Func<KimBp, bool[]> grid, (int Row, int Col, bool On) t) =>
-        Set(x => { var a = grid(x); if (t.Col >= 0 && t.Col < a.Length) a[t.Col] = t.On; });
+    private Task Toggle(Func<KimBp, bool[]> grid, (int Layer, int Index, bool On) t) =>
+        Set(x => { var a = grid(x); if (t.Index >= 0 && t.Index < a.Length) a[t.Index] = t.On; });
 
     private string Sums()
     {
