@@ -74,24 +74,24 @@ namespace CyteMex.UI.Components.Kim
                     __builder.CloseElement();
                     // A calculated outcome with a null Result falls through to the final branch
                     // and shows the blank text, the same as an unfilled method.
-                    KimMethodResult kimCalculoDeOMetodo = outcome.State == KimOutcomeState.Scored ? outcome.Result : null;
-                    if (kimCalculoDeOMetodo != null)
+                    KimMethodResult result = outcome.State == KimOutcomeState.Scored ? outcome.Result : null;
+                    if (result != null)
                     {
                         __builder.OpenElement(28, "td");
                         // Band classes and localization keys are built from the KimRiskBand member
                         // names, so renaming a member changes both.
-                        __builder.AddAttribute(29, "class", "kim-men kim-band kim-band-" + kimCalculoDeOMetodo.BandMen);
+                        __builder.AddAttribute(29, "class", "kim-men kim-band kim-band-" + result.BandMen);
                         __builder.OpenElement(30, "span");
                         __builder.AddAttribute(31, "class", "kim-score");
-                        __builder.AddContent(32, KimMethodScore.Points(kimCalculoDeOMetodo.Men));
+                        __builder.AddContent(32, KimMethodScore.Points(result.Men));
                         __builder.CloseElement();
                         __builder.AddMarkupContent(33, "\r\n                                ");
                         __builder.OpenElement(34, "span");
                         __builder.AddAttribute(35, "class", "kim-band-label");
-                        __builder.AddContent(36, Loc[string.Format("kim.band.{0}.label", kimCalculoDeOMetodo.BandMen)]);
+                        __builder.AddContent(36, Loc[string.Format("kim.band.{0}.label", result.BandMen)]);
                         __builder.CloseElement();
                         // The pair score appears only in the men's cell, never in the women's.
-                        double? pair = kimCalculoDeOMetodo.Pair;
+                        double? pair = result.Pair;
                         if (pair.HasValue)
                         {
                             double paresParaOPar = pair.GetValueOrDefault();
@@ -105,15 +105,15 @@ namespace CyteMex.UI.Components.Kim
                         __builder.CloseElement();
                         __builder.AddMarkupContent(42, "\r\n                            ");
                         __builder.OpenElement(43, "td");
-                        __builder.AddAttribute(44, "class", "kim-women kim-band kim-band-" + kimCalculoDeOMetodo.BandWomen);
+                        __builder.AddAttribute(44, "class", "kim-women kim-band kim-band-" + result.BandWomen);
                         __builder.OpenElement(45, "span");
                         __builder.AddAttribute(46, "class", "kim-score");
-                        __builder.AddContent(47, KimMethodScore.Points(kimCalculoDeOMetodo.Women));
+                        __builder.AddContent(47, KimMethodScore.Points(result.Women));
                         __builder.CloseElement();
                         __builder.AddMarkupContent(48, "\r\n                                ");
                         __builder.OpenElement(49, "span");
                         __builder.AddAttribute(50, "class", "kim-band-label");
-                        __builder.AddContent(51, Loc[string.Format("kim.band.{0}.label", kimCalculoDeOMetodo.BandWomen)]);
+                        __builder.AddContent(51, Loc[string.Format("kim.band.{0}.label", result.BandWomen)]);
                         __builder.CloseElement();
                         __builder.CloseElement();
                         __builder.AddMarkupContent(52, "\r\n                            ");
@@ -121,7 +121,7 @@ namespace CyteMex.UI.Components.Kim
                         __builder.AddAttribute(54, "class", "kim-advice");
                         // Advice follows whichever band is higher, so each calculated row gives
                         // exactly one advice text.
-                        __builder.AddContent(55, Loc[$"kim.band.{Higher(kimCalculoDeOMetodo)}.advice"]);
+                        __builder.AddContent(55, Loc[$"kim.band.{Higher(result)}.advice"]);
                         __builder.CloseElement();
                         __builder.CloseElement();
                         // The row was already closed just above. The continue skips the shared
