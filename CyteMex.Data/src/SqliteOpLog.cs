@@ -3,8 +3,8 @@ using CyteMex.Data.Merge;
 
 namespace CyteMex.Data;
 
-/// <summary>EF‑Core implementation of the feature‑17 <see cref="IOpLog"/> — the plan‘s
-/// `OpLog` table group (`Ops` / `SyncDocState`) realised as <see cref="SyncDbContext"/> tables, so
+/// <summary>EF‑Core implementation of <see cref="IOpLog"/>: the op-log tables
+/// (`Ops` / `SyncDocState`) realised as <see cref="SyncDbContext"/> tables, so
 /// op-logged saves join the caller's EF transaction exactly like the single-row Outbox/SyncState.
 /// Scales O(ops since last push).</summary>
 public sealed class SqliteOpLog : IOpLog

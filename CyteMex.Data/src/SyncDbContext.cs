@@ -19,7 +19,7 @@ public class SyncDbContext : DbContext
     public DbSet<OutboxEntry> Outbox => Set<OutboxEntry>();
     public DbSet<ConflictLogEntry> Conflicts => Set<ConflictLogEntry>();
     public DbSet<SyncStateEntry> SyncState => Set<SyncStateEntry>();
-    // Feature 17: the plan's OpLog group as SyncDbContext tables (named explicitly);
+    // The op-log tables (named explicitly);
     // the engine takes these through IOpLog.
     public DbSet<CyteMex.Data.Merge.OpRecord> Ops => Set<CyteMex.Data.Merge.OpRecord>();
     /// <summary>

@@ -31,7 +31,7 @@ public sealed record UploadSummary(
     public static readonly UploadSummary Empty = new(0, 0, 0, null, false, false);
 }
 
-/// <summary>Очередь фоновой выгрузки вложений (architecture.md §9.6: «Wi-Fi only по
+/// <summary>Очередь фоновой выгрузки вложений («Wi-Fi only по
 /// умолчанию»). Фоновая очередь выгружает только при наличии сети и Wi-Fi, либо
 /// принудительно по запросу пользователя; файлы уходят по одному. Неудачные
 /// попытки откладываются с растущей задержкой.</summary>

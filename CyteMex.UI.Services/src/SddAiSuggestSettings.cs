@@ -1,5 +1,5 @@
 // The per-device settings of the SDD AI suggestion feature — the enable toggle
-// and the per-suggestion timeout (SI-SDDA4b).
+// and the per-suggestion timeout.
 //
 // Device preferences: a TOGGLE + a TIMEOUT, naming no host, port, model or
 // url. The Enabled default is OFF: anything but a stored "true" reads as off.

@@ -82,8 +82,8 @@ public static class SddXmlImporter
         // Names differing only in case share one activity, named by the first spelling seen.
         var activityGuids = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
         // First imported event sets the activity → alphabet tags. Each LATER
-        // meritev whose dims differ gets its own per-event tags (SI-SDDA-PROP
-        // rev-4), while [Exclusive]=true rows keep their own tags and stay
+        // meritev whose dims differ gets its own per-event tags, while
+        // [Exclusive]=true rows keep their own tags and stay
         // transparent to the alphabet.
         var alphabetTags = new Dictionary<Guid, Dictionary<CategoryDimension, Guid>>();
         int events = 0;
@@ -130,7 +130,7 @@ public static class SddXmlImporter
                 Guid? activityId = null;
                 if (!string.IsNullOrEmpty(activityText))
                 {
-                    // SI-SDDA6: the FIRST meritev of an organ's mission named
+                    // The FIRST meritev of an organ's mission named
                     // START is the bookend. It must arrive without an
                     // activity — every later row identifies itself through
                     // its own activity name.
@@ -155,7 +155,7 @@ public static class SddXmlImporter
                 events++;
                 isFirst = false;
 
-                // ---- SI-SDDA-PROP rev-4 alphabet handling ------------------
+                // ---- alphabet handling ------------------
                 if (activityId is not null)
                 {
                     var aid = activityId.Value;
@@ -164,7 +164,7 @@ public static class SddXmlImporter
                     // canonical.
                     if (exclusiveFlag)
                     {
-                        // Per SI-SDDA-PROP rev-4 §"3. Exclusive flag": write
+                        // An exclusive flag writes
                         // the per-event tags only, leave the alphabet
                         // entry untouched.
                         foreach (var (dim, _) in Dims)

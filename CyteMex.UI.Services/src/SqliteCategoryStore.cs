@@ -7,7 +7,7 @@ using CyteMex.Data;
 
 namespace CyteMex.UI.Services;
 
-/// <summary>The device edits a shared copy (SI-SDDA5): adding, renaming and
+/// <summary>The device edits a shared copy: adding, renaming and
 /// removing values. Confirmation lives in the UI; this just applies.</summary>
 public sealed class SqliteCategoryStore : ICategoryStore
 {

@@ -11,16 +11,16 @@ using Soltelix.Core.Z2;
 namespace CyteMex.UI.Services;
 
 /// <summary>
-/// Persistent <see cref="IZ2Store"/> behind the G-20 Z-Time Studies feature — Spec 016
-/// capability 2. Each analysis is a saved <see cref="Z2Analysis"/> (the structured wire format
-/// of ADR-022) stored through the standard upload-queued <see cref="IDocumentStore"/> under type
+/// Persistent <see cref="IZ2Store"/> of the Z time studies. Each analysis is a saved
+/// <see cref="Z2Analysis"/> (the structured wire format) stored through the standard upload-queued
+/// <see cref="IDocumentStore"/> under type
 /// <c>"Z2Analysis"</c>, so it syncs to the PC with every other document and shows in Diagnostics.
 ///
 /// Every mutation is a load → edit → save round trip of the whole analysis: Z2 data is small
 /// (a few KB per study) and the structured tree does not map onto one normalized SQLite row, and
 /// whole-payload save is exactly what the data already is — <see cref="Z2Analysis"/> is self-contained
-/// by design (ADR-022 §3.12). <see cref="ICategoryStore"/>'s catalog is the one source of the three Z2
-/// category dimensions (001 §5.16). On a shared database <see cref="TryPersist"/> / <see cref="Load"/>
+/// by design. <see cref="ICategoryStore"/>'s catalog is the one source of the three Z2
+/// category dimensions. On a shared database <see cref="TryPersist"/> / <see cref="Load"/>
 /// keep the merge pair workflow (machine-resolved op replay).
 /// </summary>
 public sealed class SqliteZ2Store : IZ2Store
@@ -149,10 +149,10 @@ public sealed class SqliteZ2Store : IZ2Store
         Z2Analysis analysis = Load(analysisId);
         analysis.Sections.RemoveAll(s => s.Id == sectionId);
         analysis.Measurements.RemoveAll(m => m.SectionId == sectionId);
-        // F-08 (ADR-022 §3.11): a column is owned exactly once — remove the study-scoped parameter
+        // A column is owned exactly once — remove the study-scoped parameter
         // owned by this section (and the value columns on its measurements).
         Z2Parameters.RemoveSectionParameters(analysis, sectionId);
-        // F-28 (ADR-022 §3.9): compact the surviving sections' Order so the on-disk sequence stays
+        // Compact the surviving sections' Order so the on-disk sequence stays
         // dense.
         List<Z2Section> survivors = analysis.Sections.OrderBy(s => s.Order).ToList();
         for (var i = 0; i < survivors.Count; i++)
@@ -214,7 +214,7 @@ public sealed class SqliteZ2Store : IZ2Store
         Persist(analysis);
     }
 
-    // ----- parameters (F-08) ---------------------------------------------------------------
+    // ----- parameters ---------------------------------------------------------------------
 
     public Z2Parameter AddParameter(Guid analysisId, Guid sectionId, string name, string symbol, string unit,
         double defaultValue)
@@ -417,7 +417,7 @@ public sealed class SqliteZ2Store : IZ2Store
         Persist(analysis);
     }
 
-    // ----- header parameters (F-20) --------------------------------------------------------
+    // ----- header parameters --------------------------------------------------------------
 
     public void SetHeader(Guid analysisId, Z2Header header)
     {

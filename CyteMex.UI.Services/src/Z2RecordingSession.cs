@@ -20,7 +20,7 @@ public sealed partial class Z2RecordingSession
     private double _anchorElapsedSec;
     private Z2RecordingCheckpoint? _pending;
 
-    // Spec 010 singleton (live-capture-exclusivity).
+    // Singleton that keeps live capture exclusive to one session.
     private readonly Z2LiveRecordings? _live;
     private bool _claimed;
 
@@ -304,7 +304,7 @@ public sealed partial class Z2RecordingSession
         Release();
     }
 
-    // Spec 010 (live-capture-exclusivity): a session that lost the recording
+    // Live capture is exclusive: a session that lost the recording
     // to another session stops and drops its pending edits.
     public bool TakenOver { get; private set; }
 

@@ -3,12 +3,12 @@ using Soltelix.Core.Categories;
 
 namespace CyteMex.Data.Merge;
 
-/// <summary>Feature-17 adapter for <see cref="CategoryCatalog"/>: the dimension lists with nested
+/// <summary>Op-log adapter for <see cref="CategoryCatalog"/>: the dimension lists with nested
 /// code/name edits. Diff → catalog ops; Replay applies them and NEVER blocks (catalog ops are
 /// add/remove/set, all well-defined under drift; unknown ops are reported as invalid).</summary>
 public sealed class CatalogOps : IAggregateOps
 {
-    // feature 19: declare the sync document type.
+    // Declares the sync document type.
     [ModuleInitializer]
     internal static void Register() => OpEngine.Register("CategoryCatalog", new CatalogOps());
 

@@ -3,11 +3,11 @@ using Soltelix.Core.MasterData;
 
 namespace CyteMex.Data.Merge;
 
-/// <summary>Feature-17 adapter for <see cref="MasterData"/>: the entry registries (identity + active flag +
+/// <summary>Op-log adapter for <see cref="MasterData"/>: the entry registries (identity + active flag +
 /// reference-study + thirteen person/asset fields). Diff → master-data ops; Replay applies them and never blocks.</summary>
 public sealed class MasterDataOps : IAggregateOps
 {
-    // feature 19: declare the sync document type.
+    // Declares the sync document type.
     [ModuleInitializer]
     internal static void Register() => OpEngine.Register("MasterData", new MasterDataOps());
 

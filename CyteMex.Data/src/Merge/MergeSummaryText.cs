@@ -9,7 +9,7 @@ namespace CyteMex.Data.Merge;
 /// <summary>
 /// Classifies a changed-aggregate summary line into a LOCALISED label. The classification is
 /// platform logic (which group a change belongs to); only the group LABELS go through the
-/// portable string table, keeping the merge-message build catalog-agnostic (ADR-008).
+/// portable string table, keeping the merge-message build catalog-agnostic.
 /// </summary>
 public static class MergeSummaryText
 {

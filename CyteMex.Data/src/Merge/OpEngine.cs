@@ -82,7 +82,7 @@ public static class OpEngine
 
     /// <summary>
     /// The changed aggregate's name, for a merge-result message - the type/edited-item context
-    /// prefix carries the platform noun, so status no longer names the edit (ADR-008). An unknown
+    /// prefix carries the platform noun, so status no longer names the edit. An unknown
     /// aggregate type reads its own "Name" from the payload; failing that, the type itself stands.
     /// </summary>
     public static string NameOf(string type, string json)

@@ -95,7 +95,7 @@ public sealed class Z2Ops : IAggregateOps
                 OpHelpers.DiffScalar(ops, b, "SetZ2TimeComponentValue", nc.Id, null, oc.ValueMinutes, nc.ValueMinutes);
                 OpHelpers.DiffScalar(ops, b, "SetZ2TimeComponentBasis", nc.Id, null, oc.Basis, nc.Basis);
             });
-        // DAY-SETUP-DEVICE Stage B5 — tyoyhteydet + sisennys (diff): Z2Header.PartIds/WorkerIds/
+        // Tyoyhteydet + sisennys (diff): Z2Header.PartIds/WorkerIds/
         // EquipmentIds + 3 paa-FK-viittausta sekä Z2WorkerPractice-työntekijäkohtaiset sisennysarvot.
         foreach (var wid in oh.WorkerPractice.Keys.Union(nh.WorkerPractice.Keys))
         {
@@ -258,7 +258,7 @@ public sealed class Z2Ops : IAggregateOps
                 if (op.OpKind == "SetZ2TimeComponentValue") return OpHelpers.ApplyScalar(op, c.ValueMinutes, v => c.ValueMinutes = v);
                 return OpHelpers.ApplyScalar(op, c.Basis, v => c.Basis = v);
             }
-            // DAY-SETUP-DEVICE Stage B5 (RUNBOOK §11.8): tyoyhteydet + Z2WorkerPractice sisennys (replay).
+            // Tyoyhteydet + Z2WorkerPractice sisennys (replay).
             case "SetZ2WorkerPracticeSimilar":
             case "SetZ2WorkerPracticeMachine":
             {
@@ -398,7 +398,7 @@ public sealed class Z2Ops : IAggregateOps
     private static Z2Parameter? FindParam(Z2Analysis a, OpRecord op) =>
         a.Parameters.FirstOrDefault(p => p.Id == op.TargetId);
 
-    // DAY-SETUP-DEVICE Stage B5: yhden (tyoyhteydet) sisennysentryn haku/luonti Replay:ssa.
+    // Yhden (tyoyhteydet) sisennysentryn haku/luonti Replay:ssa.
     private static Z2WorkerPractice Prac(Z2Analysis a, Guid wid)
     {
         // The entry is created and stored on first lookup, so later calls for the same worker

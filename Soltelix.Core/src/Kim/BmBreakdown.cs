@@ -1,7 +1,7 @@
 namespace Soltelix.Core.Kim;
 
 /// <summary>
-/// Intermediate values of the BM calculation, exposed for the breakdown view (US-013). Pure.
+/// Intermediate values of the BM calculation, exposed for the breakdown view. Pure.
 /// </summary>
 public sealed record BmBreakdown(double TimeFactor, double MovementA, double LoadCentre,
     double Trunk, double ConditionsA, double MovementB, double Driveway, double Organisation)
@@ -16,6 +16,6 @@ public sealed record BmBreakdown(double TimeFactor, double MovementA, double Loa
     /// <summary>Men's points — the bam score.</summary>
     public double Men => Indicators * TimeFactor;
 
-    /// <summary>Women's points (ADR 0002).</summary>
+    /// <summary>Women's points.</summary>
     public double Women => Men * 1.3;
 }

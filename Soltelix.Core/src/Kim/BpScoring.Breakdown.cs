@@ -1,7 +1,7 @@
 namespace Soltelix.Core.Kim;
 
 /// <summary>
-/// Intermediate values of the KIM-BP calculation, exposed for the breakdown view (ADR 0005, US-013).
+/// Intermediate values of the KIM-BP calculation, exposed for the breakdown view.
 /// Pure: no UI dependency. Produces the same totals as <see cref="BpScoring.Score"/>.
 /// </summary>
 public sealed record BpBreakdown(double TimeFactor,

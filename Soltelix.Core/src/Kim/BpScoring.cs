@@ -115,7 +115,7 @@ public static class BpScoring
             b.PostureC + b.ExtraC + b.EnvironmentC);
     }
 
-    /// <summary>The score and its intermediate values, exposed for the breakdown view (US-013). Pure.</summary>
+    /// <summary>The score and its intermediate values, exposed for the breakdown view. Pure.</summary>
     public static BpBreakdown Breakdown(KimBp input)
     {
         // Checked before Range so that a negative duration raises ArgumentOutOfRangeException

@@ -5,8 +5,8 @@ using Soltelix.Core.Kim;
 namespace CyteMex.UI.Components.Kim;
 
 /// <summary>
-/// editor des mesures du quotidien rattaché au Mouvement 3 (KIM,
-/// docs/kim.md §3.2) — séparé du <c>KimMethodForm</c> : l'intégration (le
+/// editor des mesures du quotidien rattaché au Mouvement 3 (KIM)
+/// — séparé du <c>KimMethodForm</c> : l'intégration (le
 /// JSON <c>mven08.avisurl</c>) est en suspens côté métier, donc ce bloc
 /// n'écrit pas encore dans le formulaire, il est montable séparément le
 /// temps de trancher
@@ -17,7 +17,7 @@ public partial class KimMeasuresEditor
 
     /// <summary>
     /// les mesures individuellement modifiables (<c>KimMeasure.Text</c>, la
-    /// date, le responsable), sans recalcul du QLF (docs/kim.md §3.6) ;
+    /// date, le responsable), sans recalcul du QLF ;
     /// l'identifiant stable de chaque mesure (<c>Id</c>) sert de clé de
     /// rendu (<c>@key</c>) — un index de liste ne suffit pas à suivre les
     /// saisies attachées à la même mesure quand la liste s'allonge
@@ -43,8 +43,8 @@ public partial class KimMeasuresEditor
     /// <summary>
     /// retire une mesure dans la liste, par son identifiant stable. Le
     /// booléen indique si la saisie est du travail réel à confirmer
-    /// (libellé, date ou personne responsable remplis,
-    /// docs/ui.md, docs/kim.md §3.6) — la confirmation est gérée ici, le
+    /// (libellé, date ou personne responsable remplis)
+    /// — la confirmation est gérée ici, le
     /// parent reçoit la décision déjà arrêtée
     /// </summary>
     [Parameter] public EventCallback<(Guid Id, bool NeedsConfirm)> OnRemove { get; set; }

@@ -6,11 +6,11 @@ using Soltelix.Core.Kim;
 namespace CyteMex.UI.Components.Kim;
 
 /// <summary>
-/// band de scores du formulaire KIM (docs/kim.md §3.8, option C) —
+/// band de scores du formulaire KIM —
 /// composant pur : il reçoit le résultat déjà calculé par le calculateur
 /// et n'interprète rien. Hôte partagé par les deux points de montage
 /// prévus (la popup flottante dans la coque et la vue entière dédiée à
-/// l'écran large), au §3.11.
+/// l'écran large).
 /// </summary>
 public partial class KimMethodScore
 {

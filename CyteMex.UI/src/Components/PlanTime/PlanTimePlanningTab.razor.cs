@@ -11,7 +11,7 @@ using System.Text;
 
 namespace CyteMex.UI.Components.PlanTime;
 
-/// <summary>Fliik C — kalkulátor + plánování (§6.3); samostatná karta, bez backendu.</summary>
+/// <summary>Fliik C — kalkulátor + plánování; samostatná karta, bez backendu.</summary>
 public partial class PlanTimePlanningTab : ComponentBase
 {
     [Parameter, EditorRequired] public PlanTimeDocument Doc { get; set; } = new();
