@@ -131,7 +131,7 @@ public sealed class SyncService
             candidates.Add((local, state, _opLog.ForDocument(id)));
         }
 
-        var toPrompt = new List<(SyncDocument, DocumentSyncStateEntry, IReadOnlyList<OpRecord>)>();
+        var toPrompt = new List<(SyncDocument Local, DocumentSyncStateEntry State, IReadOnlyList<OpRecord> Ops)>();
         foreach (var c in candidates)
         {
             // An approval holds only while no op newer than the approved one exists. One added
@@ -168,25 +168,25 @@ public sealed class SyncService
         var deferred = 0;
         if (toPrompt.Count > 0)
         {
-            var candidates_ = toPrompt.Select(c => new MergeCandidate(
-                c.Item1.Id, c.Item1.Type, OpEngine.NameOf(c.Item1.Type, c.Item1.PayloadJson),
-                IsLegacyReplace: c.Item2.BaseJson is null && c.Item3.Any(o => o.OpKind == "ReplaceDocument"),
-                OpEngine.Describe(c.Item1.Type, c.Item2.BaseJson, c.Item2.PendingRemoteJson),
-                c.Item2.PendingRemoteDeviceId ?? "?",
-                c.Item2.PendingRemoteUpdatedUtc ?? default,
-                c.Item2.PendingRemoteDeleted)).ToList();
+            var mergeCandidates = toPrompt.Select(c => new MergeCandidate(
+                c.Local.Id, c.Local.Type, OpEngine.NameOf(c.Local.Type, c.Local.PayloadJson),
+                IsLegacyReplace: c.State.BaseJson is null && c.Ops.Any(o => o.OpKind == "ReplaceDocument"),
+                OpEngine.Describe(c.Local.Type, c.State.BaseJson, c.State.PendingRemoteJson),
+                c.State.PendingRemoteDeviceId ?? "?",
+                c.State.PendingRemoteUpdatedUtc ?? default,
+                c.State.PendingRemoteDeleted)).ToList();
 
-            var decisions = await _interaction.PromptMerges(candidates_);
+            var decisions = await _interaction.PromptMerges(mergeCandidates);
 
             foreach (var c in toPrompt)
             {
                 // A missing entry in the decisions counts as a deferral, the same as an explicit
                 // Defer.
-                if (decisions.TryGetValue(c.Item1.Id, out var d) && d == MergeDecision.Accept)
+                if (decisions.TryGetValue(c.Local.Id, out var d) && d == MergeDecision.Accept)
                 {
-                    c.Item2.ApprovedThroughOpId = c.Item3[^1].OpId;
-                    _opLog.UpsertState(c.Item2);
-                    merges.Add(await MergeAndPush(c.Item1, c.Item2, c.Item3, changedIds));
+                    c.State.ApprovedThroughOpId = c.Ops[^1].OpId;
+                    _opLog.UpsertState(c.State);
+                    merges.Add(await MergeAndPush(c.Local, c.State, c.Ops, changedIds));
                 }
                 else
                 {
