@@ -309,7 +309,7 @@ public class MmaStudyList : ComponentBase, IDisposable
                 // The checked state comes from _selected on every render, so clearing the set in
                 // RefreshLists unticks every box.
                 b.AddAttribute(70, "checked", _selected.Contains(sid));
-                b.AddAttribute(71, "onchange", (Microsoft.AspNetCore.Components.EventCallback<ChangeEventArgs>)EventCallback.Factory.Create<ChangeEventArgs>(this, e => ToggleSel(_selected, sid, e)));
+                b.AddAttribute(71, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => ToggleSel(_selected, sid, e)));
                 b.CloseElement();
                 b.AddMarkupContent(72, "\r\n                        ");
                 b.OpenElement(73, "div");
@@ -539,7 +539,7 @@ public class MmaStudyList : ComponentBase, IDisposable
                     b.AddAttribute(217, "class", "mma-check");
                     b.AddAttribute(218, "aria-label", d.Name);
                     b.AddAttribute(219, "checked", _selectedBin.Contains(sid));
-                    b.AddAttribute(220, "onchange", (Microsoft.AspNetCore.Components.EventCallback<ChangeEventArgs>)EventCallback.Factory.Create<ChangeEventArgs>(this, e => ToggleSel(_selectedBin, sid, e)));
+                    b.AddAttribute(220, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => ToggleSel(_selectedBin, sid, e)));
                     b.CloseElement();
                     b.AddMarkupContent(221, "\r\n                        ");
                     b.OpenElement(222, "div");

@@ -126,7 +126,7 @@ public static class PpScoring
         var timeFactor = x.TimeMode switch
         {
             PpTimeMode.Distance => 0.56 + 0.44 * Math.Sqrt(x.DistanceM / 42.0),
-            PpTimeMode.Duration => 0.56 + 0.44 * Math.Sqrt((double)x.DurationMin),
+            PpTimeMode.Duration => 0.56 + 0.44 * Math.Sqrt(x.DurationMin),
             _ => KimScoring.Pick(x.TableClass, PpTables.TableTime),
         };
 
