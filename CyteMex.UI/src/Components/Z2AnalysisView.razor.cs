@@ -6,7 +6,6 @@ using Soltelix.Core.Categories;
 using Soltelix.Core.Z2;
 using CyteMex.Sync;
 using CyteMex.UI.Services;
-using CapCategory = Soltelix.Core.Categories.CategoryDimension;
 
 namespace CyteMex.UI.Components;
 
@@ -16,7 +15,7 @@ public partial class Z2AnalysisView : ComponentBase, IDisposable
     IZ2ExcelExporter? _excelExporter;
     Z2RecordingSession? _session;
     private int _activeTabIndex;
-    CapCategory _selectedDim;
+    CategoryDimension _selectedDim;
     double _cycleTimeSeconds;
     double _overallEpsilon;
     Z2RecordingClock? _clock;

@@ -1,7 +1,6 @@
 using Soltelix.Core.Z2;
 using Microsoft.AspNetCore.Components;
 using CyteMex.UI.Services;
-using Guid = System.Guid;
 
 namespace CyteMex.UI.Components.Z2;
 
