@@ -66,7 +66,7 @@ public static class Z2ParameterLabel
         // The symbol is trimmed, but the unit is returned as stored.
         if (!string.IsNullOrWhiteSpace(p.Symbol)) return p.Symbol.Trim();
         if (!string.IsNullOrWhiteSpace(p.Unit)) return p.Unit;
-        return (p.Name ?? "").Length <= 3 ? p.Name ?? "" : p.Name!.Substring(0, 3);
+        return (p.Name ?? "").Length <= Z2ParameterSymbols.MaxLength ? p.Name ?? "" : p.Name!.Substring(0, Z2ParameterSymbols.MaxLength);
     }
 }
 
