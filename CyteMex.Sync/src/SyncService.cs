@@ -210,9 +210,7 @@ public sealed class SyncService
             var pushed = await _api.Push(new SyncPushRequest { DeviceId = _deviceId, Changes = dirty });
             // Rows that gained ops during the push keep their local copy; the ack is not applied.
             await _store.ApplyServerAck([.. pushed.Accepted.Where(a =>
-                !watermarks.TryGetValue(a.Id, out var w)
-                || _opLog.ForDocument(a.Id) is not { Count: > 0 } o
-                || o[^1].OpId <= w)]);
+                !watermarks.TryGetValue(a.Id, out var w) || _opLog.ForDocument(a.Id).All(o => o.OpId <= w))]);
 
             foreach (var ack in pushed.Accepted)
             {
@@ -320,7 +318,7 @@ public sealed class SyncService
             // With leftovers, or ops added during the push, applying the ack would overwrite the
             // newer local copy with the pushed payload.
             if (_opLog.ForDocument(merged.Id).Count == 0) await _store.ApplyServerAck([ack]);
-            if (_opLog.ForDocument(merged.Id).Count > 0)
+            else
             {
                 _opLog.UpsertState(new DocumentSyncStateEntry
                 {

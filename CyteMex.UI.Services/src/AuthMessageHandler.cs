@@ -40,21 +40,10 @@ public sealed class AuthMessageHandler : DelegatingHandler
         {
             // After an offline login the expiry is default(DateTime), so an offline session tries
             // a refresh on its first request.
-            if (_state.AccessToken is null || _state.AccessTokenExpiresUtc <= DateTime.UtcNow + ExpirySlack)
+            if (TokenStale)
             {
-                await RefreshLock.WaitAsync(cancellationToken);
-                try
-                {
-                    // Another request may have refreshed while this one waited.
-                    if (_state.AccessToken is null || _state.AccessTokenExpiresUtc <= DateTime.UtcNow + ExpirySlack)
-                    {
-                        await _auth.TryRefreshAsync();
-                    }
-                }
-                finally
-                {
-                    RefreshLock.Release();
-                }
+                // Another request may have refreshed while this one waited.
+                await RefreshOnceAsync(() => TokenStale, cancellationToken);
             }
         }
 
@@ -74,21 +63,26 @@ public sealed class AuthMessageHandler : DelegatingHandler
         {
             // Access token rejected but the session may still be alive: rotate
             // so the next request carries a fresh token.
-            await RefreshLock.WaitAsync();
-            try
-            {
-                // Skip if another request already rotated the token this one carried.
-                if (_state.AccessToken == sentToken)
-                {
-                    await _auth.TryRefreshAsync();
-                }
-            }
-            finally
-            {
-                RefreshLock.Release();
-            }
+            // Skipped if another request already rotated the token this one carried.
+            await RefreshOnceAsync(() => _state.AccessToken == sentToken, CancellationToken.None);
         }
 
         return response;
+    }
+
+    private bool TokenStale => _state.AccessToken is null || _state.AccessTokenExpiresUtc <= DateTime.UtcNow + ExpirySlack;
+
+    /// <summary>Refreshes under the lock, if <paramref name="stillNeeded"/> holds once the lock is taken.</summary>
+    private async Task RefreshOnceAsync(Func<bool> stillNeeded, CancellationToken cancellationToken)
+    {
+        await RefreshLock.WaitAsync(cancellationToken);
+        try
+        {
+            if (stillNeeded()) await _auth.TryRefreshAsync();
+        }
+        finally
+        {
+            RefreshLock.Release();
+        }
     }
 }
